@@ -1,0 +1,13 @@
+namespace InControlZWaveController
+{
+    /// <summary>
+    /// Has no members yet.
+    /// </summary>
+    public class ZWaveCommandCreator
+    {
+        public ZWaveCommandCreator()
+        {
+
+        }
+    }
+}
