@@ -6,6 +6,8 @@ namespace LanraVo
     public interface Carousel
     {
         void Initialize();
+        bool Initialize(string path);
+        void EjectDisc(int unit, int slot);
         string VendorID { get; }
         string path { set; }
     }

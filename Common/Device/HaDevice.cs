@@ -1,0 +1,6 @@
+namespace SELNERIO.HA.DeviceController.Common.Device
+{
+    public class HaDevice
+    {
+    }
+}
