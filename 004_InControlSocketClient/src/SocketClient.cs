@@ -71,7 +71,7 @@ namespace InControl.SocketClient
                 socket = new WebSocket(
                                                string.Format("ws://{0}:{1}/websocket", server, port)
                                                  , "", null, null, "", "", WebSocketVersion.None);
-                socket.AllowUnstrustedCertificate = false;
+                socket.Security.AllowUnstrustedCertificate = false;
                 socket.Opened += socket_Opened;
                 socket.Closed += socket_Closed;
                 socket.Error += socket_Error;
