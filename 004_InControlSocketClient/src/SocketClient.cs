@@ -118,7 +118,7 @@ namespace InControl.SocketClient
                 HaCommand incomingCommand = JsonConvert.DeserializeObject<HaCommand>(data, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.All });
                 if (incomingCommand.commandType == null)
                     return;
-                switch (incomingCommand.commandType.ToLower())
+                switch (incomingCommand.commandType.ToLowerInvariant())
                 {
                     case "sceneactivatedbydevice":
                         {
