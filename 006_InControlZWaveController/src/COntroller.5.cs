@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using InControlZWaveController.CommandClassReports;
 using IHAZensys.ZWave.CommandClasses;
-using IHAZensys.ZWave.ZWaveHAL;
 using SELNERIO.Common;
 using SELNERIO.HA.DeviceController.Common;
 using Zensys.PCController.Controllers;
@@ -761,6 +760,7 @@ namespace InControlZWaveController
             return sendCommand(nD, data, commandQueueItem, priority);
         }
 
+        public void sendSetDoorCode(byte nodeId, byte userId, string userCode, CommandQueueItem commandQueueItem) { sendSetDoorCode(nodeId, userId, userCode, commandQueueItem, QueuePriority.DefaultCommand); }
         public void sendSetDoorCode(byte nodeId, byte userId, string userCode, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo nD = getNativeDevice(nodeId);
@@ -819,6 +819,7 @@ namespace InControlZWaveController
             sendCommand(nD, cc, null, priority);
         }
 
+        public void sendGetUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem) { sendGetUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand); }
         public void sendGetUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo nD = getNativeDevice(nodeId);

@@ -11,17 +11,11 @@ using Zensys.ZWave;
 using Zensys.ZWave.Devices;
 using Zensys.ZWave.Enums;
 using Zensys.ZWave.Events;
-using Zensys.ZWave.Communication;
-using Zensys.ZWave.CommandClasses;
-using Zensys.Util;
 using IHAZensys.ZWave.CommandClasses;
 using SELNERIO.Common;
 
 using Zensys.ZWave.ZWaveHAL.Actions;
-using Zensys.PCController.Dialogs;
 using Zensys.ZWave.ZWaveHAL;
-using Zensys.ZWave.ZWaveHAL.Command;
-using Zensys.Framework.Actions;
 using Zensys.Framework;
 
 namespace InControlZWaveController
@@ -50,9 +44,9 @@ namespace InControlZWaveController
             var meetsMinimumWaitTime = false;
             var sb = new StringBuilder(String.Format("Auto-configuration node {0}\r\n", node.nodeId));
 
-            var commandClasses = getNodeSupportedCommandClasses(node.deviceInfo);
+            getNodeSupportedCommandClasses(node.deviceInfo);
 
-            var deviceCommands = getSupportedCommands(node.deviceInfo);
+            getSupportedCommands(node.deviceInfo);
 
             if (usbstickNode.nodeId == node.nodeId)
             {
@@ -877,6 +871,23 @@ namespace InControlZWaveController
                 ZNode node = getNode(nodeId);
                 al.Invoke(node, "Command was aborted");
             }
+        }
+
+        /// <summary>
+        /// A configuration write for autoConfigureDevice: parameter number, size in bytes, value.
+        /// </summary>
+        private class i<T1, T2, T3>
+        {
+            public i(T1 paramNumber, T2 size, T3 value)
+            {
+                this.paramNumber = paramNumber;
+                this.size = size;
+                this.value = value;
+            }
+
+            public T1 paramNumber { get; }
+            public T2 size { get; }
+            public T3 value { get; }
         }
     }
 }

@@ -7,10 +7,7 @@ using Zensys.PCController;
 using Zensys.ZWave.Devices;
 using Zensys.PCController.Controllers;
 using Zensys.ZWave;
-using Zensys.ZWave.XmlDataLoader;
 
-using IHA.ZWaveController.Zensys;
-using IHAZWaveController;
 
 using SELNERIO.Common;
 using SELNERIO.HA.DeviceController.Common;

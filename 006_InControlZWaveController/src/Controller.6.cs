@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 
 using System.Collections.Concurrent;
-using Zensys.ZWaveCC;
 using Zensys.PCController;
 using Zensys.ZWave;
 using Zensys.ZWave.ZWaveHAL;
@@ -14,15 +13,9 @@ using Zensys.PCController.Controllers;
 using Zensys.PCController.Classes;
 using Zensys.Framework;
 using Zensys.ZWave.Application;
-using Zensys.ZWave.Cc;
 using Zensys.ZWave.ZWaveHAL.Actions;
-using Zensys.PCController.Network;
-using Zensys.ZWave.Xml.Application;
 
 using SELNERIO.Common;
-using Common;
-using BoundObjects;
-using HomeAutomationInterfaces;
 
 using SELNERIO.HA.DeviceController.Common;
 using Zensys.ZWave.ZWaveXml.Generated;
@@ -32,6 +25,7 @@ namespace InControlZWaveController
     public partial class Controller
     {
         #region Methods
+        public void sendClearUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem) { sendClearUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand); }
         // ============================== Outgoing ==============================
         public void sendClearUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
@@ -88,6 +82,7 @@ namespace InControlZWaveController
             sendCommand(device, commandHexData, commandQueueItem, QueuePriority.DefaultCommand);
         }
 
+        public void sendGetUserNumber(byte nodeId, CommandQueueItem commandQueueItem) { sendGetUserNumber(nodeId, commandQueueItem, QueuePriority.DefaultCommand); }
         public void sendGetUserNumber (byte nodeId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -140,6 +135,7 @@ namespace InControlZWaveController
             return sendCommand(device, commandHexData, commandQueueItem, priority);
         }
 
+        public bool sendNotificationSet(byte nodeId, byte notificationType, bool activated, CommandQueueItem commandQueueItem) { return sendNotificationSet(nodeId, notificationType, activated, commandQueueItem, QueuePriority.DefaultCommand); }
         public bool sendNotificationSet(byte nodeId, byte notificationType, bool activated, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -384,6 +380,7 @@ namespace InControlZWaveController
             return false;
         }
 
+        public bool requestLevelUpdate(byte nodeId) { return requestLevelUpdate(nodeId, null, QueuePriority.DefaultCommand); }
         public bool requestLevelUpdate(byte nodeId, 
             CommandQueueItem commandQueueItem, 
             QueuePriority priority)
@@ -489,6 +486,7 @@ namespace InControlZWaveController
             return false;
         }
 
+        public void requestAssociations(byte nodeId, byte groupId, CommandQueueItem commandQueueItem) { requestAssociations(nodeId, groupId, commandQueueItem, QueuePriority.DefaultCommand); }
         public void requestAssociations(byte nodeId, byte groupId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -591,6 +589,7 @@ namespace InControlZWaveController
             return setWakeUpInterval(nodeId, seconds, this.controller.Id, commandQueueItem, priority);
         }
 
+        public bool setWakeUpInterval(byte nodeId, int seconds, byte controllerNodeId, CommandQueueItem commandQueueItem) { return setWakeUpInterval(nodeId, seconds, controllerNodeId, commandQueueItem, QueuePriority.DefaultCommand); }
         public bool setWakeUpInterval(byte nodeId, int seconds, byte controllerNodeId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -652,6 +651,7 @@ namespace InControlZWaveController
             return sendCommand(device, commandHexData, commandQueueItem, QueuePriority.DefaultCommand);
         }
 
+        public void requestConfiguration(byte nodeId, byte parameterNumber, CommandQueueItem qItem) { requestConfiguration(nodeId, parameterNumber, qItem, QueuePriority.DefaultCommand); }
         public void requestConfiguration(byte nodeId, byte parameterNumber, CommandQueueItem qItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -659,6 +659,7 @@ namespace InControlZWaveController
             sendCommand(device, commandHexData, qItem, priority);
         }
 
+        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue) { return setConfiguration(nodeId, parameterNumber, size, parameterValue, QueuePriority.DefaultCommand); }
         // Size: 1, 2 or 4 bytes
         public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, QueuePriority priority)
         {
@@ -667,6 +668,7 @@ namespace InControlZWaveController
             return setConfiguration(nodeId, parameterNumber, size, parameterValue, null, priority);
         }
 
+        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, CommandQueueItem qItem) { return setConfiguration(nodeId, parameterNumber, size, parameterValue, qItem, QueuePriority.DefaultCommand); }
         // Size: 1, 2 or 4 bytes
         public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, CommandQueueItem qItem, QueuePriority priority)
         {

@@ -4,21 +4,16 @@ namespace InControlZWaveController
     using System.Collections.Generic;
     using Zensys.ZWave.Devices;
     using Zensys.ZWave.Enums;
-    using Zensys.PCController.Framework;
     using Zensys.PCController.Controllers;
     using Zensys.ZWave.ZWaveHAL;
-    using Zensys.ZWave.XmlDataModel;
-    using Zensys.ZWave.XmlDataModel.Utils;
-    using Zensys.ZWave.CommandClasses.Utils;
     using Zensys.ZWave;
-    using MLS.HA.DeviceController.Common;
+    using SELNERIO.HA.DeviceController.Common;
     using Zensys.ZWave.ZWaveHAL.Actions;
     using System.Threading;
     using System.Linq;
     using System.Xml.Serialization;
 
-    using Zensys.ZWave.CommandClasses.Enums;
-    using MLS.Common;
+    using SELNERIO.Common;
     using System.Collections.Concurrent;
     
     public partial class Controller
@@ -30,27 +25,27 @@ namespace InControlZWaveController
         /// <param name="nodeId">The ID of the node that delayed</param>        
         /// <param name="durationDelayed">The duration that the Node delayed in seconds</param>
         /// </delegate>
-        public delegate void NodeDelayedEventHandler(byte nodeId, int durationDelayed);
-        public event NodeDelayedEventHandler onNodeDelayed; 
+        public event NodeDelayedEventHandler onNodeDelayed { add { ae += value; } remove { ae -= value; } }
+        private NodeDelayedEventHandler ae;
 
         /// <delegate name="NodeCommsFailed"> 
         /// The Node's communication with the network has failed.
         /// </delegate> 
-        public delegate void NodeCommsFailed(byte nodeId);
-        public event NodeCommsFailed nodeCommunicationFailed;
+        public event NodeCommsFailed nodeCommunicationFailed { add { af += value; } remove { af -= value; } }
+        private NodeCommsFailed af;
 
         /// <delegate name="ControllerErrorEventHandler"> 
         /// The controller has reported an Error.
         /// <param name="errorMessage">The controller provided error message (if any)</param>        
         /// </delegate> 
-        public delegate void ControllerErrorEventHandler(string errorMessage);
         public event ControllerErrorEventHandler onControllerError;
 
         /// <delegate name="DeviceEventHandler"> 
         /// The Controller Device has changed something that will need to be exchanged with the Master   
         /// </delegate> 
         /// 
-        public event DeviceEventHandler onDeviceEvent;
+        public event DeviceEventHandler onDeviceEvent { add { ah += value; } remove { ah -= value; } }
+        private DeviceEventHandler ah;
 
         public string controllerUri { get; set; }
         private string originalComPortDeviceName { get; set; }
@@ -104,30 +99,30 @@ namespace InControlZWaveController
                 return _devices;
             }
         }
-        public delegate void DeviceLevelChangedEventHandler(byte nodeId, byte levelPercent, byte rawLevelValue);
-        public event DeviceLevelChangedEventHandler onDeviceLevelChanged;
+        public event DeviceLevelChangedEventHandler MarkedDeviceChanged;
+        public event DeviceLevelChangedEventHandler onDeviceLevelChanged { add { ai += value; } remove { ai -= value; } }
+        private DeviceLevelChangedEventHandler ai;
 
-        public delegate void SceneActivatedEventHandler(byte nodeId, byte sceneId);
-        public event SceneActivatedEventHandler onSceneActivated;
+        public event SceneActivatedEventHandler onSceneActivated { add { handleSceneActivation += value; } remove { handleSceneActivation -= value; } }
+        private SceneActivatedEventHandler handleSceneActivation;
 
-        public delegate void DeviceLogEventHandler(byte nodeId, string message);
         public event DeviceLogEventHandler onDeviceLog;
 
-        public delegate void DeviceErrorEventHandler(byte nodeId);
-        public event DeviceErrorEventHandler onDeviceError;
+        public event DeviceErrorEventHandler onDeviceError { add { al += value; } remove { al -= value; } }
+        private DeviceErrorEventHandler al;
 
         //This occurs when a device goes from a Timeout status to being functional
-        public delegate void DeviceOkEventHandler(byte nodeId);
-        public event DeviceOkEventHandler onDeviceRecovered;
+        public event DeviceOkEventHandler onDeviceRecovered { add { MarkDevicePollingGood += value; } remove { MarkDevicePollingGood -= value; } }
+        private DeviceOkEventHandler MarkDevicePollingGood;
 
-        public delegate void NodeCCReportChangedEventHandler(byte nodeId, string commandClassName);
-        public event NodeCCReportChangedEventHandler onDeviceCCReportChanged;
+        public event NodeCCReportChangedEventHandler onDeviceCCReportChanged { add { an += value; } remove { an -= value; } }
+        private NodeCCReportChangedEventHandler an;
 
-        public delegate void FirmwareStatusChange(FirmwareStageStatus status);
-        public event FirmwareStatusChange onFirmwareStatusChange;
+        public event FirmwareStatusChange onFirmwareStatusChange { add { ao += value; } remove { ao -= value; } }
+        private FirmwareStatusChange ao;
 
-        public delegate void DeviceInclusionStatusChange(DeviceInclusionStatus status);
-        public event DeviceInclusionStatusChange onDeviceIncludeStatusChange;
+        public event DeviceInclusionStatusChange onDeviceIncludeStatusChange { add { ap += value; } remove { ap -= value; } }
+        private DeviceInclusionStatusChange ap;
 
         private XmlDataManager xmlDataManager { get { return ControllerManager.Instance.XmlDataManager; } }
 
