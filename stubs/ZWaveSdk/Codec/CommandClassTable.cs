@@ -37,11 +37,61 @@ COMMAND_CLASS_SWITCH_MULTILEVEL 26 2
 COMMAND_CLASS_SECURITY 98 1
  02 SECURITY_COMMANDS_SUPPORTED_GET
  03 SECURITY_COMMANDS_SUPPORTED_REPORT Reports_To_Follow Command_Class_Support:<EF Command_Class_Control:*
+COMMAND_CLASS_MANUFACTURER_SPECIFIC 72 1
+ 04 MANUFACTURER_SPECIFIC_GET
+ 05 MANUFACTURER_SPECIFIC_REPORT Manufacturer_ID:2 Product_Type_ID:2 Product_ID:2
+COMMAND_CLASS_FIRMWARE_UPDATE_MD 7A 1
+ 01 FIRMWARE_MD_GET
+ 02 FIRMWARE_MD_REPORT Manufacturer_ID:2 Firmware_ID:2 Checksum:2
+COMMAND_CLASS_ASSOCIATION 85 1
+ 01 ASSOCIATION_SET Grouping_Identifier Node_ID:*
+ 02 ASSOCIATION_GET Grouping_Identifier
+ 03 ASSOCIATION_REPORT Grouping_Identifier Max_Nodes_Supported Reports_To_Follow Node_ID:*
+ 04 ASSOCIATION_REMOVE Grouping_Identifier Node_ID:*
+ 05 ASSOCIATION_GROUPINGS_GET
+ 06 ASSOCIATION_GROUPINGS_REPORT Supported_Groupings
+COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION 9B 1
+ 03 COMMAND_CONFIGURATION_SET Grouping_identifier Node_ID Command_length Command_Class_identifier Command_identifier Command_byte:*
+ 04 COMMAND_CONFIGURATION_GET Grouping_identifier Node_ID
+COMMAND_CLASS_SCENE_CONTROLLER_CONF 2D 1
+ 01 SCENE_CONTROLLER_CONF_SET Group_ID Scene_ID Dimming_Duration
+ 02 SCENE_CONTROLLER_CONF_GET Group_ID
+ 03 SCENE_CONTROLLER_CONF_REPORT Group_ID Scene_ID Dimming_Duration
+COMMAND_CLASS_CONFIGURATION 70 1
+ 04 CONFIGURATION_SET Parameter_Number [Size:07,Reserved:78,Default:80] Configuration_Value:@Size
+ 05 CONFIGURATION_GET Parameter_Number
+ 06 CONFIGURATION_REPORT Parameter_Number [Size:07,Reserved:F8] Configuration_Value:@Size
+COMMAND_CLASS_WAKE_UP 84 1
+ 04 WAKE_UP_INTERVAL_SET Seconds:3 NodeID
+ 05 WAKE_UP_INTERVAL_GET
+ 06 WAKE_UP_INTERVAL_REPORT Seconds:3 NodeID
+ 07 WAKE_UP_NOTIFICATION
+ 08 WAKE_UP_NO_MORE_INFORMATION
+COMMAND_CLASS_ALARM 71 1
+ 04 ALARM_GET Alarm_Type
+ 05 ALARM_REPORT Alarm_Type Alarm_Level
+COMMAND_CLASS_ALARM 71 2
+ 04 ALARM_GET Alarm_Type ZWave_Alarm_Type=notification
+ 05 ALARM_REPORT Alarm_Type Alarm_Level Zensor_Net_Source_Node_ID ZWave_Alarm_Status ZWave_Alarm_Type=notification ZWave_Alarm_Event Number_Of_Event_Parameters Event_Parameter:@Number_Of_Event_Parameters
+ 06 ALARM_SET ZWave_Alarm_Type=notification ZWave_Alarm_Status
+ 07 ALARM_TYPE_SUPPORTED_GET
+ 08 ALARM_TYPE_SUPPORTED_REPORT [Number_Of_Bit_Masks:1F,Reserved:60,V1_Alarm:80] Bit_Mask:@Number_Of_Bit_Masks
+COMMAND_CLASS_NOTIFICATION 71 3
+ 04 NOTIFICATION_GET V1_Alarm_Type Notification_Type=notification Event?
+ 05 NOTIFICATION_REPORT V1_Alarm_Type V1_Alarm_Level Reserved Notification_Status Notification_Type=notification Event [Event_Parameters_Length:1F,Reserved2:60,Sequence:80] Event_Parameter:@Event_Parameters_Length Sequence_Number?
+ 06 NOTIFICATION_SET Notification_Type=notification Notification_Status
+ 07 NOTIFICATION_SUPPORTED_GET
+ 08 NOTIFICATION_SUPPORTED_REPORT [Number_Of_Bit_Masks:1F,Reserved:60,V1_Alarm:80] Bit_Mask:@Number_Of_Bit_Masks
+COMMAND_CLASS_ZWAVEPLUS_INFO 5E 1
+ 01 ZWAVEPLUS_INFO_GET
+ 02 ZWAVEPLUS_INFO_REPORT ZWave_Version Role_Type Node_Type Installer_Icon_Type:2 User_Icon_Type:2
 ";
 
         // Display names of enumerated values: KEY=text|KEY=text (keys in hex).
         internal static readonly Dictionary<string, string> ValueNames = new Dictionary<string, string>
         {
+            ["notification"] = "01=Smoke|02=CO|03=CO2|04=Heat|05=Water|06=Access Control|07=Home Security|08=Power Management|09=System"
+                + "|0A=Emergency|0B=Clock|0C=Appliance|0D=Home Health|0E=Siren|0F=Water Valve|10=Weather|11=Irrigation",
         };
     }
 }
