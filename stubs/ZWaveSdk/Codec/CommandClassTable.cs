@@ -85,6 +85,78 @@ COMMAND_CLASS_NOTIFICATION 71 3
 COMMAND_CLASS_ZWAVEPLUS_INFO 5E 1
  01 ZWAVEPLUS_INFO_GET
  02 ZWAVEPLUS_INFO_REPORT ZWave_Version Role_Type Node_Type Installer_Icon_Type:2 User_Icon_Type:2
+COMMAND_CLASS_COLOR_CONTROL 33 1
+ 01 CAPABILITY_GET
+ 02 CAPABILITY_REPORT Capability_Mask:2
+ 03 STATE_GET Capability_id
+ 04 STATE_REPORT Capability_id State
+ 05 STATE_SET [Color_Component_Count:1F,Reserved:E0] Components:*
+COMMAND_CLASS_MULTI_CHANNEL 60 2
+ 07 MULTI_CHANNEL_END_POINT_GET
+ 08 MULTI_CHANNEL_END_POINT_REPORT [Reserved:3F,Identical:40,Dynamic:80] [End_Points:7F,Reserved2:80]
+ 09 MULTI_CHANNEL_CAPABILITY_GET [End_Point:7F,Reserved:80]
+ 0A MULTI_CHANNEL_CAPABILITY_REPORT [End_Point:7F,Dynamic:80] Generic_Device_Class Specific_Device_Class Command_Class:*
+ 0D MULTI_CHANNEL_CMD_ENCAP [Source_End_Point:7F,Reserved:80] [Destination_End_Point:7F,Bit_Address:80] Command_Class Command Parameter:*
+COMMAND_CLASS_SENSOR_BINARY 30 1
+ 02 SENSOR_BINARY_GET
+ 03 SENSOR_BINARY_REPORT Sensor_Value
+COMMAND_CLASS_SENSOR_BINARY 30 2
+ 01 SENSOR_BINARY_SUPPORTED_GET_SENSOR
+ 02 SENSOR_BINARY_GET Sensor_Type=binarysensor?
+ 03 SENSOR_BINARY_REPORT Sensor_Value Sensor_Type=binarysensor?
+ 04 SENSOR_BINARY_SUPPORTED_SENSOR_REPORT Bit_Mask:*
+COMMAND_CLASS_SENSOR_MULTILEVEL 31 1
+ 04 SENSOR_MULTILEVEL_GET
+ 05 SENSOR_MULTILEVEL_REPORT Sensor_Type=sensor [Size:07,Scale:18,Precision:E0] Sensor_Value:@Size
+COMMAND_CLASS_SENSOR_MULTILEVEL 31 5
+ 01 SENSOR_MULTILEVEL_SUPPORTED_GET_SENSOR
+ 02 SENSOR_MULTILEVEL_SUPPORTED_SENSOR_REPORT Bit_Mask:*
+ 03 SENSOR_MULTILEVEL_SUPPORTED_GET_SCALE Sensor_Type=sensor
+ 04 SENSOR_MULTILEVEL_GET Sensor_Type=sensor [Reserved:07,Scale:18,Reserved2:E0]
+ 06 SENSOR_MULTILEVEL_SUPPORTED_SCALE_REPORT Sensor_Type=sensor [Scale_Bit_Mask:0F,Reserved:F0]
+COMMAND_CLASS_METER 32 1
+ 01 METER_GET
+ 02 METER_REPORT Meter_Type=meter [Size:07,Scale:18,Precision:E0] Meter_Value:@Size
+COMMAND_CLASS_METER 32 3
+ 02 METER_REPORT [Meter_Type:1F=meter,Rate_Type:60,Scale2:80] [Size:07,Scale10:18,Precision:E0] Meter_Value:@Size Delta_Time:2 Previous_Meter_Value:@Size?
+ 03 METER_SUPPORTED_GET
+ 04 METER_SUPPORTED_REPORT [Meter_Type:1F=meter,Reserved:60,Meter_Reset:80] Scale_Supported
+ 05 METER_RESET
+COMMAND_CLASS_BATTERY 80 1
+ 02 BATTERY_GET
+ 03 BATTERY_REPORT Battery_Level
+COMMAND_CLASS_THERMOSTAT_SETPOINT 43 1
+ 01 THERMOSTAT_SETPOINT_SET [Setpoint_Type:0F,Reserved:F0] [Size:07,Scale:18,Precision:E0] Value:@Size
+ 02 THERMOSTAT_SETPOINT_GET [Setpoint_Type:0F,Reserved:F0]
+ 03 THERMOSTAT_SETPOINT_REPORT [Setpoint_Type:0F,Reserved:F0] [Size:07,Scale:18,Precision:E0] Value:@Size
+ 04 THERMOSTAT_SETPOINT_SUPPORTED_GET
+ 05 THERMOSTAT_SETPOINT_SUPPORTED_REPORT Bit_Mask:*
+COMMAND_CLASS_THERMOSTAT_MODE 40 1
+ 01 THERMOSTAT_MODE_SET [Mode:1F,Reserved:E0]
+ 02 THERMOSTAT_MODE_GET
+ 03 THERMOSTAT_MODE_REPORT [Mode:1F,Reserved:E0]
+ 04 THERMOSTAT_MODE_SUPPORTED_GET
+ 05 THERMOSTAT_MODE_SUPPORTED_REPORT Bit_Mask:*
+COMMAND_CLASS_THERMOSTAT_OPERATING_STATE 42 1
+ 02 THERMOSTAT_OPERATING_STATE_GET
+ 03 THERMOSTAT_OPERATING_STATE_REPORT [Operating_State:0F,Reserved:F0]
+COMMAND_CLASS_THERMOSTAT_FAN_MODE 44 1
+ 01 THERMOSTAT_FAN_MODE_SET [Fan_Mode:0F,Reserved:F0]
+ 02 THERMOSTAT_FAN_MODE_GET
+ 03 THERMOSTAT_FAN_MODE_REPORT [Fan_Mode:0F,Reserved:F0]
+ 04 THERMOSTAT_FAN_MODE_SUPPORTED_GET
+ 05 THERMOSTAT_FAN_MODE_SUPPORTED_REPORT Bit_Mask:*
+COMMAND_CLASS_THERMOSTAT_FAN_STATE 45 1
+ 02 THERMOSTAT_FAN_STATE_GET
+ 03 THERMOSTAT_FAN_STATE_REPORT [Fan_Operating_State:0F,Reserved:F0]
+COMMAND_CLASS_BARRIER_OPERATOR 66 1
+ 01 BARRIER_OPERATOR_SET Target_Value
+ 02 BARRIER_OPERATOR_GET
+ 03 BARRIER_OPERATOR_REPORT State=barrier
+COMMAND_CLASS_TIME_PARAMETERS 8B 1
+ 01 TIME_PARAMETERS_SET Year_1 Year_2 Month Day Hour_UTC Minute_UTC Second_UTC
+ 02 TIME_PARAMETERS_GET
+ 03 TIME_PARAMETERS_REPORT Year_1 Year_2 Month Day Hour_UTC Minute_UTC Second_UTC
 ";
 
         // Display names of enumerated values: KEY=text|KEY=text (keys in hex).
@@ -92,6 +164,17 @@ COMMAND_CLASS_ZWAVEPLUS_INFO 5E 1
         {
             ["notification"] = "01=Smoke|02=CO|03=CO2|04=Heat|05=Water|06=Access Control|07=Home Security|08=Power Management|09=System"
                 + "|0A=Emergency|0B=Clock|0C=Appliance|0D=Home Health|0E=Siren|0F=Water Valve|10=Weather|11=Irrigation",
+            ["sensor"] = "01=Temperature (version 1)|02=General purpose value (version 1)|03=Luminance (version 1)|04=Power (version 2)"
+                + "|05=Relative humidity (version 2)|06=Velocity (version 2)|07=Direction (version 2)|08=Atmospheric pressure (version 2)"
+                + "|09=Barometric pressure (version 2)|0A=Solar radiation (version 2)|0B=Dew point (version 2)|0C=Rain rate (version 2)"
+                + "|0D=Tide level (version 2)|0E=Weight (version 3)|0F=Voltage (version 3)|10=Current (version 3)|11=CO2-level (version 3)"
+                + "|12=Air flow (version 3)|13=Tank capacity (version 3)|14=Distance (version 3)|15=Angle Position (version 4)"
+                + "|16=Rotation (version 5)|17=Water temperature (version 5)|18=Soil temperature (version 5)|19=Seismic intensity (version 5)"
+                + "|1A=Seismic magnitude (version 5)|1B=Ultraviolet (version 5)",
+            ["binarysensor"] = "01=General purpose|02=Smoke|03=CO|04=CO2|05=Heat|06=Water|07=Freeze|08=Tamper|09=Aux|0A=Door/Window"
+                + "|0B=Tilt|0C=Motion|0D=Glass Break",
+            ["meter"] = "01=Electric|02=Gas|03=Water|04=Heating|05=Cooling",
+            ["barrier"] = "00=Closed|FC=Closing|FD=Stopped|FE=Opening|FF=Open",
         };
     }
 }
