@@ -157,6 +157,49 @@ COMMAND_CLASS_TIME_PARAMETERS 8B 1
  01 TIME_PARAMETERS_SET Year_1 Year_2 Month Day Hour_UTC Minute_UTC Second_UTC
  02 TIME_PARAMETERS_GET
  03 TIME_PARAMETERS_REPORT Year_1 Year_2 Month Day Hour_UTC Minute_UTC Second_UTC
+COMMAND_CLASS_DOOR_LOCK 62 1
+ 01 DOOR_LOCK_OPERATION_SET Door_Lock_Mode=doorlock
+ 02 DOOR_LOCK_OPERATION_GET
+ 03 DOOR_LOCK_OPERATION_REPORT Door_Lock_Mode=doorlock [Inside_Door_Handles_Mode:0F,Outside_Door_Handles_Mode:F0] Door_Condition Lock_Timeout_Minutes Lock_Timeout_Seconds
+COMMAND_CLASS_DOOR_LOCK_LOGGING 4C 1
+ 01 DOOR_LOCK_LOGGING_RECORDS_SUPPORTED_GET
+ 02 DOOR_LOCK_LOGGING_RECORDS_SUPPORTED_REPORT Max_Records_Stored
+ 03 RECORD_GET Record_Number
+ 04 RECORD_REPORT Record_Number Year:2 Month Day [Hour_Local_Time:1F,Record_Status:E0] Minute_Local_Time Second_Local_Time Event_Type User_Identifier User_Code_Length User_Code:@User_Code_Length$
+COMMAND_CLASS_USER_CODE 63 1
+ 01 USER_CODE_SET User_Identifier User_ID_Status User_Code:*$
+ 02 USER_CODE_GET User_Identifier
+ 03 USER_CODE_REPORT User_Identifier User_ID_Status User_Code:*$
+ 04 USERS_NUMBER_GET
+ 05 USERS_NUMBER_REPORT Supported_Users
+COMMAND_CLASS_IRRIGATION 6B 1
+ 01 IRRIGATION_SYSTEM_INFO_GET
+ 02 IRRIGATION_SYSTEM_INFO_REPORT [Master_Valve:01,Reserved:FE] Total_Number_Of_Valves Total_Number_Of_Valve_Tables [Valve_Table_Max_Size:0F,Reserved2:F0]
+ 08 IRRIGATION_VALVE_INFO_GET [Master_Valve:01,Reserved:FE] Valve_ID
+ 09 IRRIGATION_VALVE_INFO_REPORT [Master_Valve:01,Connected:02,Reserved:FC] Valve_ID Nominal_Current Valve_Error_Status
+ 0D IRRIGATION_VALVE_RUN [Master_Valve:01,Reserved:FE] Valve_ID Duration:2
+COMMAND_CLASS_MULTI_CMD 8F 1
+ 01 MULTI_CMD_ENCAP Number_Of_Commands Commands:*
+COMMAND_CLASS_CENTRAL_SCENE 5B 1
+ 01 CENTRAL_SCENE_SUPPORTED_GET
+ 02 CENTRAL_SCENE_SUPPORTED_REPORT Supported_Scenes
+ 03 CENTRAL_SCENE_NOTIFICATION Sequence_Number [Key_Attributes:07,Reserved:78,Slow_Refresh:80] Scene_Number
+COMMAND_CLASS_SCENE_ACTIVATION 2B 1
+ 01 SCENE_ACTIVATION_SET Scene_ID Dimming_Duration
+COMMAND_CLASS_SENSOR_ALARM 9C 1
+ 01 SENSOR_ALARM_GET Sensor_Type
+ 02 SENSOR_ALARM_REPORT Source_Node_ID Sensor_Type Sensor_State Seconds:2
+ 03 SENSOR_ALARM_SUPPORTED_GET
+ 04 SENSOR_ALARM_SUPPORTED_REPORT Number_Of_Bit_Masks Bit_Mask:@Number_Of_Bit_Masks
+COMMAND_CLASS_SWITCH_TOGGLE_BINARY 28 1
+ 01 SWITCH_TOGGLE_BINARY_SET
+ 02 SWITCH_TOGGLE_BINARY_GET
+ 03 SWITCH_TOGGLE_BINARY_REPORT Value
+COMMAND_CLASS_HAIL 82 1
+ 01 HAIL
+COMMAND_CLASS_APPLICATION_STATUS 22 1
+ 01 APPLICATION_BUSY Status Wait_Time
+ 02 APPLICATION_REJECTED_REQUEST Status
 ";
 
         // Display names of enumerated values: KEY=text|KEY=text (keys in hex).
@@ -174,6 +217,9 @@ COMMAND_CLASS_TIME_PARAMETERS 8B 1
             ["binarysensor"] = "01=General purpose|02=Smoke|03=CO|04=CO2|05=Heat|06=Water|07=Freeze|08=Tamper|09=Aux|0A=Door/Window"
                 + "|0B=Tilt|0C=Motion|0D=Glass Break",
             ["meter"] = "01=Electric|02=Gas|03=Water|04=Heating|05=Cooling",
+            ["doorlock"] = "00=Door Unsecured|01=Door Unsecured with timeout|10=Door Unsecured for inside Door Handles"
+                + "|11=Door Unsecured for inside Door Handles with timeout|20=Door Unsecured for outside Door Handles"
+                + "|21=Door Unsecured for outside Door Handles with timeout|FE=Door/Lock State Unknown|FF=Door Secured",
             ["barrier"] = "00=Closed|FC=Closing|FD=Stopped|FE=Opening|FF=Open",
         };
     }
