@@ -367,7 +367,7 @@ namespace InControlZWaveController
 
                 if (dev != null)
                 {
-                    snode = new ZNode(dev);
+                    snode = ZNode.createZNode(dev);
                     snode.genericType = dev.Generic;
                     snode.specificType = dev.Specific;
                     devices.Add(snode);
