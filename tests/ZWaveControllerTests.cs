@@ -20,17 +20,21 @@ namespace Tests
     {
     }
 
+    /// <summary>
+    /// What every Z-Wave test class shares: a stick file written by the test, a controller connected to it,
+    /// and the disconnect afterwards.
+    /// </summary>
     [Collection("ZWave")]
-    public class ZWaveControllerTests : IDisposable
+    public abstract class ZWaveTestBase : IDisposable
     {
-        const string Dimmer = "node 2 listening basic=04 generic=11 specific=01 classes=20,26,72,86 neighbors=1,3 type=Multilevel Switch";
-        const string Sensor = "node 3 sleeping basic=04 generic=21 specific=01 classes=31,80,84 neighbors=2 type=Sensor Multilevel";
+        protected const string Dimmer = "node 2 listening basic=04 generic=11 specific=01 classes=20,26,72,86 neighbors=1,3 type=Multilevel Switch";
+        protected const string Sensor = "node 3 sleeping basic=04 generic=21 specific=01 classes=31,80,84 neighbors=2 type=Sensor Multilevel";
 
         readonly List<string> files = new List<string>();
-        Controller controller;
+        protected Controller controller;
 
         /// <summary>Writes a stick file for the test; each line is one line of the file.</summary>
-        string StickFile(params string[] lines)
+        protected string StickFile(params string[] lines)
         {
             string path = Path.Combine(Path.GetTempPath(), "stick-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllLines(path, lines);
@@ -38,14 +42,14 @@ namespace Tests
             return path;
         }
 
-        Controller Connect(params string[] lines)
+        protected Controller Connect(params string[] lines)
         {
             controller = new Controller(StickFile(lines));
             controller.connect(false, null);
             return controller;
         }
 
-        static IDeviceInfo Device(byte nodeId)
+        protected static IDeviceInfo Device(byte nodeId)
         {
             return ControllerManager.Instance.DocumentModel.Devices.First(d => d.Id == nodeId);
         }
@@ -55,6 +59,10 @@ namespace Tests
             controller?.disconnect();
             files.ForEach(File.Delete);
         }
+    }
+
+    public class ZWaveControllerTests : ZWaveTestBase
+    {
 
         [Fact]
         public void ConnectListsDevicesAndTopologyThenDisconnects()
