@@ -39,10 +39,10 @@ namespace ZWaveExample
             }
 
             Console.WriteLine("set level of node {0} to {1}: {2}", nodeId, level, controller.setLevel(nodeId, level, QueuePriority.DefaultCommand));
-            var device = ControllerManager.Instance.DocumentModel.Devices.First(d => d.Id == nodeId);
-            Console.WriteLine("level read back from node {0}: {1}", nodeId, controller.getDeviceLevel(device, QueuePriority.DefaultCommand));
-
+            Console.WriteLine("level asked of node {0}: {1}", nodeId, controller.sendMultiLevelGet(nodeId, QueuePriority.DefaultCommand));
             Stick.Flush();
+            Console.WriteLine("level reported by node {0}: {1}", nodeId, controller.devices.First(n => n.nodeId == nodeId).level);
+
             foreach (Frame frame in Stick.Sent)
                 Console.WriteLine("frame sent to " + frame);
             controller.disconnect();
