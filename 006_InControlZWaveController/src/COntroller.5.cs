@@ -476,9 +476,8 @@ namespace InControlZWaveController
         }
 
         /// <summary>
-        /// With waitForSendOnly set, the handle is expected to be signalled once the frame is sent,
-        /// not on a reply. The call returns after at most 10 seconds either way and reports
-        /// nothing.
+        /// With waitForSendOnly set, the handle is signalled once the frame is sent. The call
+        /// returns after at most 10 seconds either way and reports nothing.
         /// </summary>
         public void setConfigurationValueAndWaitForSend(byte nodeId, byte parameter, int size, int value)
         {

@@ -1263,7 +1263,7 @@ namespace InControlZWaveController
 							try
 							{
                                 CommandQueueItem queueItem = this.queueWaitHandles[sourceNodeId];
-								queueItem.eventWaitHandle.Set();
+								if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "association_report") queueItem.eventWaitHandle.Set();
 							}
 							catch
 							{
@@ -1772,7 +1772,7 @@ namespace InControlZWaveController
                             try
                             {
                                 CommandQueueItem queueItem = queueWaitHandles[sourceNodeId];
-                                queueItem.eventWaitHandle.Set();
+                                if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "configuration_report") queueItem.eventWaitHandle.Set();
                             }
                             catch
                             {

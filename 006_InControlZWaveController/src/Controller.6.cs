@@ -676,7 +676,7 @@ namespace InControlZWaveController
 
             Command command = this.xmlDataManager.FindCommand("COMMAND_CLASS_CONFIGURATION", 1, "CONFIGURATION_SET");
             List<ParamValue> currentParamValue = new List<ParamValue>();
-            byte[] value = BitConverter.GetBytes((Int16)parameterValue);
+            byte[] value = Enumerable.Range(0, size).Select(i => (byte)(parameterValue >> (8 * (size - 1 - i)))).ToArray();
             foreach (Param param in command.Param)
             {
                 ParamValue pv = ParamValue.CreateParamValue(param);
@@ -748,9 +748,8 @@ namespace InControlZWaveController
                         }
                         else
                         {
-                            // Zero and negative values use the two bytes of BitConverter on an
-                            // Int16, whatever `size` says. For example, -1 gives FF FF and 0 gives
-                            // 00 00, in machine byte order.
+                            // Zero and negative values are written as `size` bytes, high byte
+                            // first, e.g. -2 with size 2 gives FF FE and 0 with size 1 gives 00.
                             byte[] valuesBytes = value;
                             int index = 0;
                             foreach (byte b in valuesBytes)

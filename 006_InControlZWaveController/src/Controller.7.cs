@@ -532,6 +532,8 @@ namespace InControlZWaveController
             try
             {
                 cmd.waitHandle.Set();
+                if (cmd.commandQueueItem != null && cmd.commandQueueItem.waitForSendOnly)
+                    cmd.commandQueueItem.eventWaitHandle.Set();
             }
             catch
             {
