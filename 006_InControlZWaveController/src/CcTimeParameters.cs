@@ -18,7 +18,7 @@ namespace InControlZWaveController
         public static byte[] prepareValveRun(XmlDataManager xmlDataManager, Zensys.ZWave.Devices.IDeviceInfo device, DateTime time)
         {
             String actionGroupName = "COMMAND_CLASS_TIME_PARAMETERS";
-            String commandName = "TIME_PARAMETERS_SET ";
+            String commandName = "TIME_PARAMETERS_SET";
 
             Zensys.ZWave.Application.Command command = xmlDataManager.FindCommand(actionGroupName, 1, commandName);
             List<ParamValue> paramValueList = new List<ParamValue>();
@@ -34,15 +34,13 @@ namespace InControlZWaveController
                 switch (param.Name.ToLower())
                 {
                     case "year_1":
-                        // The year is written high byte first: 2024 = 0x07E8 is sent as 0x07,
-                        // 0xE8. This expects year_1's value list to already hold one byte.
+                        // The year is written high byte first: 2024 = 0x07E8 is sent as 0x07 in year_1 and
+                        // 0xE8 in year_2. This expects year_1's value list to already hold one byte.
                         var arry = BitConverter.GetBytes((short)time.Year);
                         paramValue.ByteValueList[0] = arry[1];
-                        paramValue.ByteValueList.Add(arry[0]);
                         break;
                     case "year_2":
-                        // year_2 is always set to 1, whatever the time passed in.
-                        byte m_year2 = 1;
+                        byte m_year2 = BitConverter.GetBytes((short)time.Year)[0];
                         // The same rule applies to each single-byte field: append when the list is
                         // empty, otherwise overwrite the first byte.
                         if (paramValue.ByteValueList.Count == 0)

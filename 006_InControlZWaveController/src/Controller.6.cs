@@ -191,22 +191,22 @@ namespace InControlZWaveController
 
         #region Thermostat
         /// <summary>
-        /// Builds a THERMOSTAT_SETPOINT_SET with a one-byte value. Whole temperatures go out with
-        /// precision 0, e.g. 72 gives value 72. Any fraction switches to precision 1 and sends
-        /// tenths, e.g. 21.5 gives value 215. The scaled value must stay within 0..255 to fit the
-        /// byte, so 25.5 (255) is the highest fractional setpoint.
+        /// Builds a THERMOSTAT_SETPOINT_SET. Whole temperatures go out with precision 0, e.g. 72
+        /// gives value 72. Any fraction switches to precision 1 and sends tenths, e.g. 21.5 gives
+        /// value 215. The value is signed: one byte while it fits, otherwise two, high byte first.
         /// </summary>
         public void setThermostatSetpoint(byte nodeId, byte setpointType, decimal targetTemp, bool isCelcius)
         {
             byte precision = 0;
-            byte intValue = (byte)targetTemp;
+            int intValue = (int)targetTemp;
             // Any nonzero remainder counts as a fraction, so 21.55 also takes this branch and is
-            // sent as (byte)215.5, which is 215.
+            // sent as (int)215.5, which is 215.
             if (targetTemp % 1 != 0)
             {
                 precision = 1;
-                intValue = (byte)(targetTemp * 10);
+                intValue = (int)(targetTemp * 10);
             }
+            byte[] valueBytes = intValue >= sbyte.MinValue && intValue <= sbyte.MaxValue ? new byte[] { (byte)intValue } : new byte[] { (byte)(intValue >> 8), (byte)intValue };
 
             IDeviceInfo device = getNativeDevice(nodeId);
             Command command = ControllerManager.XmlDataManager.FindCommand("COMMAND_CLASS_THERMOSTAT_SETPOINT", 1, "THERMOSTAT_SETPOINT_SET");
@@ -231,9 +231,8 @@ namespace InControlZWaveController
                         pv.ByteValueList[0] = spType;
                         break;
                     case "Size":
-                        // intValue is a single byte, so its hex string has two characters and Size
-                        // works out to 1.
-                        string size = Zensys.Framework.Tools.ToHexString(intValue);
+                        // Two hex characters per value byte, so Size works out to 1 or 2.
+                        string size = Zensys.Framework.Tools.ToHexString(valueBytes);
                         int inSize = size.Length / 2;
                         if (pv.ByteValueList.Count == 0)
                         {
@@ -261,12 +260,7 @@ namespace InControlZWaveController
                         pv.ByteValueList[0] = precision;
                         break;
                     case "Value":
-                        if (pv.ByteValueList.Count == 0)
-                        {
-                            pv.ByteValueList.Add(intValue);
-                            continue;
-                        }
-                        pv.ByteValueList[0] = intValue;
+                        pv.ByteValueList = valueBytes.ToList();
                         break;
                 }
 
@@ -333,11 +327,11 @@ namespace InControlZWaveController
                     case "mode":
                         byte cmode = 0;
 
-                        // EnergyHeat and EnergyCool are sent as 5 and 12. Every other mode is sent
+                        // EnergyHeat and EnergyCool are sent as 11 and 12. Every other mode is sent
                         // as its numeric enum value, so the enum values must match the device's
                         // mode codes.
                         if (mode == ThermoSystemMode.EnergyHeat)
-                            cmode = 5;
+                            cmode = 11;
                         else if (mode == ThermoSystemMode.EnergyCool)
                             cmode = 12;
                         else
