@@ -99,9 +99,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ThermostatModesAndStateGets()
+        public void ThermostatModesStateGetsAndTheSupportedSetpoints()
         {
-            Connect("controller 1", Thermostat);
+            Connect("controller 1", Thermostat, "reply 4 43 04 -> 43 05 84 41").dataAccessor = new NothingSaved();
 
             controller.getThermostatSetpointSupported(4, null, QueuePriority.DefaultCommand);
             controller.setThermostatFanMode(4, ThermoFanMode.Auto);
@@ -116,6 +116,10 @@ namespace Tests
 
             Assert.Equal(new[] { "node 4: 43 04 01", "node 4: 44 01 00", "node 4: 44 01 01", "node 4: 44 02", "node 4: 40 01 01", "node 4: 40 01 0B",
                 "node 4: 40 01 0C", "node 4: 40 02", "node 4: 42 02", "node 4: 45 02" }, Frames());
+            Stick.Flush();
+            var node = Assert.IsType<ThermostatZNode>(controller.devices.First(d => d.nodeId == 4));
+            Assert.Equal(new[] { ThermostatZNodeSetPointTypes.Cooling1, ThermostatZNodeSetPointTypes.Furnace, ThermostatZNodeSetPointTypes.DryAir },
+                node.setpoints.Keys.ToArray());
         }
 
         [Fact]

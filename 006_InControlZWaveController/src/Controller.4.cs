@@ -460,6 +460,8 @@ namespace InControlZWaveController
                                         case 13:
                                             addMe = ThermostatZNodeSetPointTypes.AwayHeating;
                                             break;
+                                        default:
+                                            continue;
                                     }
 
                                     ThermostatZNodeSetPoint setPointObj = new ThermostatZNodeSetPoint();
