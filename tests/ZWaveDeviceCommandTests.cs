@@ -49,7 +49,7 @@ namespace Tests
         [Fact]
         public void EndPointGetAndPowerInBinaryAndBasicForms()
         {
-            Connect("controller 1", Strip, RgbBulb.Replace("node 5", "node 8").Replace("26,33", "25,60"));
+            Connect("controller 1", Strip, "node 8 listening basic=04 generic=10 specific=01 classes=25,60 type=Binary Switch");
 
             controller.sendMultiChannelEndPointGet(6, QueuePriority.DefaultCommand);
             controller.sendMcEndPointPower(6, 2, QueuePriority.DefaultCommand, true, false);
