@@ -158,8 +158,8 @@ namespace InControlZWaveController
                         {
                             ZNode dimmer = getNode(sourceNodeId);
                             handleSceneActivation(dimmer, (byte)sceneNum);
-                            raiseEvent(sourceNodeId, DeviceEventTypes.SceneActivated, sceneNum);
                         }
+                        raiseEvent(sourceNodeId, DeviceEventTypes.SceneActivated, sceneNum);
                         break;
                     case "ZWAVEPLUS_INFO_REPORT":
                         foreach (Zensys.ZWave.Application.ParamValue item in entry.CommandValue.ParamValues)
@@ -460,6 +460,8 @@ namespace InControlZWaveController
                                         case 13:
                                             addMe = ThermostatZNodeSetPointTypes.AwayHeating;
                                             break;
+                                        default:
+                                            continue;
                                     }
 
                                     ThermostatZNodeSetPoint setPointObj = new ThermostatZNodeSetPoint();
