@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using InControlZWaveController;
+using InControlZWaveController.CommandClassReports;
 using SELNERIO.HA.DeviceController.Common;
 using Xunit;
 using ZWaveStick;
@@ -152,6 +153,251 @@ namespace Tests
             Assert.Equal(ThermostatZNodeFanMode.OnLow, node.fanMode);
             Assert.Equal(TheremostatZNodeFanState.RunningHigh, node.fanState);
             Assert.Equal(ThermostatZNodeSystemMode.Heat, node.operatingMode);
+        }
+
+        [Fact]
+        public void EncapsulatedCommandsReachTheirOwnHandlers()
+        {
+            Listen("controller 1", Meter);
+            ZNode node = Node(6);
+
+            Stick.Receive(6, 0x60, 0x08, 0x00, 0x02);                                    // two end points: each asked for its level
+            Stick.Receive(6, 0x60, 0x0D, 0x02, 0x00, 0x20, 0x03, 0x63);                  // end point 2: basic report
+            Stick.Receive(6, 0x60, 0x0D, 0x01, 0x00, 0x25, 0x03, 0xFF);                  // end point 1: binary switch report
+            Stick.Receive(6, 0x60, 0x0D, 0x02, 0x00, 0x32, 0x02, 0x21, 0x64, 0x00, 0x00, 0x03, 0xE8, 0x00, 0x3C);
+            Stick.Receive(6, 0x8F, 0x01, 0x02, 0x03, 0x80, 0x03, 0x5A, 0x03, 0x25, 0x03, 0xFF);   // battery and switch in one frame
+
+            Assert.Equal(new[] { "node 6: 60 0D 00 01 20 02 00", "node 6: 60 0D 00 02 20 02 00" }, Sent());
+            Assert.Equal(new[] { 255, 99 }, new[] { ((MultiChannelEndpointReport)node.ccReports["mcep1"]).level, ((MultiChannelEndpointReport)node.ccReports["mcep2"]).level });
+            Assert.Equal(1000, Value(node, "METER_REPORT1_EP2 Electric_0"));
+            Assert.Equal(90, ((BatteryReport)node.ccReports["BATTERY_REPORT"]).batteryLevelPercent);
+            Assert.Equal(255, node.level);
+            Assert.Equal(new[] { "6:mcep1", "6:mcep2", "6:METER_REPORT1_EP2 Electric_0", "6:BATTERY_REPORT" }, changes);
+            Assert.Equal(new[] { "6 LevelReported 255" }, events.Select(e => e.deviceId + " " + e.eventType + " " + e.eventValue));
+        }
+
+        [Fact]
+        public void CodeConfigurationAssociationColourIrrigationAndSecurityReportsFillTheNode()
+        {
+            Listen("controller 1", Dimmer, Lock, "node 9 listening classes=6B type=Switch ON/OFF (Z-Wave+, Role Type: AOS)");
+
+            Stick.Receive(5, 0x63, 0x05, 0x1E);
+            Stick.Receive(5, 0x63, 0x03, 0x01, 0x01, 0x31, 0x32, 0x33, 0x34);
+            Stick.Receive(2, 0x70, 0x06, 0x05, 0x02, 0x01, 0x2C);
+            Stick.Receive(2, 0x85, 0x03, 0x01, 0x05, 0x00, 0x01, 0x07);
+            Stick.Receive(2, 0x33, 0x04, 0x02, 0xFF);
+            Stick.Receive(9, 0x6B, 0x02, 0x01, 0x04, 0x02, 0x03);
+            Stick.Receive(2, 0x98, 0x03, 0x00, 0x25, 0x26, 0xEF, 0x20);
+            Stick.Receive(2, 0x82, 0x01);                                                  // hail: the level is asked for
+            Stick.Receive(2, 0x22, 0x01, 0x00, 0x00);                                      // application busy
+
+            var lockNode = (EntryControlZNode)Node(5);
+            Assert.Equal(30, lockNode.maxEntryCodes);
+            Assert.Equal("1234", lockNode.entryCodes[1]);
+            ZNode node = Node(2);
+            ConfigParam config = node.configParameters[5];
+            Assert.Equal(new object[] { 2, 300, "01 2C" }, new object[] { config.size, config.intValue, Stick.Hex(config.values) });
+            Assert.Equal(new byte[] { 1, 7 }, node.associatedNodeIds);
+            Assert.Equal(new object[] { "Red", 255.0 }, new object[] { node.ccReports["state_report2"].displayName, node.ccReports["state_report2"].val });
+            CcIrrigationReport irrigation = ((IrrigationZNode)Node(9)).irrigationReport;
+            Assert.Equal(new object[] { true, 4, 2, 3 }, new object[] { irrigation.supportsMasterValve, irrigation.supportedValveCount, irrigation.valveTables, irrigation.tableMaxSize });
+            Assert.Equal("%&", data.getData(2, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { node.appBusyError, node.errorCount, node.consequtiveErrorCount });
+            Assert.Equal(new[] { "node 2: 20 02" }, Sent());
+        }
+
+        [Fact]
+        public void ReportsWithNothingToKeepAndFramesThatDoNotDecodeLeaveTheNodeAsItWas()
+        {
+            Listen("controller 1", Dimmer);
+            ZNode node = Node(2);
+
+            Stick.Receive(2, 0xEE, 0x01, 0x02);                   // unknown class
+            Stick.Receive(2, 0x80, 0x07);                         // unknown command of a known class
+            Assert.Equal(default(DateTime), node.lastCommunication);
+            Stick.Receive(2, 0x31, 0x05);                         // a sensor report without its parameters
+            Stick.Receive(2, 0x80, 0x03);                         // a battery report without its level
+
+            Stick.Receive(2, 0x5E, 0x02, 0x01, 0x05, 0x00, 0x06, 0x00, 0x06, 0x00);
+            Stick.Receive(2, 0x85, 0x06, 0x03);
+            Stick.Receive(2, 0x4C, 0x04, 0x01, 0x07, 0xE8, 0x01, 0x02, 0x0A, 0x1E, 0x00, 0x01, 0x03, 0x04, 0x31, 0x32, 0x33, 0x34);
+            Stick.Receive(2, 0x62, 0x01, 0xFF);
+            Stick.Receive(2, 0x6B, 0x09, 0x03, 0x01, 0x10, 0x00);
+            Stick.Receive(2, 0x33, 0x02, 0x1C, 0x00);
+            Assert.NotEqual(default(DateTime), node.lastCommunication);
+            Assert.Empty(node.ccReports);
+            Assert.Equal(0, node.level);
+            Assert.Empty(changes);
+            Assert.Empty(events);
+            Assert.Empty(Stick.Sent);
+
+            Stick.Receive(2, 0x80, 0x03, 0x5A);                   // the next good frame is handled
+            Assert.Equal(new[] { "2:BATTERY_REPORT" }, changes);
+        }
+
+        [Fact]
+        public void ManufacturerAndFirmwareDetailsAreReadFromTheNodesAnswers()
+        {
+            Listen("controller 1", Dimmer, "reply 2 72 04 -> 72 05 00 86 00 03 00 0B", "reply 2 7A 01 -> 7A 02 01 0F 01 02 AB CD");
+            ZNode node = Node(2);
+
+            controller.populateManufactureDetails(node);
+            Assert.Equal(new object[] { 0x86, "00 86", "00 03", 0x0B, "00 0B" },
+                new object[] { node.manufacturerId, node.manufacturerIdString, node.productTypeId, node.productId, node.productIdString });
+            controller.populateFirmwareDetails(node);
+            Assert.Equal(new object[] { 0x010F, "01 02", 0xABCD, "AB CD" }, new object[] { node.manufacturerId, node.firmwareId, node.checksum, node.checksumString });
+
+            Assert.Equal(new[] { "node 2: 72 04", "node 2: 7A 01" }, Sent());
+        }
+
+        /// <summary>Writes the image as an Intel HEX file: 16-byte data records, then the end record.</summary>
+        string HexFile(byte[] image)
+        {
+            var lines = new List<string>();
+            for (int at = 0; at < image.Length; at += 16)
+            {
+                var record = new List<byte> { (byte)Math.Min(16, image.Length - at), (byte)(at >> 8), (byte)at, 0 };
+                record.AddRange(image.Skip(at).Take(16));
+                record.Add((byte)-record.Sum(b => b));
+                lines.Add(":" + string.Concat(record.Select(b => b.ToString("X2"))));
+            }
+            lines.Add(":00000001FF");
+            return StickFile(lines.ToArray());
+        }
+
+        [Fact]
+        public void UpdateFirmwareSendsTheImageAndReportsProgressThenCompletion()
+        {
+            Listen("controller 1", "node 2 listening classes=20,72,7A type=Multilevel Switch");
+            Stick.Receive(2, 0x72, 0x05, 0x00, 0x86, 0x00, 0x03, 0x00, 0x0B);
+            Stick.Receive(2, 0x7A, 0x02, 0x00, 0x86, 0x01, 0x02, 0xAB, 0xCD);
+            var status = new List<string>();
+            controller.onFirmwareStatusChange += (nodeId, s, percent, message) => status.Add(nodeId + " " + s + " " + percent);
+            byte[] image = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+
+            Assert.Throws<FileNotFoundException>(() => controller.updateFirmware(2, Path.Combine(Path.GetTempPath(), "no-such-image.hex")));
+            Assert.Empty(Stick.Sent);
+            Assert.True(controller.updateFirmware(2, HexFile(image)));
+
+            Frame[] sent = Stick.Sent;
+            Assert.Equal("node 2: 7A 03 00 86 01 02 D3 23", sent[0].ToString());   // CRC-16 (0x1D0F) of the image
+            Assert.Equal(new[] { "7A 06 00 01", "7A 06 00 02", "7A 06 80 03" }, sent.Skip(1).Select(f => Stick.Hex(f.Bytes.Take(4).ToArray())));
+            Assert.Equal(image, sent.Skip(1).SelectMany(f => f.Bytes.Skip(4)));
+            Assert.Equal(new[] { "2 IN_PROGRESS 40", "2 IN_PROGRESS 80", "2 IN_PROGRESS 100", "2 COMPLETE 100" }, status);
+        }
+
+        [Fact]
+        public void PollDeviceAsksEachKindOfNodeForItsState()
+        {
+            Listen("controller 1", "node 2 listening classes=20,26,33,72 type=Switch Multilevel", Sensor, Thermostat, Lock, Meter,
+                "node 7 listening generic=40 specific=07 classes=66 type=Entry Control", "node 8 sleeping classes=30,80,84 type=Sensor Binary",
+                "reply 2 20 02 -> 20 03 45", "reply 4 20 02 -> 20 03 00", "reply 2 70 05 5A -> 70 06 5A 02 FE 80");
+            var levelChanged = new List<ZNode>();
+            controller.onDeviceLevelChanged += n => levelChanged.Add(n);
+            Stick.Receive(2, 0x72, 0x05, 0x00, 0x86, 0x00, 0x03, 0x00, 0x0B);      // the product whose parameter 90 is read
+
+            Assert.Equal((byte)0x45, controller.pollDevice(2, QueuePriority.HIGH));
+            Assert.Equal(-1.5, Node(2).ccReports["config_temp"].val);
+            Assert.Equal(new[] { Node(2) }, levelChanged);
+            foreach (byte nodeId in new byte[] { 3, 4, 5, 6, 7, 8 })
+                Assert.Null(controller.pollDevice(nodeId, QueuePriority.DefaultCommand));
+
+            Assert.Equal(new[] {
+                "node 2: 20 02", "node 2: 70 05 5A", "node 2: 26 02", "node 2: 33 03 01", "node 2: 33 03 02", "node 2: 33 03 03", "node 2: 33 03 04",
+                "node 3: 31 04", "node 3: 20 02",
+                "node 4: 20 02", "node 4: 43 04 01", "node 4: 31 04", "node 4: 42 02", "node 4: 45 02", "node 4: 44 02", "node 4: 40 02", "node 4: 20 02",
+                "node 5: 62 02", "node 5: 80 02", "node 5: 20 02",
+                "node 6: 20 02", "node 6: 25 02", "node 6: 32 01", "node 6: 60 07",
+                "node 7: 66 02", "node 7: 20 02",
+                "node 8: 31 04 01 00", "node 8: 31 04 03 00", "node 8: 31 04 05 00", "node 8: 20 02" }, Sent());
+        }
+
+        [Fact]
+        public void PollDeviceGoesOnWhenTheNodeLacksParameter90()
+        {
+            Listen("controller 1", "node 2 listening classes=20,25 type=Switch Binary", "reply 2 70 05 5A -> 70 06 5B 01 00");
+            Stick.Receive(2, 0x72, 0x05, 0x00, 0x86, 0x00, 0x03, 0x00, 0x0B);
+
+            Assert.Null(controller.pollDevice(2, QueuePriority.DefaultCommand));
+            Assert.Null(Node(2).getCCReport("config_temp"));
+            Assert.Equal(new[] { "node 2: 20 02", "node 2: 70 05 5A", "node 2: 25 02" }, Sent());
+        }
+
+        [Fact]
+        public void HighPriorityCommandsGoBeforeLowPriorityOnes()
+        {
+            Listen("controller 1", Dimmer);
+
+            Task first = Task.Run(() => controller.setLevel(2, 10, QueuePriority.DefaultCommand));
+            System.Threading.Thread.Sleep(20);
+            Task low = Task.Run(() => controller.sendMultiLevelGet(2, QueuePriority.Low));
+            System.Threading.Thread.Sleep(20);
+            Task high = Task.Run(() => controller.setLevel(2, 20, QueuePriority.High));
+            Task.WaitAll(first, low, high);
+
+            Assert.Equal(new[] { "node 2: 20 01 0A", "node 2: 20 01 14", "node 2: 26 02" }, Sent());
+        }
+
+        [Fact]
+        public void CommandsForASleepingNodeAreHeldUntilItWakesUp()
+        {
+            Listen("controller 1", Sensor);
+            data.saveData(3, DeviceMetaDataKeys.HoldCommandsUntilWake.ToString(), "True");
+
+            controller.requestBatteryUpdate(3, QueuePriority.DefaultCommand);
+            controller.requestMeterGet(3, null, QueuePriority.DefaultCommand);
+            Assert.Equal(2, controller.getQueuedCommandCount(3));
+            Assert.Empty(Stick.Sent);
+
+            Stick.Receive(3, 0x84, 0x07);                         // wake-up: the held frames go out, and the node is asked for its sensor
+            Assert.Equal(0, controller.getQueuedCommandCount(3));
+            Assert.Equal(new[] { "node 3: 80 02", "node 3: 32 01", "node 3: 31 04" }, Sent());
+            Assert.Equal(new[] { "3 WakeUpNotification 255" }, events.Select(e => e.deviceId + " " + e.eventType + " " + e.eventValue));
+        }
+
+        [Fact]
+        public void AuditNodesGetTheirFramesInTheLog()
+        {
+            Listen("controller 1", Dimmer, "reply 2 20 02 -> 20 03 45");
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.txt");
+            long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+
+            controller.addAuditNode(2);
+            Assert.True(controller.requestLevelUpdate(2, null, QueuePriority.DefaultCommand));
+            Stick.Flush();
+
+            string written;
+            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(start, SeekOrigin.Begin);
+                written = new StreamReader(stream).ReadToEnd();
+            }
+            Assert.Contains("Node Audit:\r\n\tNode: 2\r\n\tCommand: COMMAND_CLASS_BASIC.BASIC_GET\r\n\tPriority: DefaultCommand", written);
+            Assert.Contains("\tResult: Completed", written);
+            Assert.Contains("Node Audit:\r\n\tNode: 2\r\n\tCommand: BASIC_REPORT\r\n\tVersion: 1\r\n\tData: 45,{32 3 69 }", written);
+        }
+
+        [Fact]
+        public void FailedSendsAreCountedAndRaiseNodeCommunicationFailed()
+        {
+            Listen("controller 1", "node 2 listening dead classes=20 type=Switch Binary");
+            data.saveData(2, DeviceMetaDataKeys.MarkOfflineOnFailedPolls.ToString(), "True");
+            var failed = new List<string>();
+            controller.nodeCommunicationFailed += (nodeId, command) => failed.Add(nodeId + " " + command);
+            var offline = new List<ZNode>();
+            controller.onDeviceLevelChanged += n => offline.Add(n);
+            Stick.Receive(2, 0x20, 0x03, 0x63);
+
+            for (int i = 1; i < 10; i++)
+                Assert.False(controller.setLevel(2, 0x10, QueuePriority.High));
+            Assert.Equal(9, Node(2).consequtiveErrorCount);
+            Assert.Equal(0x63, Node(2).level);
+            Assert.False(controller.setLevel(2, 0x10, QueuePriority.High));
+
+            Assert.Equal(Enumerable.Repeat("2 COMMAND_CLASS_BASIC.BASIC_SET Value=10", 10), failed);
+            Assert.Equal(new[] { Node(2) }, offline);
+            Assert.Equal(0, Node(2).level);
+            Assert.Equal(0, Node(2).consequtiveErrorCount);
         }
     }
 }

@@ -195,9 +195,9 @@ namespace InControlZWaveController
             // For nodes that match this manufacturer and product pair, parameter 90 is read
             // synchronously. Its value is published as a "config_temp" report. This adds a wait of
             // up to 10 seconds to the poll.
-            if (snode.manufacturerId == 0x86 && snode.productId == 0x0B)
+            SELNERIO.HA.DeviceController.Common.ConfigurationCommandResult dsFpSetting = snode.manufacturerId == 0x86 && snode.productId == 0x0B ? getConfigurationValue(nodeId, 90) : null;
+            if (dsFpSetting != null && dsFpSetting.paramValue != null)
             {
-                SELNERIO.HA.DeviceController.Common.ConfigurationCommandResult dsFpSetting = getConfigurationValue(nodeId, 90);
 
                 // These three readings decode the same two bytes as unsigned, as signed and
                 // scaled, and as unsigned and scaled. Only realSingedValue is stored in the report
