@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using InControlZWaveController;
 using InControlZWaveController.CommandClassReports;
@@ -25,8 +26,16 @@ namespace Tests
         class DataAccessor : IDataAccessor
         {
             public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            /// <summary>While reset, a read waits for it (the queue worker asks this before each send to a sleeping node).</summary>
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
+            public readonly ManualResetEventSlim Asked = new ManualResetEventSlim(false);
             public void saveData(byte nodeId, string key, string value) { lock (Data) Data[nodeId + "/" + key] = value; }
-            public string getData(byte nodeId, string key) { lock (Data) return Data.TryGetValue(nodeId + "/" + key, out string v) ? v : null; }
+            public string getData(byte nodeId, string key)
+            {
+                Asked.Set();
+                Gate.Wait();
+                lock (Data) return Data.TryGetValue(nodeId + "/" + key, out string v) ? v : null;
+            }
         }
 
         readonly DataAccessor data = new DataAccessor();
@@ -326,16 +335,24 @@ namespace Tests
         [Fact]
         public void HighPriorityCommandsGoBeforeLowPriorityOnes()
         {
-            Listen("controller 1", Dimmer);
+            Listen("controller 1", Dimmer, Sensor);
+            data.Gate.Reset();
 
-            Task first = Task.Run(() => controller.setLevel(2, 10, QueuePriority.DefaultCommand));
-            System.Threading.Thread.Sleep(20);
-            Task low = Task.Run(() => controller.sendMultiLevelGet(2, QueuePriority.Low));
-            System.Threading.Thread.Sleep(20);
-            Task high = Task.Run(() => controller.setLevel(2, 20, QueuePriority.High));
-            Task.WaitAll(first, low, high);
+            var sends = new List<Thread>
+            {
+                new Thread(() => controller.requestBatteryUpdate(3, QueuePriority.DefaultCommand)),   // holds the worker until the gate opens
+                new Thread(() => controller.sendMultiLevelGet(2, QueuePriority.Low)),
+                new Thread(() => controller.setLevel(2, 20, QueuePriority.High)),
+            };
+            sends[0].Start();
+            Assert.True(data.Asked.Wait(5000));
+            sends[1].Start();
+            sends[2].Start();
+            Thread.Sleep(300);
+            data.Gate.Set();
+            sends.ForEach(t => t.Join());
 
-            Assert.Equal(new[] { "node 2: 20 01 0A", "node 2: 20 01 14", "node 2: 26 02" }, Sent());
+            Assert.Equal(new[] { "node 3: 80 02", "node 2: 20 01 14", "node 2: 26 02" }, Sent());
         }
 
         [Fact]
