@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using InControlZWaveController;
 using InControlZWaveController.CommandClassReports;
 using SELNERIO.HA.DeviceController.Common;
@@ -61,7 +60,7 @@ namespace Tests
         [Fact]
         public void SensorMeterBatteryAndAlarmReportsAddTheirReports()
         {
-            Listen("controller 1", Meter, Lock);
+            Listen("controller 1", Meter);
 
             Stick.Receive(6, 0x31, 0x05, 0x01, 0x22, 0x00, 0xFA);                        // temperature 25.0, size 2, precision 1
             Stick.Receive(6, 0x32, 0x02, 0x21, 0x64, 0x00, 0x00, 0x03, 0xE8, 0x00, 0x3C);  // v3 electric 1.000 kWh
@@ -337,6 +336,7 @@ namespace Tests
         {
             Listen("controller 1", Dimmer, Sensor);
             data.Gate.Reset();
+            data.Asked.Reset();
 
             var sends = new List<Thread>
             {
