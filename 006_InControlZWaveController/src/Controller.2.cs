@@ -106,6 +106,11 @@ namespace InControlZWaveController
 
             }
 
+            if (associateOnly)
+            {
+                return new CommandResult { success = true, message = sb.ToString() };
+            }
+
             // A product id of 0 means the maker details were never read. They are fetched once,
             // and if they are still 0 the model-specific switch below matches no case, so only the
             // generic steps run.

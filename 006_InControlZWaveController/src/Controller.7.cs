@@ -979,6 +979,10 @@ namespace InControlZWaveController
 
                     }
                 }
+                if (newNode != null)
+                {
+                    devices.RemoveAll(n => n.nodeId == newNode.Id);
+                }
                 return (newNode != null);
             }
             catch (Exception)

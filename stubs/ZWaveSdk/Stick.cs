@@ -338,11 +338,15 @@ namespace Zensys.ZWave.SerialPortApplication.Devices
             return node;
         }
 
+        /// <summary>The node finds its neighbours again: only those still in the network and alive remain.</summary>
         public RequestNeighborUpdateStatuses RequestNodeNeighborUpdate(byte nodeId)
         {
             Stick.Note("RequestNodeNeighborUpdate " + nodeId);
             DeviceInfo node = Node(nodeId);
-            return node == null || node.Dead ? RequestNeighborUpdateStatuses.Failed : RequestNeighborUpdateStatuses.Done;
+            if (node == null || node.Dead)
+                return RequestNeighborUpdateStatuses.Failed;
+            node.Neighbors = node.Neighbors.Where(n => { DeviceInfo other = Node(n); return other != null && !other.Dead; }).ToList();
+            return RequestNeighborUpdateStatuses.Done;
         }
 
         public void Close()
