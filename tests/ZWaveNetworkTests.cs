@@ -80,6 +80,7 @@ namespace Tests
 
             Assert.True(controller.removeNode());
             Assert.Equal(new byte[] { 1, 2, 6, 7 }, controller.devices.Select(d => d.nodeId));
+            Assert.False(controller.removeNode());
 
             Assert.True(controller.cancelCurrentOperation());
             Assert.True(controller.cancelAddOperation());
@@ -88,9 +89,9 @@ namespace Tests
         }
 
         [Fact]
-        public void IncludeAndExcludeFailWhenNoNodeWaits()
+        public void IncludeFailsWhenNoNodeWaitsAndLeavesTheQueueToExcludeAndSend()
         {
-            ConnectWithStore("controller 1", Dimmer);
+            ConnectWithStore("controller 1", Dimmer, Sensor, "exclude 3");
             var included = new List<byte?>();
             controller.onDeviceIncludeStatusChange += (id, status) => included.Add(id);
 
@@ -98,11 +99,12 @@ namespace Tests
             Assert.False(controller.addNodeAlternate(out byte alternateId));
             Assert.Equal(0, alternateId);
             Assert.Null(controller.addNodeNetworkWide());
-            Assert.False(controller.removeNode());
-
             Assert.Empty(included);
-            Assert.Equal(new byte[] { 1, 2 }, controller.devices.Select(d => d.nodeId));
+            Assert.Equal(new byte[] { 1, 2, 3 }, controller.devices.Select(d => d.nodeId));
+
+            Assert.True(controller.removeNode());
             Assert.True(controller.setLevel(2, 10, QueuePriority.DefaultCommand));
+            Assert.Equal(new byte[] { 1, 2 }, controller.devices.Select(d => d.nodeId));
         }
 
         [Fact]

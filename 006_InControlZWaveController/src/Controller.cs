@@ -186,6 +186,7 @@ namespace InControlZWaveController
             this.queueProcessor = new Thread(() => { try { this.shouldProcessCommands = true; this.processQueuedCommands(); } catch { } });
             // A background thread does not keep the process alive at exit.
             this.queueProcessor.IsBackground = true;
+            this.isFinishedProcessingCommands = false;
             this.queueProcessor.Start();
 
         }
