@@ -181,9 +181,10 @@ namespace InControlZWaveController
         private void startQueueProcessor()
         {
            
-            // The flag is set inside the thread before processing starts. Any exception ends the
-            // thread silently, and after that queued commands are no longer processed.
-            this.queueProcessor = new Thread(() => { try { this.shouldProcessCommands = true; this.processQueuedCommands(); } catch { } });
+            // The flag is set before the thread starts, so a stop that follows at once is not undone.
+            // Any exception ends the thread silently, and after that queued commands are no longer processed.
+            this.shouldProcessCommands = true;
+            this.queueProcessor = new Thread(() => { try { this.processQueuedCommands(); } catch { } });
             // A background thread does not keep the process alive at exit.
             this.queueProcessor.IsBackground = true;
             this.isFinishedProcessingCommands = false;
