@@ -981,6 +981,10 @@ namespace InControlZWaveController
 
                     }
                 }
+                if (newNode != null)
+                {
+                    devices.RemoveAll(n => n.nodeId == newNode.Id);
+                }
                 return (newNode != null);
             }
             catch (Exception)
