@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using InControlZWaveController;
 using SELNERIO.HA.DeviceController.Common;
 using Xunit;
@@ -47,6 +48,27 @@ namespace Tests
             controller = new Controller(StickFile(lines));
             controller.connect(false, null);
             return controller;
+        }
+
+        /// <summary>The frames the stick sent, each as "node 2: 20 01 32".</summary>
+        protected static string[] SentFrames() { return Stick.Sent.Select(f => f.ToString()).ToArray(); }
+
+        protected ZNode Node(byte nodeId) { return controller.devices.First(d => d.nodeId == nodeId); }
+
+        /// <summary>The host's store of per-node values.</summary>
+        protected class DataStore : IDataAccessor
+        {
+            readonly Dictionary<string, string> values = new Dictionary<string, string>();
+
+            public void saveData(byte nodeId, string key, string value) { lock (values) values[nodeId + "/" + key] = value; }
+
+            public string getData(byte nodeId, string key)
+            {
+                lock (values)
+                    return values.TryGetValue(nodeId + "/" + key, out string value) ? value : null;
+            }
+
+            public byte[] Bytes(byte nodeId, string key) { return Encoding.Default.GetBytes(getData(nodeId, key)); }
         }
 
         protected static IDeviceInfo Device(byte nodeId)
@@ -105,7 +127,7 @@ namespace Tests
             Assert.True(controller.requestLevelUpdate(2, null, QueuePriority.DefaultCommand));
 
             Assert.Equal(new[] { "node 2: 20 02", "node 2: 20 01 32", "node 2: 26 01 1E", "node 2: 26 02", "node 2: 26 05", "node 2: 20 02" },
-                Stick.Sent.Select(f => f.ToString()));
+                SentFrames());
         }
 
         [Fact]

@@ -20,18 +20,6 @@ namespace Tests
         const string Strip = "node 6 listening basic=04 generic=10 specific=01 classes=20,60 type=Binary Switch";
         const string Garage = "node 7 listening basic=04 generic=40 specific=07 classes=66,71 type=Entry Control";
 
-        static string[] Frames()
-        {
-            return Stick.Sent.Select(f => f.ToString()).ToArray();
-        }
-
-        /// <summary>The host's store with nothing saved: no node holds its commands until it wakes.</summary>
-        class NothingSaved : IDataAccessor
-        {
-            public void saveData(byte nodeId, string key, string value) { }
-            public string getData(byte nodeId, string key) { return null; }
-        }
-
         [Fact]
         public void ColourSetSendsBrightnessThenTheComponentsOfTheNodesLayout()
         {
@@ -43,7 +31,7 @@ namespace Tests
             controller.sendColorColorSwitchSet(5, null, 10, 0, 0, 0, QueuePriority.DefaultCommand);
 
             Assert.Equal(new[] { "node 5: 26 01 63", "node 5: 33 05 08 01 0A 02 14 03 1E 04 28",
-                "node 5: 33 05 0A 00 00 01 00 02 14 03 00 04 00", "node 5: 33 05 0A 00 00 01 0A 02 00 03 00 04 00" }, Frames());
+                "node 5: 33 05 0A 00 00 01 00 02 14 03 00 04 00", "node 5: 33 05 0A 00 00 01 0A 02 00 03 00 04 00" }, SentFrames());
         }
 
         [Fact]
@@ -57,13 +45,13 @@ namespace Tests
             controller.sendMcEndPointPower(8, 1, QueuePriority.DefaultCommand, true, false);
 
             Assert.Equal(new[] { "node 6: 60 07", "node 6: 60 0D 00 02 20 01 FF", "node 6: 60 0D 00 03 25 01 00", "node 8: 60 0D 00 01 25 01 FF" },
-                Frames());
+                SentFrames());
         }
 
         [Fact]
         public void SensorMeterAndBatteryGetsAndTheBatteryLevelReadBack()
         {
-            Connect("controller 1", Sensor, "reply 3 80 02 -> 80 03 5A").dataAccessor = new NothingSaved();
+            Connect("controller 1", Sensor, "reply 3 80 02 -> 80 03 5A").dataAccessor = new DataStore();
             var reports = new List<CommandClassReport>();
             controller.onDeviceCCReportChanged += (d, r, k) => reports.Add(r);
 
@@ -74,7 +62,7 @@ namespace Tests
             controller.requestBatteryUpdate(3, QueuePriority.DefaultCommand);
             Stick.Flush();
 
-            Assert.Equal(new[] { "node 3: 31 04", "node 3: 31 04 05 00", "node 3: 30 02", "node 3: 32 01", "node 3: 80 02" }, Frames());
+            Assert.Equal(new[] { "node 3: 31 04", "node 3: 31 04 05 00", "node 3: 30 02", "node 3: 32 01", "node 3: 80 02" }, SentFrames());
             Assert.Equal(0x5A, Assert.IsType<BatteryReport>(Assert.Single(reports)).batteryLevelPercent);
         }
 
@@ -91,7 +79,7 @@ namespace Tests
             Stick.Flush();
 
             Assert.Equal(new[] { "node 4: 43 01 01 01 14", "node 4: 43 01 01 22 00 D7", "node 4: 43 01 02 09 48", "node 4: 43 01 02 2A 02 D5",
-                "node 4: 43 02 01" }, Frames());
+                "node 4: 43 02 01" }, SentFrames());
             var node = Assert.IsType<ThermostatZNode>(controller.devices.First(d => d.nodeId == 4));
             var heating = node.setpoints[ThermostatZNodeSetPointTypes.Heating1].precisionScaleValue;
             Assert.Equal(72.5, heating.calculatedValue);
@@ -101,7 +89,7 @@ namespace Tests
         [Fact]
         public void ThermostatModesStateGetsAndTheSupportedSetpoints()
         {
-            Connect("controller 1", Thermostat, "reply 4 43 04 -> 43 05 84 41").dataAccessor = new NothingSaved();
+            Connect("controller 1", Thermostat, "reply 4 43 04 -> 43 05 84 41").dataAccessor = new DataStore();
 
             controller.getThermostatSetpointSupported(4, null, QueuePriority.DefaultCommand);
             controller.setThermostatFanMode(4, ThermoFanMode.Auto);
@@ -115,7 +103,7 @@ namespace Tests
             controller.getThermostatFanState(4, null, QueuePriority.DefaultCommand);
 
             Assert.Equal(new[] { "node 4: 43 04 01", "node 4: 44 01 00", "node 4: 44 01 01", "node 4: 44 02", "node 4: 40 01 01", "node 4: 40 01 0B",
-                "node 4: 40 01 0C", "node 4: 40 02", "node 4: 42 02", "node 4: 45 02" }, Frames());
+                "node 4: 40 01 0C", "node 4: 40 02", "node 4: 42 02", "node 4: 45 02" }, SentFrames());
             Stick.Flush();
             var node = Assert.IsType<ThermostatZNode>(controller.devices.First(d => d.nodeId == 4));
             Assert.Equal(new[] { ThermostatZNodeSetPointTypes.Cooling1, ThermostatZNodeSetPointTypes.Furnace, ThermostatZNodeSetPointTypes.DryAir },
@@ -132,7 +120,7 @@ namespace Tests
             controller.sendAlarmSet(7, 1, true, null, QueuePriority.Low);
             controller.sendAlarmSet(7, 5, false, null, QueuePriority.Low);
 
-            Assert.Equal(new[] { "node 7: 71 06 06 FF", "node 7: 71 06 07 00", "node 7: 71 06 01 FF", "node 7: 71 06 05 00" }, Frames());
+            Assert.Equal(new[] { "node 7: 71 06 06 FF", "node 7: 71 06 07 00", "node 7: 71 06 01 FF", "node 7: 71 06 05 00" }, SentFrames());
         }
 
         [Fact]
@@ -145,20 +133,20 @@ namespace Tests
             Assert.True(controller.requestBarrierState(7, null, QueuePriority.DefaultCommand));
             Stick.Flush();
 
-            Assert.Equal(new[] { "node 7: 66 01 FF", "node 7: 66 01 00", "node 7: 66 02" }, Frames());
+            Assert.Equal(new[] { "node 7: 66 01 FF", "node 7: 66 01 00", "node 7: 66 02" }, SentFrames());
             Assert.Equal(0xFC, controller.devices.First(d => d.nodeId == 7).level);
         }
 
         [Fact]
         public void WakeUpIntervalInSecondsAndInMinutes()
         {
-            Connect("controller 7", Sensor).dataAccessor = new NothingSaved();
+            Connect("controller 7", Sensor).dataAccessor = new DataStore();
 
             Assert.True(controller.setWakeupInterval(3, 3600, null, QueuePriority.DefaultCommand));
             Assert.True(controller.setWakeUpInterval(3, 0x123456, 9, null));
             controller.setWakeUpInterval(90, ControllerManager.Instance.DocumentModel.Controller, Device(3));
 
-            Assert.Equal(new[] { "node 3: 84 04 00 0E 10 07", "node 3: 84 04 12 34 56 09", "node 3: 84 04 00 15 18 07" }, Frames());
+            Assert.Equal(new[] { "node 3: 84 04 00 0E 10 07", "node 3: 84 04 12 34 56 09", "node 3: 84 04 00 15 18 07" }, SentFrames());
         }
 
         [Fact]
@@ -169,7 +157,7 @@ namespace Tests
             controller.sendTime(7, new DateTime(2024, 3, 9, 14, 5, 7, DateTimeKind.Utc), QueuePriority.DefaultCommand);
             controller.sendTime(7, new DateTime(1999, 12, 31, 23, 59, 58, DateTimeKind.Utc), QueuePriority.DefaultCommand);
 
-            Assert.Equal(new[] { "node 7: 8B 01 07 E8 03 09 0E 05 07", "node 7: 8B 01 07 CF 0C 1F 17 3B 3A" }, Frames());
+            Assert.Equal(new[] { "node 7: 8B 01 07 E8 03 09 0E 05 07", "node 7: 8B 01 07 CF 0C 1F 17 3B 3A" }, SentFrames());
         }
 
         [Fact]

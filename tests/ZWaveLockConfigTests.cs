@@ -19,10 +19,6 @@ namespace Tests
         const string Configurable = "node 5 listening basic=04 generic=21 specific=01 classes=70,85,86 type=Sensor Multilevel";
         const string Irrigation = "node 6 listening basic=04 generic=10 specific=01 classes=6B,5E type=Switch ON/OFF (Z-Wave+, Role Type: AOS)";
 
-        string[] SentFrames() { return Stick.Sent.Select(f => f.ToString()).ToArray(); }
-
-        ZNode Node(byte nodeId) { return controller.devices.First(d => d.nodeId == nodeId); }
-
         [Fact]
         public void DoorLockOperationStatusAndLogging()
         {

@@ -16,22 +16,6 @@ namespace Tests
     /// </summary>
     public class ZWaveNetworkTests : ZWaveTestBase
     {
-        /// <summary>The host's store of per-node values.</summary>
-        class DataStore : IDataAccessor
-        {
-            readonly Dictionary<string, string> values = new Dictionary<string, string>();
-
-            public void saveData(byte nodeId, string key, string value) { lock (values) values[nodeId + "/" + key] = value; }
-
-            public string getData(byte nodeId, string key)
-            {
-                lock (values)
-                    return values.TryGetValue(nodeId + "/" + key, out string value) ? value : null;
-            }
-
-            public byte[] Bytes(byte nodeId, string key) { return Encoding.Default.GetBytes(getData(nodeId, key)); }
-        }
-
         class HealProgress : IHealNetworkStatusUpdates
         {
             public readonly List<string> Updates = new List<string>();
@@ -122,7 +106,7 @@ namespace Tests
             Assert.Equal(new[] { "ExecuteRequest 60 04", "StopRequest 60", "RequestNodeInfo 4" }, Stick.Log);
             Assert.Equal(new byte[] { 0x04, 0x40, 0x03 }, new[] { asked.Basic, asked.Generic, asked.Specific });
             Assert.Equal(new byte[] { 0x5E, 0x72, 0x86, 0x98 }, asked.SupportedCommandClasses);
-            Assert.Equal(new[] { "node 4: 98 02" }, Stick.Sent.Select(f => f.ToString()));
+            Assert.Equal(new[] { "node 4: 98 02" }, SentFrames());
             Assert.Equal(new byte[] { 0x62, 0x63, 0x71 }, store.Bytes(4, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
         }
 
@@ -138,7 +122,7 @@ namespace Tests
             controller.getSecurityCommandClasses(8, null, QueuePriority.High);
 
             Assert.Empty(asked.SupportedCommandClasses);
-            Assert.Equal(new[] { "node 8: 98 02" }, Stick.Sent.Select(f => f.ToString()));
+            Assert.Equal(new[] { "node 8: 98 02" }, SentFrames());
             Assert.Equal(new[] { "8 COMMAND_CLASS_SECURITY.SECURITY_COMMANDS_SUPPORTED_GET" }, failed);
             Assert.Null(store.getData(8, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
         }
@@ -156,7 +140,7 @@ namespace Tests
                 + "Manufacturer Id is 134. Product Id is 29.\n"
                 + "Configuring G2 Door/Windows Sensor (Aeon Labs)\nSetting wake up timer to 12 minutes...\n", result.message.Replace("\r", ""));
             Assert.Equal(new[] { "node 4: 85 01 01 01", "node 4: 85 02 01", "node 4: 72 04", "node 4: 84 04 00 A8 C0 01", "node 4: 84 04 00 02 D0 01" },
-                Stick.Sent.Select(f => f.ToString()));
+                SentFrames());
         }
 
         [Fact]
@@ -167,7 +151,7 @@ namespace Tests
             CommandResult result = controller.autoConfigureDevice(2, true);
 
             Assert.Equal("Auto-configuration node 2\nAssociating device with main controller...\n.... Fail!\n", result.message.Replace("\r", ""));
-            Assert.Equal(new[] { "node 2: 85 01 01 01", "node 2: 85 02 01" }, Stick.Sent.Select(f => f.ToString()));
+            Assert.Equal(new[] { "node 2: 85 01 01 01", "node 2: 85 02 01" }, SentFrames());
         }
 
         [Fact]

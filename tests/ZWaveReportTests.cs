@@ -51,11 +51,7 @@ namespace Tests
             return controller;
         }
 
-        ZNode Node(byte nodeId) { return controller.devices.First(d => d.nodeId == nodeId); }
-
         static int Value(ZNode node, string key) { return ((SensorMultiLevelReport)node.ccReports[key]).precisionScaleValue.val; }
-
-        static string[] Sent() { return Stick.Sent.Select(f => f.ToString()).ToArray(); }
 
         [Fact]
         public void SensorMeterBatteryAndAlarmReportsAddTheirReports()
@@ -175,7 +171,7 @@ namespace Tests
             Stick.Receive(6, 0x60, 0x0D, 0x02, 0x00, 0x32, 0x02, 0x21, 0x64, 0x00, 0x00, 0x03, 0xE8, 0x00, 0x3C);
             Stick.Receive(6, 0x8F, 0x01, 0x02, 0x03, 0x80, 0x03, 0x5A, 0x03, 0x25, 0x03, 0xFF);   // battery and switch in one frame
 
-            Assert.Equal(new[] { "node 6: 60 0D 00 01 20 02 00", "node 6: 60 0D 00 02 20 02 00" }, Sent());
+            Assert.Equal(new[] { "node 6: 60 0D 00 01 20 02 00", "node 6: 60 0D 00 02 20 02 00" }, SentFrames());
             Assert.Equal(new[] { 255, 99 }, new[] { ((MultiChannelEndpointReport)node.ccReports["mcep1"]).level, ((MultiChannelEndpointReport)node.ccReports["mcep2"]).level });
             Assert.Equal(1000, Value(node, "METER_REPORT1_EP2 Electric_0"));
             Assert.Equal(90, ((BatteryReport)node.ccReports["BATTERY_REPORT"]).batteryLevelPercent);
@@ -211,7 +207,7 @@ namespace Tests
             Assert.Equal(new object[] { true, 4, 2, 3 }, new object[] { irrigation.supportsMasterValve, irrigation.supportedValveCount, irrigation.valveTables, irrigation.tableMaxSize });
             Assert.Equal("%&", data.getData(2, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
             Assert.Equal(new[] { 1, 1, 1 }, new[] { node.appBusyError, node.errorCount, node.consequtiveErrorCount });
-            Assert.Equal(new[] { "node 2: 20 02" }, Sent());
+            Assert.Equal(new[] { "node 2: 20 02" }, SentFrames());
         }
 
         [Fact]
@@ -255,7 +251,7 @@ namespace Tests
             controller.populateFirmwareDetails(node);
             Assert.Equal(new object[] { 0x010F, "01 02", 0xABCD, "AB CD" }, new object[] { node.manufacturerId, node.firmwareId, node.checksum, node.checksumString });
 
-            Assert.Equal(new[] { "node 2: 72 04", "node 2: 7A 01" }, Sent());
+            Assert.Equal(new[] { "node 2: 72 04", "node 2: 7A 01" }, SentFrames());
         }
 
         /// <summary>Writes the image as an Intel HEX file: 16-byte data records, then the end record.</summary>
@@ -317,7 +313,7 @@ namespace Tests
                 "node 5: 62 02", "node 5: 80 02", "node 5: 20 02",
                 "node 6: 20 02", "node 6: 25 02", "node 6: 32 01", "node 6: 60 07",
                 "node 7: 66 02", "node 7: 20 02",
-                "node 8: 31 04 01 00", "node 8: 31 04 03 00", "node 8: 31 04 05 00", "node 8: 20 02" }, Sent());
+                "node 8: 31 04 01 00", "node 8: 31 04 03 00", "node 8: 31 04 05 00", "node 8: 20 02" }, SentFrames());
         }
 
         [Fact]
@@ -328,7 +324,7 @@ namespace Tests
 
             Assert.Null(controller.pollDevice(2, QueuePriority.DefaultCommand));
             Assert.Null(Node(2).getCCReport("config_temp"));
-            Assert.Equal(new[] { "node 2: 20 02", "node 2: 70 05 5A", "node 2: 25 02" }, Sent());
+            Assert.Equal(new[] { "node 2: 20 02", "node 2: 70 05 5A", "node 2: 25 02" }, SentFrames());
         }
 
         [Fact]
@@ -352,7 +348,7 @@ namespace Tests
             data.Gate.Set();
             sends.ForEach(t => t.Join());
 
-            Assert.Equal(new[] { "node 3: 80 02", "node 2: 20 01 14", "node 2: 26 02" }, Sent());
+            Assert.Equal(new[] { "node 3: 80 02", "node 2: 20 01 14", "node 2: 26 02" }, SentFrames());
         }
 
         [Fact]
@@ -368,7 +364,7 @@ namespace Tests
 
             Stick.Receive(3, 0x84, 0x07);                         // wake-up: the held frames go out, and the node is asked for its sensor
             Assert.Equal(0, controller.getQueuedCommandCount(3));
-            Assert.Equal(new[] { "node 3: 80 02", "node 3: 32 01", "node 3: 31 04" }, Sent());
+            Assert.Equal(new[] { "node 3: 80 02", "node 3: 32 01", "node 3: 31 04" }, SentFrames());
             Assert.Equal(new[] { "3 WakeUpNotification 255" }, events.Select(e => e.deviceId + " " + e.eventType + " " + e.eventValue));
         }
 
