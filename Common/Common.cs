@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace SELNERIO.Common
@@ -56,6 +57,17 @@ namespace SELNERIO.Common
         public static int getBitValueOfBinaryString(string bits)
         {
             return Convert.ToInt32(bits, 2);
+        }
+
+        /// <summary>
+        /// The bytes read as one big-endian two's complement number of their size: FF D3 gives -45.
+        /// </summary>
+        public static int getSignedValue(IList<byte> bytes)
+        {
+            int value = bytes.Count > 0 && bytes[0] >= 0x80 ? -1 : 0;
+            foreach (byte b in bytes)
+                value = (value << 8) | b;
+            return value;
         }
     }
 }

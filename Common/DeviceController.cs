@@ -1,4 +1,5 @@
 using System;
+using SELNERIO.Common;
 
 namespace SELNERIO.HA.DeviceController.Common
 {
@@ -27,18 +28,11 @@ namespace SELNERIO.HA.DeviceController.Common
         public byte[] paramValue { get; set; }
 
         /// <summary>
-        /// The parameter value read as a big-endian number, as the device reports it.
+        /// The parameter value read as a signed big-endian number of its size, as the device reports it.
         /// </summary>
         public int paramIntValue
         {
-            get
-            {
-                int value = 0;
-                if (paramValue != null)
-                    foreach (byte b in paramValue)
-                        value = (value << 8) | b;
-                return value;
-            }
+            get { return paramValue == null ? 0 : BitHelper.getSignedValue(paramValue); }
         }
     }
 

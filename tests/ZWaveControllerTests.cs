@@ -68,7 +68,7 @@ namespace Tests
                     return values.TryGetValue(nodeId + "/" + key, out string value) ? value : null;
             }
 
-            public byte[] Bytes(byte nodeId, string key) { return Encoding.Default.GetBytes(getData(nodeId, key)); }
+            public byte[] Bytes(byte nodeId, string key) { return Encoding.GetEncoding(1252).GetBytes(getData(nodeId, key)); }
         }
 
         protected static IDeviceInfo Device(byte nodeId)

@@ -64,15 +64,15 @@ namespace Tests
         [Fact]
         public void ConfigurationParametersAreReadBackAndSet()
         {
-            Connect("controller 1", Configurable, "reply 5 70 05 0A -> 70 06 0A 02 01 2C");
+            Connect("controller 1", Configurable, "reply 5 70 05 0A -> 70 06 0A 02 FE D4");
 
             ConfigurationCommandResult read = controller.getConfigurationValue(5, 10);
             Assert.True(read.success);
             Assert.Equal(2, read.size);
-            Assert.Equal(new byte[] { 0x01, 0x2C }, read.paramValue);
-            Assert.Equal(300, read.paramIntValue);
+            Assert.Equal(new byte[] { 0xFE, 0xD4 }, read.paramValue);
+            Assert.Equal(-300, read.paramIntValue);
 
-            Assert.True(controller.setConfigurationValue(5, 10, 2, 300).success);
+            Assert.True(controller.setConfigurationValue(5, 10, 2, -300).success);
             Assert.True(controller.setConfiguration(5, 12, 1, 7, QueuePriority.DefaultCommand).success);
             Assert.True(controller.setConfiguration(5, 13, 4, 70000, null, QueuePriority.DefaultCommand).success);
             controller.requestConfiguration(5, 10, null, QueuePriority.DefaultCommand);
@@ -83,7 +83,7 @@ namespace Tests
             controller.setConfigurationValueAndWaitForSend(5, 11, 1, 5);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "waited " + watch.Elapsed);
 
-            Assert.Equal(new[] { "node 5: 70 05 0A", "node 5: 70 04 0A 02 01 2C", "node 5: 70 04 0C 01 07", "node 5: 70 04 0D 04 00 01 11 70",
+            Assert.Equal(new[] { "node 5: 70 05 0A", "node 5: 70 04 0A 02 FE D4", "node 5: 70 04 0C 01 07", "node 5: 70 04 0D 04 00 01 11 70",
                 "node 5: 70 05 0A", "node 5: 70 04 0B 01 05" }, SentFrames());
         }
 

@@ -95,7 +95,7 @@ namespace Tests
         public void NodeInformationAndSecureClassesAreReadAndStored()
         {
             ConnectWithStore("controller 1", "node 4 listening basic=04 generic=40 specific=03 classes=5E,72,86,98 type=Entry Control",
-                "reply 4 98 02 -> 98 03 00 62 63 71 EF 20");
+                "reply 4 98 02 -> 98 03 00 62 85 86 EF 20");
             var asked = new DeviceInfo(4);
 
             controller.sendNodeInfoRequest(asked);
@@ -107,7 +107,13 @@ namespace Tests
             Assert.Equal(new byte[] { 0x04, 0x40, 0x03 }, new[] { asked.Basic, asked.Generic, asked.Specific });
             Assert.Equal(new byte[] { 0x5E, 0x72, 0x86, 0x98 }, asked.SupportedCommandClasses);
             Assert.Equal(new[] { "node 4: 98 02" }, SentFrames());
-            Assert.Equal(new byte[] { 0x62, 0x63, 0x71 }, store.Bytes(4, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
+            Assert.Equal(new byte[] { 0x62, 0x85, 0x86 }, store.Bytes(4, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
+
+            // After a restart the node's classes are unknown: the first send loads the saved ones.
+            controller.disconnect();
+            ConnectWithStore("controller 1", "node 4 listening basic=04 generic=40 specific=03 type=Entry Control");
+            controller.setLevel(4, 0xFF, QueuePriority.DefaultCommand);
+            Assert.Equal(new byte[] { 0x62, 0x85, 0x86 }, Device(4).SupportedCommandClasses);
         }
 
         [Fact]

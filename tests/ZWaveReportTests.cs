@@ -57,8 +57,10 @@ namespace Tests
         public void SensorMeterBatteryAndAlarmReportsAddTheirReports()
         {
             Listen("controller 1", Meter);
+            var levelChanged = new List<string>();
+            controller.onDeviceLevelChanged += n => levelChanged.Add(n.nodeId + " " + n.ccReports.Count);
 
-            Stick.Receive(6, 0x31, 0x05, 0x01, 0x22, 0x00, 0xFA);                        // temperature 25.0, size 2, precision 1
+            Stick.Receive(6, 0x31, 0x05, 0x01, 0x2A, 0xFF, 0xD3);                        // temperature -4.5 °F, size 2, precision 1
             Stick.Receive(6, 0x32, 0x02, 0x21, 0x64, 0x00, 0x00, 0x03, 0xE8, 0x00, 0x3C);  // v3 electric 1.000 kWh
             Stick.Receive(6, 0x32, 0x02, 0x21, 0x64, 0x00, 0x00, 0x07, 0xD0, 0x00, 0x3C);  // the same meter again: updated in place
             Stick.Receive(6, 0x80, 0x03, 0x5A);
@@ -67,7 +69,7 @@ namespace Tests
 
             ZNode node = Node(6);
             var temperature = (SensorMultiLevelReport)node.ccReports["SENSOR_MULTILEVEL_REPORT_Temperature (version 1)"];
-            Assert.Equal(new object[] { 250, 1, 0 }, new object[] { temperature.precisionScaleValue.val, temperature.precisionScaleValue.precision, temperature.precisionScaleValue.scale });
+            Assert.Equal(new object[] { -45, 1, 1 }, new object[] { temperature.precisionScaleValue.val, temperature.precisionScaleValue.precision, temperature.precisionScaleValue.scale });
             var meter = (SensorMultiLevelReport)node.ccReports["METER_REPORT1_Electric_0"];
             Assert.Equal(new object[] { "Electric", 2000, 3 }, new object[] { meter.sensorType, meter.precisionScaleValue.val, meter.precisionScaleValue.precision });
             Assert.Equal(90, ((BatteryReport)node.ccReports["BATTERY_REPORT"]).batteryLevelPercent);
@@ -78,6 +80,7 @@ namespace Tests
             Assert.Equal(new object[] { 8.0, "08" }, new object[] { node.ccReports["Home Security"].val, node.ccReports["Home Security"].displayValue });
             Assert.Equal(new[] { "6:SENSOR_MULTILEVEL_REPORT_Temperature (version 1)", "6:METER_REPORT1_Electric_0", "6:BATTERY_REPORT",
                 "6:SENSOR_ALARM_REPORT_Smoke Alarm_0", "6:ALARM_REPORT_Home Security_0" }, changes);
+            Assert.Equal(new[] { "6 1", "6 2", "6 2" }, levelChanged.Take(3));
             Assert.Empty(events);
         }
 
@@ -144,14 +147,14 @@ namespace Tests
             Assert.Equal(new[] { ThermostatZNodeSetPointTypes.Cooling1 }, node.setpoints.Keys.ToArray());
             Assert.Equal("|Cooling1", data.getData(4, "setpoints"));
 
-            Stick.Receive(4, 0x43, 0x03, 0x02, 0x22, 0x00, 0xD2);    // cooling 1: 21.0 °C
+            Stick.Receive(4, 0x43, 0x03, 0x02, 0x21, 0xC9);          // cooling 1: -5.5 °C, size 1
             Stick.Receive(4, 0x42, 0x03, 0x01);
             Stick.Receive(4, 0x44, 0x03, 0x01);
             Stick.Receive(4, 0x45, 0x03, 0x02);
             Stick.Receive(4, 0x40, 0x03, 0x01);
 
             PrecisionScaleValue cooling = node.setpoints[ThermostatZNodeSetPointTypes.Cooling1].precisionScaleValue;
-            Assert.Equal(new object[] { 210, 1, 0 }, new object[] { cooling.val, cooling.precision, cooling.scale });
+            Assert.Equal(new object[] { -55, 1, 0 }, new object[] { cooling.val, cooling.precision, cooling.scale });
             Assert.Equal(new[] { "4:THERMOSTAT_SETPOINT_REPORT_Cooling1" }, changes);
             Assert.Equal(ThermostatZNodeOperatingStates.Heating, node.operatingState);
             Assert.Equal(ThermostatZNodeFanMode.OnLow, node.fanMode);
@@ -187,9 +190,10 @@ namespace Tests
 
             Stick.Receive(5, 0x63, 0x05, 0x1E);
             Stick.Receive(5, 0x63, 0x03, 0x01, 0x01, 0x31, 0x32, 0x33, 0x34);
-            Stick.Receive(2, 0x70, 0x06, 0x05, 0x02, 0x01, 0x2C);
+            Stick.Receive(2, 0x70, 0x06, 0x05, 0x01, 0xFB);
             Stick.Receive(2, 0x85, 0x03, 0x01, 0x05, 0x00, 0x01, 0x07);
             Stick.Receive(2, 0x33, 0x04, 0x02, 0xFF);
+            Stick.Receive(2, 0x33, 0x04, 0x06, 0x80);
             Stick.Receive(9, 0x6B, 0x02, 0x01, 0x04, 0x02, 0x03);
             Stick.Receive(2, 0x98, 0x03, 0x00, 0x25, 0x26, 0xEF, 0x20);
             Stick.Receive(2, 0x82, 0x01);                                                  // hail: the level is asked for
@@ -200,9 +204,10 @@ namespace Tests
             Assert.Equal("1234", lockNode.entryCodes[1]);
             ZNode node = Node(2);
             ConfigParam config = node.configParameters[5];
-            Assert.Equal(new object[] { 2, 300, "01 2C" }, new object[] { config.size, config.intValue, Stick.Hex(config.values) });
+            Assert.Equal(new object[] { 1, -5, "FB" }, new object[] { config.size, config.intValue, Stick.Hex(config.values) });
             Assert.Equal(new byte[] { 1, 7 }, node.associatedNodeIds);
             Assert.Equal(new object[] { "Red", 255.0 }, new object[] { node.ccReports["state_report2"].displayName, node.ccReports["state_report2"].val });
+            Assert.Equal("Cyan", node.ccReports["state_report6"].displayName);
             CcIrrigationReport irrigation = ((IrrigationZNode)Node(9)).irrigationReport;
             Assert.Equal(new object[] { true, 4, 2, 3 }, new object[] { irrigation.supportsMasterValve, irrigation.supportedValveCount, irrigation.valveTables, irrigation.tableMaxSize });
             Assert.Equal("%&", data.getData(2, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
@@ -302,7 +307,7 @@ namespace Tests
 
             Assert.Equal((byte)0x45, controller.pollDevice(2, QueuePriority.HIGH));
             Assert.Equal(-1.5, Node(2).ccReports["config_temp"].val);
-            Assert.Equal(new[] { Node(2) }, levelChanged);
+            Assert.Equal(new[] { Node(2), Node(2) }, levelChanged);         // the level report, then the configured temperature
             foreach (byte nodeId in new byte[] { 3, 4, 5, 6, 7, 8 })
                 Assert.Null(controller.pollDevice(nodeId, QueuePriority.DefaultCommand));
 
@@ -408,7 +413,7 @@ namespace Tests
             Assert.False(controller.setLevel(2, 0x10, QueuePriority.High));
 
             Assert.Equal(Enumerable.Repeat("2 COMMAND_CLASS_BASIC.BASIC_SET Value=10", 10), failed);
-            Assert.Equal(new[] { Node(2) }, offline);
+            Assert.Equal(new[] { Node(2), Node(2) }, offline);              // the level report, then the node marked offline
             Assert.Equal(0, Node(2).level);
             Assert.Equal(0, Node(2).consequtiveErrorCount);
         }

@@ -19,8 +19,7 @@ namespace InControlZWaveController
     public partial class Controller
     {
         /// <summary>
-        /// This maps a color component id to a display name. Id 5 is absent, so it falls through to
-        /// "Unknown" along with any other id.
+        /// This maps a color component id to a display name. Ids above 8 fall through to "Unknown".
         /// </summary>
         private string getColorComponentName(int componentId)
         {
@@ -31,10 +30,10 @@ namespace InControlZWaveController
                 case 2: return "Red";
                 case 3: return "Green";
                 case 4: return "Blue";
-                case 6: return "Amber";
-                case 7: return "Cyan";
-                case 8: return "Purple";
-                case 9: return "Index";
+                case 5: return "Amber";
+                case 6: return "Cyan";
+                case 7: return "Purple";
+                case 8: return "Index";
                 default: return "Unknown";
             }
         }        

@@ -522,7 +522,7 @@ namespace InControlZWaveController
                                 case "value":
                                     try
                                     {
-                                        int.TryParse(item.TextValue.Replace(" ", ""), System.Globalization.NumberStyles.HexNumber, null, out vall);
+                                        vall = BitHelper.getSignedValue(item.ByteValueList);
                                     }
                                     catch (Exception ex)
                                     {
@@ -828,10 +828,10 @@ namespace InControlZWaveController
                                     meterSize = item.ByteValueList[0];
                                     break;
                                 case "meter_value":
-                                    int.TryParse(item.TextValue.Replace(" ", ""), System.Globalization.NumberStyles.HexNumber, null, out meterValue);
+                                    meterValue = BitHelper.getSignedValue(item.ByteValueList);
                                     break;
                                 case "previous_meter_value":
-                                    int.TryParse(item.TextValue.Replace(" ", ""), System.Globalization.NumberStyles.HexNumber, null, out previousMeterValue);
+                                    previousMeterValue = BitHelper.getSignedValue(item.ByteValueList);
                                     break;
                             }
                         }
@@ -907,7 +907,7 @@ namespace InControlZWaveController
                                     int.TryParse(item.TextValue.Replace(" ", ""), System.Globalization.NumberStyles.HexNumber, null, out precision2);
                                     break;
                                 case "sensor_value":
-                                    int.TryParse(item.TextValue.Replace(" ", ""), System.Globalization.NumberStyles.HexNumber, null, out sensorValue);
+                                    sensorValue = BitHelper.getSignedValue(item.ByteValueList);
                                     break;
                             }
                         }
@@ -1736,7 +1736,7 @@ namespace InControlZWaveController
                         int size = 0;
                         int.TryParse(entry.CommandValue.ParamValues[1].TextValue.ToString(), System.Globalization.NumberStyles.HexNumber, null, out size);
                         int sValue = 0;
-                        int.TryParse(entry.CommandValue.ParamValues[3].TextValue.Replace(" ", "").ToString(), System.Globalization.NumberStyles.HexNumber, null, out sValue);
+                        sValue = BitHelper.getSignedValue(entry.CommandValue.ParamValues[3].ByteValueList);
                         bool lockTaken = false;
                         try
                         {

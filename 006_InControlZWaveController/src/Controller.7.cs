@@ -266,8 +266,8 @@ namespace InControlZWaveController
                     return;
                 }
                 // Classes are stored as a string made of their raw bytes. Loading must use the
-                // same Encoding.Default to get them back. Empty or null lists are not saved.
-                string supportedClassString = System.Text.Encoding.Default.GetString(supportedClasses.ToArray());
+                // same single-byte Windows-1252 to get them back. Empty or null lists are not saved.
+                string supportedClassString = System.Text.Encoding.GetEncoding(1252).GetString(supportedClasses.ToArray());
                 dataAccessor.saveData(nodeId, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString(), supportedClassString);
             }
             catch (Exception ex)
@@ -284,7 +284,7 @@ namespace InControlZWaveController
                 {
                     return;
                 }
-                string supportedClassString = System.Text.Encoding.Default.GetString(device.SupportedCommandClasses);
+                string supportedClassString = System.Text.Encoding.GetEncoding(1252).GetString(device.SupportedCommandClasses);
                 dataAccessor.saveData(device.Id, "supportedClasses", supportedClassString);
             }
             catch (Exception ex)
@@ -305,7 +305,7 @@ namespace InControlZWaveController
                 {
                     return false;
                 }
-                byte[] classBytes = System.Text.Encoding.Default.GetBytes(data);
+                byte[] classBytes = System.Text.Encoding.GetEncoding(1252).GetBytes(data);
                 storeSecureCommandClasses(device.Id, classBytes);
                 if (classBytes != null)
                 {

@@ -99,7 +99,7 @@ namespace InControlZWaveController
                 return _devices;
             }
         }
-        public event DeviceLevelChangedEventHandler MarkedDeviceChanged;
+        private DeviceLevelChangedEventHandler MarkedDeviceChanged { get { return ai; } }
         public event DeviceLevelChangedEventHandler onDeviceLevelChanged { add { ai += value; } remove { ai -= value; } }
         private DeviceLevelChangedEventHandler ai;
 
