@@ -101,10 +101,7 @@ namespace SELNERIO.HA.DeviceController.Common
     /// </summary>
     public enum ThermoSystemMode
     {
-        Off = 0,
         Heat = 1,
-        Cool = 2,
-        Auto = 3,
         EnergyHeat = 11,
         EnergyCool = 12
     }

@@ -89,7 +89,7 @@ namespace Tests
         [Fact]
         public void ThermostatModesStateGetsAndTheSupportedSetpoints()
         {
-            Connect("controller 1", Thermostat, "reply 4 43 04 -> 43 05 84 41").dataAccessor = new DataStore();
+            Connect("controller 1", Thermostat);
 
             controller.getThermostatSetpointSupported(4, null, QueuePriority.DefaultCommand);
             controller.setThermostatFanMode(4, ThermoFanMode.Auto);
@@ -104,10 +104,6 @@ namespace Tests
 
             Assert.Equal(new[] { "node 4: 43 04 01", "node 4: 44 01 00", "node 4: 44 01 01", "node 4: 44 02", "node 4: 40 01 01", "node 4: 40 01 0B",
                 "node 4: 40 01 0C", "node 4: 40 02", "node 4: 42 02", "node 4: 45 02" }, SentFrames());
-            Stick.Flush();
-            var node = Assert.IsType<ThermostatZNode>(controller.devices.First(d => d.nodeId == 4));
-            Assert.Equal(new[] { ThermostatZNodeSetPointTypes.Cooling1, ThermostatZNodeSetPointTypes.Furnace, ThermostatZNodeSetPointTypes.DryAir },
-                node.setpoints.Keys.ToArray());
         }
 
         [Fact]

@@ -758,7 +758,11 @@ namespace InControlZWaveController
             return sendCommand(nD, data, commandQueueItem, priority);
         }
 
-        public void sendSetDoorCode(byte nodeId, byte userId, string userCode, CommandQueueItem commandQueueItem) { sendSetDoorCode(nodeId, userId, userCode, commandQueueItem, QueuePriority.DefaultCommand); }
+        public void sendSetDoorCode(byte nodeId, byte userId, string userCode, CommandQueueItem commandQueueItem)
+        {
+            sendSetDoorCode(nodeId, userId, userCode, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public void sendSetDoorCode(byte nodeId, byte userId, string userCode, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo nD = getNativeDevice(nodeId);
@@ -817,7 +821,11 @@ namespace InControlZWaveController
             sendCommand(nD, cc, null, priority);
         }
 
-        public void sendGetUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem) { sendGetUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand); }
+        public void sendGetUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem)
+        {
+            sendGetUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public void sendGetUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo nD = getNativeDevice(nodeId);

@@ -1265,7 +1265,10 @@ namespace InControlZWaveController
 							try
 							{
                                 CommandQueueItem queueItem = this.queueWaitHandles[sourceNodeId];
-								if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "association_report") queueItem.eventWaitHandle.Set();
+								if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "association_report")
+								{
+									queueItem.eventWaitHandle.Set();
+								}
 							}
 							catch
 							{
@@ -1774,7 +1777,10 @@ namespace InControlZWaveController
                             try
                             {
                                 CommandQueueItem queueItem = queueWaitHandles[sourceNodeId];
-                                if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "configuration_report") queueItem.eventWaitHandle.Set();
+                                if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "configuration_report")
+                                {
+                                    queueItem.eventWaitHandle.Set();
+                                }
                             }
                             catch
                             {

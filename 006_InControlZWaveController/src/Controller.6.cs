@@ -25,8 +25,12 @@ namespace InControlZWaveController
     public partial class Controller
     {
         #region Methods
-        public void sendClearUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem) { sendClearUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand); }
         // ============================== Outgoing ==============================
+        public void sendClearUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem)
+        {
+            sendClearUserCode(nodeId, userId, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public void sendClearUserCode(byte nodeId, byte userId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -82,7 +86,11 @@ namespace InControlZWaveController
             sendCommand(device, commandHexData, commandQueueItem, QueuePriority.DefaultCommand);
         }
 
-        public void sendGetUserNumber(byte nodeId, CommandQueueItem commandQueueItem) { sendGetUserNumber(nodeId, commandQueueItem, QueuePriority.DefaultCommand); }
+        public void sendGetUserNumber(byte nodeId, CommandQueueItem commandQueueItem)
+        {
+            sendGetUserNumber(nodeId, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public void sendGetUserNumber (byte nodeId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -135,7 +143,11 @@ namespace InControlZWaveController
             return sendCommand(device, commandHexData, commandQueueItem, priority);
         }
 
-        public bool sendNotificationSet(byte nodeId, byte notificationType, bool activated, CommandQueueItem commandQueueItem) { return sendNotificationSet(nodeId, notificationType, activated, commandQueueItem, QueuePriority.DefaultCommand); }
+        public bool sendNotificationSet(byte nodeId, byte notificationType, bool activated, CommandQueueItem commandQueueItem)
+        {
+            return sendNotificationSet(nodeId, notificationType, activated, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public bool sendNotificationSet(byte nodeId, byte notificationType, bool activated, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -374,7 +386,11 @@ namespace InControlZWaveController
             return false;
         }
 
-        public bool requestLevelUpdate(byte nodeId) { return requestLevelUpdate(nodeId, null, QueuePriority.DefaultCommand); }
+        public bool requestLevelUpdate(byte nodeId)
+        {
+            return requestLevelUpdate(nodeId, null, QueuePriority.DefaultCommand);
+        }
+
         public bool requestLevelUpdate(byte nodeId, 
             CommandQueueItem commandQueueItem, 
             QueuePriority priority)
@@ -480,7 +496,11 @@ namespace InControlZWaveController
             return false;
         }
 
-        public void requestAssociations(byte nodeId, byte groupId, CommandQueueItem commandQueueItem) { requestAssociations(nodeId, groupId, commandQueueItem, QueuePriority.DefaultCommand); }
+        public void requestAssociations(byte nodeId, byte groupId, CommandQueueItem commandQueueItem)
+        {
+            requestAssociations(nodeId, groupId, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public void requestAssociations(byte nodeId, byte groupId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -583,7 +603,11 @@ namespace InControlZWaveController
             return setWakeUpInterval(nodeId, seconds, this.controller.Id, commandQueueItem, priority);
         }
 
-        public bool setWakeUpInterval(byte nodeId, int seconds, byte controllerNodeId, CommandQueueItem commandQueueItem) { return setWakeUpInterval(nodeId, seconds, controllerNodeId, commandQueueItem, QueuePriority.DefaultCommand); }
+        public bool setWakeUpInterval(byte nodeId, int seconds, byte controllerNodeId, CommandQueueItem commandQueueItem)
+        {
+            return setWakeUpInterval(nodeId, seconds, controllerNodeId, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         public bool setWakeUpInterval(byte nodeId, int seconds, byte controllerNodeId, CommandQueueItem commandQueueItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -645,7 +669,11 @@ namespace InControlZWaveController
             return sendCommand(device, commandHexData, commandQueueItem, QueuePriority.DefaultCommand);
         }
 
-        public void requestConfiguration(byte nodeId, byte parameterNumber, CommandQueueItem qItem) { requestConfiguration(nodeId, parameterNumber, qItem, QueuePriority.DefaultCommand); }
+        public void requestConfiguration(byte nodeId, byte parameterNumber, CommandQueueItem qItem)
+        {
+            requestConfiguration(nodeId, parameterNumber, qItem, QueuePriority.DefaultCommand);
+        }
+
         public void requestConfiguration(byte nodeId, byte parameterNumber, CommandQueueItem qItem, QueuePriority priority)
         {
             IDeviceInfo device = getNativeDevice(nodeId);
@@ -653,7 +681,11 @@ namespace InControlZWaveController
             sendCommand(device, commandHexData, qItem, priority);
         }
 
-        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue) { return setConfiguration(nodeId, parameterNumber, size, parameterValue, QueuePriority.DefaultCommand); }
+        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue)
+        {
+            return setConfiguration(nodeId, parameterNumber, size, parameterValue, QueuePriority.DefaultCommand);
+        }
+
         // Size: 1, 2 or 4 bytes
         public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, QueuePriority priority)
         {
@@ -662,7 +694,11 @@ namespace InControlZWaveController
             return setConfiguration(nodeId, parameterNumber, size, parameterValue, null, priority);
         }
 
-        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, CommandQueueItem qItem) { return setConfiguration(nodeId, parameterNumber, size, parameterValue, qItem, QueuePriority.DefaultCommand); }
+        public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, CommandQueueItem qItem)
+        {
+            return setConfiguration(nodeId, parameterNumber, size, parameterValue, qItem, QueuePriority.DefaultCommand);
+        }
+
         // Size: 1, 2 or 4 bytes
         public CommandResult setConfiguration(byte nodeId, byte parameterNumber, int size, int parameterValue, CommandQueueItem qItem, QueuePriority priority)
         {

@@ -392,8 +392,16 @@ namespace InControlZWaveController
             return queuedCommands;
         }
 
-        private bool sendCommand(IDeviceInfo device, byte[] commandData) { return sendCommand(device, commandData, null, QueuePriority.DefaultCommand); }
-        private bool sendCommand(IDeviceInfo device, byte[] commandData, CommandQueueItem commandQueueItem) { return sendCommand(device, commandData, commandQueueItem, QueuePriority.DefaultCommand); }
+        private bool sendCommand(IDeviceInfo device, byte[] commandData)
+        {
+            return sendCommand(device, commandData, null, QueuePriority.DefaultCommand);
+        }
+
+        private bool sendCommand(IDeviceInfo device, byte[] commandData, CommandQueueItem commandQueueItem)
+        {
+            return sendCommand(device, commandData, commandQueueItem, QueuePriority.DefaultCommand);
+        }
+
         /// <summary>
         ///  Sends the specified command to a device. Handles command queuing if the device is asleep.
         ///  If the device is marked as awake on this call we will sent the command regardless of asleep status.

@@ -71,11 +71,6 @@ namespace Zensys.ZWave.ZWaveHAL.Actions
             Device stick = controller as Device;
             return stick != null && stick.Send(device.Id, data);
         }
-
-        internal void Abort(byte nodeId)
-        {
-            onCommandAborted?.Invoke(nodeId);
-        }
     }
 
     public class NodesViewActions

@@ -93,8 +93,6 @@ namespace Zensys.PCController.Controllers
 
     public class CommonActions
     {
-        public string NetworkKey { get; private set; }
-
         public void FinalizeEntryPointHAL()
         {
         }
@@ -110,7 +108,6 @@ namespace Zensys.PCController.Controllers
 
         public void SetUpController(string networkKey)
         {
-            NetworkKey = networkKey;
         }
 
         public void SetUpController()

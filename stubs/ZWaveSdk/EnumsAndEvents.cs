@@ -8,7 +8,6 @@ namespace Zensys.ZWave.Enums
         {
             SEND_DATA = 0x13,
             ADD_NODE_TO_NETWORK = 0x4A,
-            REMOVE_NODE_FROM_NETWORK = 0x4B,
             REQUEST_NODE_INFO = 0x60
         }
     }
@@ -22,15 +21,15 @@ namespace Zensys.ZWave.Enums
         public static implicit operator ControllerConnectionStatus(ConnectionStatuses status) { return new ControllerConnectionStatus { Status = status }; }
     }
 
-    public enum Libraries { Unknown_Library, Static_Controller_Library, Portable_Controller_Library, Slave_Library }
+    public enum Libraries { Static_Controller_Library, Portable_Controller_Library }
 
     public enum Mode { AddNodeAny }
 
-    public enum RequestNeighborUpdateStatuses { Started, Done, Failed }
+    public enum RequestNeighborUpdateStatuses { Done, Failed }
 
-    public enum CommandTypes { CONTROLLER_COMMAND, NODE_COMMAND }
+    public enum CommandTypes { CONTROLLER_COMMAND }
 
-    public enum NodeStatuses { NODE_INCLUDE_STATIC_UPDATE_CONTROLLER_DONE, NODE_REMOVED }
+    public enum NodeStatuses { NODE_INCLUDE_STATIC_UPDATE_CONTROLLER_DONE }
 }
 
 namespace Zensys.ZWave.Events

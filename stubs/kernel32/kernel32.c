@@ -1,13 +1,11 @@
 /* Stands in for the Win32 serial-port calls of kernel32.dll that GCIRL (005_LanraVo/src/GCIRL.cs)
  * imports. Handles are POSIX file descriptors; CreateFile opens the port name ("COM<n>") as a path,
  * so a file or a pty of that name in the working folder plays the port. */
-#include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/file.h>
-#include <sys/ioctl.h>
 #include <termios.h>
 #include <unistd.h>
 
@@ -19,21 +17,18 @@ typedef struct { int ReadIntervalTimeout, ReadTotalTimeoutMultiplier, ReadTotalT
                  WriteTotalTimeoutMultiplier, WriteTotalTimeoutConstant; } COMMTIMEOUTS;
 typedef struct { int DCBlength, BaudRate; unsigned flags; unsigned short wReserved, XonLim, XoffLim;
                  unsigned char ByteSize, Parity, StopBits; } DCB; /* leading members, as GCIRL lays them out */
-typedef struct { unsigned flags, cbInQue, cbOutQue; } COMSTAT;
 
 static COMMTIMEOUTS timeouts[MAX_HANDLES];
-static __thread unsigned last_error;
 
-static int fail(void) { last_error = (unsigned)errno; return 0; }
 static int valid(int h) { return h >= 0 && h < MAX_HANDLES; }
 
 int CreateFile(const char *name, unsigned access, int share, int security, int disposition, int flags, int tmpl)
 {
     int mode = (access & GENERIC_READ) && (access & GENERIC_WRITE) ? O_RDWR : (access & GENERIC_WRITE) ? O_WRONLY : O_RDONLY;
     int fd = open(name, mode | O_NOCTTY | O_CLOEXEC);
-    if (fd < 0) { fail(); return -1; }
+    if (fd < 0) return -1;
     /* share mode 0 asks for the port alone */
-    if (!valid(fd) || (share == 0 && flock(fd, LOCK_EX | LOCK_NB) != 0)) { fail(); close(fd); return -1; }
+    if (!valid(fd) || (share == 0 && flock(fd, LOCK_EX | LOCK_NB) != 0)) { close(fd); return -1; }
     memset(&timeouts[fd], 0, sizeof timeouts[fd]);
     return fd;
 }
@@ -43,16 +38,16 @@ int CreateFile(const char *name, unsigned access, int share, int security, int d
 int ReadFile(int h, unsigned char *buffer, int count, int *read_count, void *overlapped)
 {
     *read_count = 0;
-    if (!valid(h)) { errno = EBADF; return fail(); }
+    if (!valid(h)) return 0;
     COMMTIMEOUTS *t = &timeouts[h];
     int wait = t->ReadTotalTimeoutConstant + t->ReadTotalTimeoutMultiplier * count;
     if (wait == 0 && t->ReadIntervalTimeout == 0) wait = -1;
     struct pollfd p = { h, POLLIN, 0 };
     int ready = poll(&p, 1, wait);
-    if (ready < 0) return fail();
+    if (ready < 0) return 0;
     if (ready == 0) return 1;
     ssize_t n = read(h, buffer, (size_t)count);
-    if (n < 0) return fail();
+    if (n < 0) return 0;
     *read_count = (int)n;
     return 1;
 }
@@ -61,23 +56,12 @@ int WriteFile(int h, const unsigned char *buffer, int count, int *written, void 
 {
     *written = 0;
     ssize_t n = write(h, buffer, (size_t)count);
-    if (n < 0) return fail();
+    if (n < 0) return 0;
     *written = (int)n;
     return 1;
 }
 
-int CloseHandle(int h) { return close(h) == 0 ? 1 : fail(); }
-
-unsigned GetLastError(void) { return last_error; }
-
-/* Reports the bytes waiting to be read (and clears no error: a file or pty keeps none). */
-int ClearCommError(int h, int errors, COMSTAT *stat)
-{
-    int waiting = 0;
-    if (ioctl(h, FIONREAD, &waiting) != 0) return fail();
-    if (stat) { memset(stat, 0, sizeof *stat); stat->cbInQue = (unsigned)waiting; }
-    return 1;
-}
+int CloseHandle(int h) { return close(h) == 0; }
 
 /* Flags 0x0004 (PURGE_TXCLEAR) and 0x0008 (PURGE_RXCLEAR) drop queued output and input of a tty. */
 int PurgeComm(int h, int flags)
@@ -89,14 +73,14 @@ int PurgeComm(int h, int flags)
 
 int GetCommTimeouts(int h, COMMTIMEOUTS *t)
 {
-    if (!valid(h)) { errno = EBADF; return fail(); }
+    if (!valid(h)) return 0;
     *t = timeouts[h];
     return 1;
 }
 
 int SetCommTimeouts(int h, const COMMTIMEOUTS *t)
 {
-    if (!valid(h)) { errno = EBADF; return fail(); }
+    if (!valid(h)) return 0;
     timeouts[h] = *t;
     return 1;
 }
