@@ -1260,20 +1260,6 @@ namespace InControlZWaveController
                             }
 						}
 
-						if (this.queueWaitHandles.ContainsKey(sourceNodeId))
-						{
-							try
-							{
-                                CommandQueueItem queueItem = this.queueWaitHandles[sourceNodeId];
-								if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "association_report")
-								{
-									queueItem.eventWaitHandle.Set();
-								}
-							}
-							catch
-							{
-							}
-						}
 						break;
                     case "RECORD_REPORT":
                         foreach (Zensys.ZWave.Application.ParamValue item in entry.CommandValue.ParamValues)
@@ -1768,22 +1754,6 @@ namespace InControlZWaveController
                             if (lockTaken)
                             {
                                 System.Threading.Monitor.Exit(replyZnode.configParameters);
-                            }
-                        }
-
-                        // Get the waithandle if it exists and set to release the associated event handle....
-                        if (queueWaitHandles.ContainsKey(sourceNodeId))
-                        {
-                            try
-                            {
-                                CommandQueueItem queueItem = queueWaitHandles[sourceNodeId];
-                                if (string.IsNullOrEmpty(queueItem.waitTriggerCommandName) || queueItem.waitTriggerCommandName.ToLower() == "configuration_report")
-                                {
-                                    queueItem.eventWaitHandle.Set();
-                                }
-                            }
-                            catch
-                            {
                             }
                         }
                         break;
