@@ -62,7 +62,7 @@ namespace Tests
 
             public void saveData(byte nodeId, string key, string value) { lock (values) values[nodeId + "/" + key] = value; }
 
-            public string getData(byte nodeId, string key)
+            public virtual string getData(byte nodeId, string key)
             {
                 lock (values)
                     return values.TryGetValue(nodeId + "/" + key, out string value) ? value : null;

@@ -21,19 +21,17 @@ namespace Tests
         const string Lock = "node 5 listening generic=40 specific=03 classes=20,62,63,71,80 type=Entry Control";
         const string Meter = "node 6 listening generic=10 specific=01 classes=25,32,60 type=Switch Binary";
 
-        /// <summary>What the host keeps for the controller: data by node and key.</summary>
-        class DataAccessor : IDataAccessor
+        /// <summary>The host's store, whose reads can be held.</summary>
+        class DataAccessor : DataStore
         {
-            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
             /// <summary>While reset, a read waits for it (the queue worker asks this before each send to a sleeping node).</summary>
             public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
             public readonly ManualResetEventSlim Asked = new ManualResetEventSlim(false);
-            public void saveData(byte nodeId, string key, string value) { lock (Data) Data[nodeId + "/" + key] = value; }
-            public string getData(byte nodeId, string key)
+            public override string getData(byte nodeId, string key)
             {
                 Asked.Set();
                 Gate.Wait();
-                lock (Data) return Data.TryGetValue(nodeId + "/" + key, out string v) ? v : null;
+                return base.getData(nodeId, key);
             }
         }
 
