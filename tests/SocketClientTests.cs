@@ -186,6 +186,7 @@ public class SocketClientTests
             Msg("startedRecoveryMode", new { started = "true" }),
             Msg("roomUpdate", new { roomId = G1, isOccupied = true, occupancyTimerStartTime = (string)null, occupancyTimeout = "00:15:00", occupancyStartTime = (string)null }),
             Msg("unknownKind", new { deviceId = G1 }),
+            Msg("manufacturerInfo", new { manufacturerInfo = new JObject(new JProperty("$type", "System.Version, mscorlib")) }),
             "{\"commandData\":null}");
         Assert.Empty(seen);
     }

@@ -2,6 +2,7 @@ using System;
 using WebSocket4Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using System.Collections.Generic;
 using SELNERIO.Common;
 using SELNERIO.HA.DeviceController.Common;
@@ -55,6 +56,20 @@ namespace InControl.SocketClient
         public event IrrigationDataReceivedEventHandler onIrrigationDataReceived;
         
         public List<TopologyMapItem> topology { get; set; }
+
+        /// <summary>
+        /// Lets a message name only the types the server sends: the value dictionary and the common library's classes.
+        /// </summary>
+        class MessageTypeBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = base.BindToType(assemblyName, typeName);
+                if (type != typeof(Dictionary<String, Object>) && type.Assembly != typeof(HaCommand).Assembly)
+                    throw new JsonSerializationException("Type not allowed in a message: " + type);
+                return type;
+            }
+        }
 
         public SocketClient(string server, int port, string password)
         {
@@ -115,7 +130,7 @@ namespace InControl.SocketClient
             try
             {
                 String data = e.Message;
-                HaCommand incomingCommand = JsonConvert.DeserializeObject<HaCommand>(data, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.All });
+                HaCommand incomingCommand = JsonConvert.DeserializeObject<HaCommand>(data, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.All, SerializationBinder = new MessageTypeBinder() });
                 if (incomingCommand.commandType == null)
                     return;
                 switch (incomingCommand.commandType.ToLowerInvariant())
@@ -232,9 +247,9 @@ namespace InControl.SocketClient
                                 onNodeHealed(nodeId, success);
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            Logger.writeLog("SocketClient: node healed not handled", ex);
                         }
                         break;
                     case "statusmessage":
@@ -256,9 +271,9 @@ namespace InControl.SocketClient
                                     onStatusUpdate(deviceId != null ? (Guid?)deviceid : null, message, percent, showPercent, showMessage);
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                Logger.writeLog("SocketClient: status message not handled", ex);
                             }
                         }
                         break;
@@ -278,9 +293,9 @@ namespace InControl.SocketClient
                                 if (onRoomOccupancyChange != null)
                                     onRoomOccupancyChange(roomGuid, isOccupied, occupanyTimerStartTime, timeout, occupancyStartTime);
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                Logger.writeLog("SocketClient: room update not handled", ex);
                             }
                         }
                         break;
@@ -292,8 +307,9 @@ namespace InControl.SocketClient
                                 if (onSceneTriggerLogReceived != null)
                                     onSceneTriggerLogReceived(logs);
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                Logger.writeLog("SocketClient: scene trigger logs not handled", ex);
                             }
                         }
                         break;
@@ -314,17 +330,17 @@ namespace InControl.SocketClient
                                     onIrrigationDataReceived(deviceId, irrigationData);
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                Logger.writeLog("SocketClient: irrigation data not handled", ex);
                             }
                         }
                         break;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Logger.writeLog("SocketClient: message not handled", ex);
             }
         }
 
