@@ -3,7 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using LanraVo;
 using Xunit;
 
@@ -51,6 +54,20 @@ public class LanraVoTests
                 text.Append(Encoding.UTF8.GetString(buffer, 0, gateway.GetStream().Read(buffer, 0, buffer.Length)));
             Assert.Equal("sendir,2:1,0,38000,2,343,171,21,64AB\rsendir,2:3,1,40000,1,100,200\r", text.ToString());
         }
+        // The gateway dropped the connection: a later command connects again and arrives.
+        for (int i = 0; i < 5 && !listener.Pending(); i++)
+        {
+            try { gc100.SendCommand(38000, 1, 1, "1,2"); } catch (SocketException) { }
+            Thread.Sleep(100);
+        }
+        Assert.True(listener.Pending(), "no reconnect");
+        using (TcpClient gateway = listener.AcceptTcpClient())
+        {
+            gateway.ReceiveTimeout = 5000;
+            var buffer = new byte[256];
+            string line = Encoding.UTF8.GetString(buffer, 0, gateway.GetStream().Read(buffer, 0, buffer.Length));
+            Assert.Matches(@"^sendir,2:1,\d+,38000,1,1,2\r$", line);
+        }
         listener.Stop();
 
         var unreachable = (IRTransmitter)new GC100();
@@ -71,8 +88,61 @@ public class LanraVoTests
             var gcirl = (IRReceiver)PluginManager.CreateInstance(PluginManager.LoadPlugins(Path.GetDirectoryName(typeof(PluginManager).Assembly.Location), "IRReceiver")[0]);
             Assert.True(gcirl.Initialize(n));
             Assert.Equal(new[] { "38000", "343,171,21,21,21,64,21,21,21,21,21,64,21,21,21,64,21,1000" }, gcirl.LearnCommand());
+            // A stray byte before the header is dropped.
+            File.WriteAllText(port, "\nGC-IRL,40000,100,200\r");
+            var learn = Task.Run(() => gcirl.LearnCommand());
+            Assert.True(learn.Wait(10000), "no end");
+            Assert.Equal(new[] { "40000", "100,200" }, learn.Result);
         }
         finally { File.Delete(port); }
+    }
+
+    [DllImport("libc")] static extern int posix_openpt(int flags);
+    [DllImport("libc")] static extern int grantpt(int fd);
+    [DllImport("libc")] static extern int unlockpt(int fd);
+    [DllImport("libc")] static extern IntPtr ptsname(int fd);
+    [DllImport("libc")] static extern int symlink(string target, string path);
+    [DllImport("libc")] static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+    [DllImport("libc")] static extern int close(int fd);
+
+    static string Stty(string tty, string settings)
+    {
+        using (var stty = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("stty", "-F " + tty + " " + settings) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string output = stty.StandardOutput.ReadToEnd().Trim();
+            stty.WaitForExit();
+            return output;
+        }
+    }
+
+    // L3 on a serial line (a pty) left at 4800 baud: the GC-IRL's 9600 baud is set before the capture is read.
+    [Fact]
+    public void GCIRLSetsThePortTo9600Baud()
+    {
+        int master = posix_openpt(0x102); // O_RDWR | O_NOCTTY
+        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        string slave = Marshal.PtrToStringAnsi(ptsname(master));
+        Stty(slave, "4800 raw -echo");
+        int n = 50000 + new Random().Next(10000);
+        string port = Path.Combine(Environment.CurrentDirectory, "COM" + n);
+        Assert.Equal(0, symlink(slave, port));
+        try
+        {
+            var gcirl = (IRReceiver)new GCIRL();
+            gcirl.Initialize(n);
+            var learn = Task.Run(() => gcirl.LearnCommand());
+            Thread.Sleep(1000);
+            byte[] capture = Encoding.ASCII.GetBytes("GC-IRL,38000,343,171\r");
+            write(master, capture, (IntPtr)capture.Length);
+            Assert.True(learn.Wait(10000), "no capture");
+            Assert.Equal(new[] { "38000", "343,171" }, learn.Result);
+            Assert.Equal("9600", Stty(slave, "speed"));
+        }
+        finally
+        {
+            File.Delete(port);
+            close(master);
+        }
     }
 
     // L4: the lighting add-on through its contract.

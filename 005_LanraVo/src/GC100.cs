@@ -64,6 +64,10 @@ namespace LanraVo
                 // callers must treat any non-empty return as an error.
                 try
                 {
+                    // A socket that was connected once can't connect again: a new one takes its place.
+                    this.Client.Close();
+                    this.Client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    this.Active = false;
                     this.Connect(ip_address, port_num);
                 }
                 catch (Exception ex)

@@ -107,6 +107,12 @@ namespace LanraVo
              ref DCB lpDCB        // device-control block
            );
 
+        [DllImport("kernel32.dll", EntryPoint = "SetCommState")]
+        private static extern bool SetCommState(
+             int hFile,                                  // handle to communications device
+             ref DCB lpDCB        // device-control block
+           );
+
         [DllImport("kernel32.dll", EntryPoint = "BuildCommDCB")]
         private static extern bool BuildCommDCB(
              string lpDef,                          // device-control string
@@ -185,9 +191,8 @@ namespace LanraVo
                 myDCB.Parity = 0;
                 myDCB.ByteSize = 8;
                 myDCB.StopBits = 0;
-                // The DCB is filled in here, but SetCommState is never called on it. The baud,
-                // parity and stop settings built above therefore do not reach the port.
                 BuildCommDCB("COM" + port_num + ":baud=9600" + " data=8" + " stop = 0", ref myDCB);
+                SetCommState(hComm, ref myDCB);
             }
         }
 
@@ -218,9 +223,8 @@ namespace LanraVo
         {
             if (hComm != INVALID_HANDLE_VALUE)
             {
-                // The handle value is kept after closing, so calling this again would close it a
-                // second time.
                 CloseHandle(hComm);
+                hComm = INVALID_HANDLE_VALUE;
             }
         }
 
@@ -236,7 +240,8 @@ namespace LanraVo
             {
                 OVERLAPPED ovStruct = new OVERLAPPED();
                 int BytesRead = 0;
-                ReadFile(hComm, rtnBytes, NumBytes, ref BytesRead, ref ovStruct);
+                if (!ReadFile(hComm, rtnBytes, NumBytes, ref BytesRead, ref ovStruct))
+                    throw new System.ApplicationException("Comm Port Read Failed");
                 // Only the bytes actually read are returned. A read that times out gives back an
                 // empty array.
                 byte[] rtnBytes2 = new byte[BytesRead];
@@ -288,12 +293,17 @@ namespace LanraVo
                 // get the command bits
                 ret = "";
                 // Keeps reading in chunks of up to 512 bytes until the text starts with "GC-IRL"
-                // and holds a carriage return. There is no retry limit, so if that header never
-                // arrives, this loop never ends.
+                // and holds a carriage return; bytes before that header are dropped. After 30
+                // seconds without a command it gives up.
+                DateTime giveUp = DateTime.Now.AddSeconds(30);
                 while (!(ret.StartsWith("GC-IRL") && ret.Contains("\r")))
                 {
+                    if (DateTime.Now > giveUp)
+                        throw new TimeoutException("No IR command came from the GC-IRL");
                     bytesReceived = Read(512);
                     ret += Encoding.Default.GetString(bytesReceived);
+                    if (ret.Contains("GC-IRL"))
+                        ret = ret.Substring(ret.IndexOf("GC-IRL"));
                 }
 
                 // close the com port
@@ -357,6 +367,7 @@ namespace LanraVo
             }  // end of try
             catch (Exception ex)
             {
+                Close();
                 // On any failure, the array returned has a single element, the exception message,
                 // instead of two. Callers can tell the cases apart by the array length.
                 MessageBox.Show("Can't connect to the GC-IRL on COM" + port_num + ".\r\nPlease check the connection and try again.");

@@ -1,6 +1,7 @@
 /* Stands in for the Win32 serial-port calls of kernel32.dll that GCIRL (005_LanraVo/src/GCIRL.cs)
  * calls. Handles are POSIX file descriptors; CreateFile opens the port name ("COM<n>") as a path,
  * so a file or a pty of that name in the working folder plays the port. */
+#include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
 #include <stdlib.h>
@@ -19,6 +20,8 @@ typedef struct { int DCBlength, BaudRate; unsigned flags; unsigned short wReserv
                  unsigned char ByteSize, Parity, StopBits; } DCB; /* leading members, as GCIRL lays them out */
 
 static COMMTIMEOUTS timeouts[MAX_HANDLES];
+static const struct { speed_t code; int baud; } rates[] = { { B1200, 1200 }, { B2400, 2400 },
+    { B4800, 4800 }, { B9600, 9600 }, { B19200, 19200 }, { B38400, 38400 }, { B57600, 57600 }, { B115200, 115200 } };
 
 static int valid(int h) { return h >= 0 && h < MAX_HANDLES; }
 
@@ -43,10 +46,12 @@ int ReadFile(int h, unsigned char *buffer, int count, int *read_count, void *ove
     int wait = t->ReadTotalTimeoutConstant + t->ReadTotalTimeoutMultiplier * count;
     if (wait == 0 && t->ReadIntervalTimeout == 0) wait = -1;
     struct pollfd p = { h, POLLIN, 0 };
-    int ready = poll(&p, 1, wait);
+    int ready;
+    while ((ready = poll(&p, 1, wait)) < 0 && errno == EINTR) ; /* a signal to the runtime is no error */
     if (ready < 0) return 0;
     if (ready == 0) return 1;
-    ssize_t n = read(h, buffer, (size_t)count);
+    ssize_t n;
+    while ((n = read(h, buffer, (size_t)count)) < 0 && errno == EINTR) ;
     if (n < 0) return 0;
     *read_count = (int)n;
     return 1;
@@ -92,13 +97,28 @@ int GetCommState(int h, DCB *dcb)
     dcb->DCBlength = 28;
     if (isatty(h) && tcgetattr(h, &tio) == 0)
     {
-        static const struct { speed_t code; int baud; } rates[] = { { B1200, 1200 }, { B2400, 2400 },
-            { B4800, 4800 }, { B9600, 9600 }, { B19200, 19200 }, { B38400, 38400 }, { B57600, 57600 }, { B115200, 115200 } };
         for (unsigned i = 0; i < sizeof rates / sizeof rates[0]; i++)
             if (cfgetispeed(&tio) == rates[i].code) dcb->BaudRate = rates[i].baud;
         dcb->ByteSize = 8;
     }
     return 1;
+}
+
+/* Sets a tty raw at the DCB's baud rate and data bits, parity (0 none, 1 odd, 2 even) and stop bits
+ * (0 one, 2 two); a plain file has no line settings to set. */
+int SetCommState(int h, const DCB *dcb)
+{
+    struct termios tio;
+    if (!isatty(h)) return 1;
+    if (tcgetattr(h, &tio) != 0) return 0;
+    cfmakeraw(&tio);
+    tio.c_cflag &= ~(CSIZE | PARENB | PARODD | CSTOPB);
+    tio.c_cflag |= (dcb->ByteSize == 7 ? CS7 : CS8) | (dcb->Parity ? PARENB : 0) | (dcb->Parity == 1 ? PARODD : 0)
+        | (dcb->StopBits == 2 ? CSTOPB : 0);
+    for (unsigned i = 0; i < sizeof rates / sizeof rates[0]; i++)
+        if (dcb->BaudRate == rates[i].baud)
+            return cfsetispeed(&tio, rates[i].code) == 0 && cfsetospeed(&tio, rates[i].code) == 0 && tcsetattr(h, TCSANOW, &tio) == 0;
+    return 0;
 }
 
 /* Reads "baud=" and "data=" from a device-control string such as "COM1:baud=9600 data=8". */
