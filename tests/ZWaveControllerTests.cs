@@ -101,6 +101,12 @@ namespace Tests
 
             controller.disconnect();
             Assert.False(controller.isConnected);
+
+            controller.connect(false, null);                      // the same stick again
+            var changed = new List<byte>();
+            controller.onDeviceLevelChanged += n => changed.Add(n.nodeId);
+            Stick.Receive(3, 0x80, 0x03, 0x5A);
+            Assert.Equal(new byte[] { 3 }, changed);
         }
 
         [Fact]

@@ -30,8 +30,8 @@ namespace Tests
             controller.sendColorColorSwitchSet(5, null, 10, 20, 0, 0, QueuePriority.DefaultCommand);
             controller.sendColorColorSwitchSet(5, null, 10, 0, 0, 0, QueuePriority.DefaultCommand);
 
-            Assert.Equal(new[] { "node 5: 26 01 63", "node 5: 33 05 08 01 0A 02 14 03 1E 04 28",
-                "node 5: 33 05 0A 00 00 01 00 02 14 03 00 04 00", "node 5: 33 05 0A 00 00 01 0A 02 00 03 00 04 00" }, SentFrames());
+            Assert.Equal(new[] { "node 5: 26 01 63", "node 5: 33 05 04 01 0A 02 14 03 1E 04 28",
+                "node 5: 33 05 05 00 00 01 00 02 14 03 00 04 00", "node 5: 33 05 05 00 00 01 0A 02 00 03 00 04 00" }, SentFrames());
         }
 
         [Fact]

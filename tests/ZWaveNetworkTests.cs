@@ -110,10 +110,12 @@ namespace Tests
             Assert.Equal(new byte[] { 0x62, 0x85, 0x86 }, store.Bytes(4, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString()));
 
             // After a restart the node's classes are unknown: the first send loads the saved ones.
+            store.saveData(4, "supportedClasses", Encoding.GetEncoding(1252).GetString(asked.SupportedCommandClasses));
             controller.disconnect();
             ConnectWithStore("controller 1", "node 4 listening basic=04 generic=40 specific=03 type=Entry Control");
             controller.setLevel(4, 0xFF, QueuePriority.DefaultCommand);
-            Assert.Equal(new byte[] { 0x62, 0x85, 0x86 }, Device(4).SupportedCommandClasses);
+            Assert.Equal(new byte[] { 0x5E, 0x72, 0x86, 0x98 }, Device(4).SupportedCommandClasses);
+            Assert.True(ControllerManager.Instance.DocumentModel.Controller.CommandClassesStore.IsSupported(4, 0x62));
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace Tests
         [Fact]
         public void ThermostatReportsSetItsSetpointsModesAndStates()
         {
-            Listen("controller 1", Thermostat);
+            Listen("controller 1", Thermostat, "node 7 listening generic=08 specific=06 classes=31,43 type=Thermostat General V2");
             var node = (ThermostatZNode)Node(4);
 
             Stick.Receive(4, 0x43, 0x05, 0x04, 0x40);            // cooling 1 and bit 14 (away cooling, which has no case)
@@ -158,6 +158,18 @@ namespace Tests
             Assert.Equal(ThermostatZNodeFanMode.OnLow, node.fanMode);
             Assert.Equal(TheremostatZNodeFanState.RunningHigh, node.fanState);
             Assert.Equal(ThermostatZNodeSystemMode.Heat, node.operatingMode);
+
+            Stick.Receive(7, 0x43, 0x05, 0x02);                  // heating 1, from a node not made a thermostat at connect
+            Assert.Equal(new[] { ThermostatZNodeSetPointTypes.Heating1 }, Assert.IsType<ThermostatZNode>(Node(7)).setpoints.Keys.ToArray());
+
+            Stick.Receive(4, 0x31, 0x05, 0x01, 0x2A, 0xFF, 0xD3);   // temperature -4.5 °F
+            System.Threading.Tasks.Task<double> read;
+            lock (node.ccReports)                                  // as addCCReport holds it while it writes
+            {
+                read = System.Threading.Tasks.Task.Run(() => node.currentTemperatureF);
+                Assert.False(read.Wait(200));
+            }
+            Assert.Equal(-4.5, read.Result);
         }
 
         [Fact]

@@ -324,13 +324,16 @@ namespace InControlZWaveController
             // Only HIGH priority polls create a wait handle, so polls at any other priority return
             // null without waiting. A HIGH poll blocks for up to 10 seconds, until a BASIC_REPORT
             // sets the handle.
-            if (eweh != null && eweh.WaitOne(10000))
+            using (eweh)
             {
-                ZNode nd = getNode(dev.Id);
-
-                if (nd != null)
+                if (eweh != null && eweh.WaitOne(10000))
                 {
-                    return snode.level;
+                    ZNode nd = getNode(dev.Id);
+
+                    if (nd != null)
+                    {
+                        return snode.level;
+                    }
                 }
             }
 

@@ -678,6 +678,8 @@ namespace InControlZWaveController
                         Zensys.PCController.Controllers.ControllerManager.Instance.Actions.ControllerFormActions.ControllerHAL.FirmwareMetaDataErrorReceived -= ControllerHAL_FirmwareMetaDataErrorReceived;
                         Zensys.PCController.Controllers.ControllerManager.Instance.Actions.ControllerFormActions.ControllerHAL.FirmwareMetaDataUpdateProgressChanged -= ControllerHAL_FirmwareMetaDataUpdateProgressChanged;
                         Zensys.PCController.Controllers.ControllerManager.Instance.Actions.ControllerFormActions.ControllerHAL.FirmwareMetaDataUpdateCompleted -= ControllerHAL_FirmwareMetaDataUpdateCompleted;
+                        CommandClassHAL.onCommandAborted -= this.CommandClassHAL_onCommandAborted;
+                        CustomLoader.Instance.OnProcessApplicationCommandHandler -= Instance_OnProcessApplicationCommandHandler;
                     }
                     catch
                     {
@@ -774,9 +776,8 @@ namespace InControlZWaveController
                 NodesHAL.AddQueueCommandCallback = ControllerManager.AddQueueCommand;
                 NodesHAL.ExecuteQueueCommandCallback = ControllerManager.ExecuteQueueCommand;
 
-                // Handlers are attached on every connect. Only NodeStatusChanged and the three
-                // firmware handlers are detached in disconnect, so the others can accumulate
-                // across reconnects.
+                // Handlers are attached on every connect and detached in disconnect, except
+                // communicationFailed, which goes with the controller that disconnect disposes.
                 ControllerManager.DocumentModel.Controller.communicationFailed += Controller_communicationFailed;
 
                 Zensys.PCController.Controllers.ControllerManager.Instance.Actions.ControllerFormActions.ControllerHAL.FirmwareMetaDataErrorReceived += ControllerHAL_FirmwareMetaDataErrorReceived;

@@ -41,15 +41,15 @@ namespace InControlZWaveController
                 {
                     inBuffer.AddRange(args.CommandBuffer);
                 }
-                // Any exception from parsing or from the handler below is caught and dropped, so a
+                // Any exception from parsing or from the handler below is caught and logged, so a
                 // bad frame never reaches the Z-Wave library's event loop.
                 ControllerManager.XmlDataManager.ParseApplicationObject(inBuffer.ToArray(), out outObject);
 
                 processApplicationCommand(args.SourceNodeId, outObject, args);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Parse errors are swallowed
+                Logger.writeLog("Error processing application command", ex);
             }
         }
 
@@ -208,10 +208,10 @@ namespace InControlZWaveController
                 rgbValues[7] = (byte)blue;
             }
 
-            // The payload is prefixed with its own length in bytes: 10 for the component-0 layout,
-            // 8 for the default one.
+            // The payload is prefixed with its number of (component id, value) pairs: 5 for the
+            // component-0 layout, 4 for the default one.
             List<Byte> data = new List<Byte>();
-            data.Add((byte)rgbValues.Length);
+            data.Add((byte)(rgbValues.Length / 2));
             data.AddRange(rgbValues);
             byte[] cmdRaw = xmlDataManager.FillCommand(commandClassName, commandName, data.ToArray());
 

@@ -415,7 +415,7 @@ namespace InControlZWaveController
                         if (supportedZnode == null)
                         {
                             supportedZnode = new ThermostatZNode(setPointZNode.deviceInfo);
-                            setPointZNode = supportedZnode;
+                            devices[devices.IndexOf(setPointZNode)] = supportedZnode;
                         }
 
                         //Just do only the very first one as we are parsing only that one for this command...
@@ -488,7 +488,10 @@ namespace InControlZWaveController
                             }
                             dataAccessor.saveData(supportedZnode.nodeId, "setpoints", current.ToString());
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            Logger.writeLog("Error saving supported setpoints", ex);
+                        }
                         break;
                     case "THERMOSTAT_SETPOINT_REPORT":
                         ZNode t_ZNode = getNode(sourceNodeId);
@@ -1237,6 +1240,7 @@ namespace InControlZWaveController
                         }
                         catch (Exception ex)
                         {
+                            Logger.writeLog("Error processing WAKE_UP_NOTIFICATION", ex);
                         }
 
                         requestSensorMultiLevel(sourceNodeId, null, QueuePriority.IMMEDIATE);

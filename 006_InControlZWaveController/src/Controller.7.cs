@@ -297,16 +297,20 @@ namespace InControlZWaveController
         {
             try
             {
-                // Only the secure class list is read, not the "supportedClasses" key that
-                // saveDeviceSupportedClasses writes. A missing entry returns false, so the caller
-                // asks the node instead.
+                // A saved secure class list goes to the secure store; the class list itself is read
+                // from the "supportedClasses" key that saveDeviceSupportedClasses writes. A missing
+                // class list returns false, so the caller asks the node instead.
                 string data = dataAccessor.getData(device.Id, DeviceMetaDataKeys.SecurelySupportedCommandClasses.ToString());
+                if (data != null)
+                {
+                    storeSecureCommandClasses(device.Id, System.Text.Encoding.GetEncoding(1252).GetBytes(data));
+                }
+                data = dataAccessor.getData(device.Id, "supportedClasses");
                 if (data == null)
                 {
                     return false;
                 }
                 byte[] classBytes = System.Text.Encoding.GetEncoding(1252).GetBytes(data);
-                storeSecureCommandClasses(device.Id, classBytes);
                 if (classBytes != null)
                 {
                     device.SupportedCommandClasses = classBytes;
@@ -433,12 +437,16 @@ namespace InControlZWaveController
 
 
             // The worker that runs the command sets waitHandle only after sendCommandActual
-            // returns. A send that runs past 30 seconds is reported as failed here, even if it
-            // later succeeds and sets cmd.success. The handle is never disposed, so each call
-            // leaves one event handle for the finalizer.
+            // returns or throws. A send that runs past 30 seconds is reported as failed here, even
+            // if it later succeeds and sets cmd.success. A handle that was set is disposed; one
+            // that timed out is left to the worker, which may still set it.
             if (!waitHandle.WaitOne(new TimeSpan(0,0,30))) // give it 30 seconds until unblocking
             {
                 cmd.success = false;
+            }
+            else
+            {
+                waitHandle.Dispose();
             }
 
             return cmd.success;
@@ -533,7 +541,14 @@ namespace InControlZWaveController
             Console.WriteLine("SendCommandActual started");
             stopwatch.Start();
 
-            cmd.success = sendCommandActual(cmd.device, cmd.commandData, cmd.commandQueueItem, cmd.priority);
+            try
+            {
+                cmd.success = sendCommandActual(cmd.device, cmd.commandData, cmd.commandQueueItem, cmd.priority);
+            }
+            catch (Exception ex)
+            {
+                Logger.writeLog("Error sending command", ex);
+            }
 
             stopwatch.Stop();
             Console.WriteLine("SendCommandActual done in " + stopwatch.ElapsedMilliseconds + " ms");
@@ -948,8 +963,9 @@ namespace InControlZWaveController
                         // Gives the new node time to settle after configuration before returning.
                         Thread.Sleep(3000);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.writeLog("Error completing the inclusion of node " + newNode.Id, ex);
                     }
 
                 }

@@ -23,7 +23,7 @@ namespace InControlZWaveController
         /// <delegate name="NodeDelayedEventHandler">
         /// A Node's ping has timed out.
         /// <param name="nodeId">The ID of the node that delayed</param>        
-        /// <param name="durationDelayed">The duration that the Node delayed in seconds</param>
+        /// <param name="delayMs">The duration that the Node delayed in milliseconds</param>
         /// </delegate>
         public event NodeDelayedEventHandler onNodeDelayed { add { ae += value; } remove { ae -= value; } }
         private NodeDelayedEventHandler ae;

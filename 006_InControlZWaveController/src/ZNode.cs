@@ -101,7 +101,7 @@ namespace InControlZWaveController
         }
 
         /// <summary>
-        /// The thermostat temperature lookup reads this dictionary without taking the lock.
+        /// The thermostat temperature lookup reads this dictionary through getCCReport, under the lock.
         /// </summary>
         public Dictionary<string, CommandClassReport> ccReports { get; set; }
 
@@ -482,9 +482,9 @@ namespace InControlZWaveController
         {
             string _key = SensorMultiLevelReport.getKey("SENSOR_MULTILEVEL_REPORT", "Temperature (version 1)");
 
-            if (this.ccReports.ContainsKey(_key))
+            if (this.getCCReport(_key) != null)
             {
-                SensorMultiLevelReport sensorMultiLevelReport = this.ccReports[_key] as SensorMultiLevelReport;
+                SensorMultiLevelReport sensorMultiLevelReport = this.getCCReport(_key) as SensorMultiLevelReport;
                 if (sensorMultiLevelReport != null)
                 {
                     return sensorMultiLevelReport;

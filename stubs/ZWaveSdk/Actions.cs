@@ -113,8 +113,8 @@ namespace IHAZensys.ZWave.CommandClasses
     using Zensys.ZWave.ZWaveHAL.Actions;
 
     /// <summary>
-    /// Holds the action objects of the opened stick; each stick that is opened gets new ones, so
-    /// handlers attached for an earlier stick hear nothing of it.
+    /// Holds the action objects, one set for the whole process (Instance is static), so handlers
+    /// attached for an earlier stick still hear the next one until they are detached.
     /// </summary>
     public static class CustomLoader
     {

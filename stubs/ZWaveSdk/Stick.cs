@@ -69,7 +69,6 @@ namespace ZWaveStick
                 Device device = new Device(File.ReadAllLines(path));
                 lock (sent) sent.Clear();
                 lock (log) log.Clear();
-                CustomLoader.Load();
                 Current = device;
                 return device;
             }
