@@ -482,13 +482,10 @@ namespace InControlZWaveController
         {
             string _key = SensorMultiLevelReport.getKey("SENSOR_MULTILEVEL_REPORT", "Temperature (version 1)");
 
-            if (this.getCCReport(_key) != null)
+            SensorMultiLevelReport sensorMultiLevelReport = this.getCCReport(_key) as SensorMultiLevelReport;
+            if (sensorMultiLevelReport != null)
             {
-                SensorMultiLevelReport sensorMultiLevelReport = this.getCCReport(_key) as SensorMultiLevelReport;
-                if (sensorMultiLevelReport != null)
-                {
-                    return sensorMultiLevelReport;
-                }
+                return sensorMultiLevelReport;
             }
 
             return null;
