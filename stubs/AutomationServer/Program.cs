@@ -1,4 +1,4 @@
-// Stands in for the home-automation server that the socket client (folder 004) connects to: it accepts a client at
+// Stands in for the home-automation server that the socket client connects to: it accepts a client at
 // ws://127.0.0.1:<port>/websocket, sends it each message of a file (one JSON message a line) and prints each
 // message that the client sends.
 using System;

@@ -1,5 +1,5 @@
 // Stands in for the SDK's device model (Zensys.ZWave.Devices): a node's information, the controller
-// interface that folder 006 drives, and the store of the command classes each node supports.
+// interface that the Z-Wave controller drives, and the store of the command classes each node supports.
 using System;
 using System.Collections.Generic;
 using Zensys.ZWave.Enums;

@@ -1,4 +1,4 @@
-/* Stands in for the Win32 serial-port calls of kernel32.dll that GCIRL (005_LanraVo/src/GCIRL.cs)
+/* Stands in for the Win32 serial-port calls of kernel32.dll that GCIRL (LanraVo/GCIRL.cs)
  * calls. Handles are POSIX file descriptors; CreateFile opens the port name ("COM<n>") as a path,
  * so a file or a pty of that name in the working folder plays the port. */
 #include <errno.h>

@@ -1,6 +1,6 @@
 // Stand-in for the vendor SDK's command-class data model (namespace Zensys.ZWave.Application):
 // definitions of command classes, commands and their parameters, and the decoded values that
-// XmlDataManager produces. Written from the callers in folder 006 only.
+// XmlDataManager produces. Written from the callers in the Z-Wave controller only.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -1,5 +1,5 @@
 // Stand-in for the vendor SDK's command-class definition data, read by XmlDataManager: the
-// command classes and commands that folder 006 builds or handles, with their key bytes, versions
+// command classes and commands that the Z-Wave controller builds or handles, with their key bytes, versions
 // and parameters (public Z-Wave facts).
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 // Stand-in for the vendor SDK's generated command-class constants
-// (Zensys.ZWave.ZWaveXml.Generated): the classes and commands folder 006 names, with their key
+// (Zensys.ZWave.ZWaveXml.Generated): the classes and commands the Z-Wave controller names, with their key
 // bytes (ID) and table names (Name), the same as in CommandClassTable.cs.
 namespace Zensys.ZWave.ZWaveXml.Generated
 {

@@ -1,5 +1,5 @@
 // Stand-in for the vendor SDK's command-class codec (Zensys.ZWave.XmlDataManager), written from
-// folder 006's callers: it looks up command classes and commands by name or key byte, encodes
+// the Z-Wave controller's callers: it looks up command classes and commands by name or key byte, encodes
 // parameters and commands into frames, and decodes frames into named parameter values, all from
 // the table in CommandClassTable.cs.
 using System;
