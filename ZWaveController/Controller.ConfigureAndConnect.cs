@@ -186,19 +186,15 @@ namespace InControlZWaveController
                             sendAssociation(node.nodeId, controller.Id, 3, null);
                             break;
                         case 0x1001:
-                            // Only the three entries added after Clear are sent. The initial
-                            // (1,1,1) entry is dropped before use.
-                            var setParamCore = new List<i<byte, int, int>>
-                            {
-                                new i<byte, int, int>(1, 1, 1)
-                            };
-                            var setparams = setParamCore.ToList();
+                            // The first entry only gives the list its element type; Clear drops it,
+                            // so only the three entries added after it are sent.
+                            var setparams = new[] { new { paramNumber = (byte)1, size = 1, value = 1 } }.ToList();
                             setparams.Clear();
                             // Each entry is (parameter number, size in bytes, value). A 100 ms gap
                             // follows every write.
-                            setparams.Add(new i<byte, int, int>(30, 1, 0));
-                            setparams.Add(new i<byte, int, int>(32, 1, 1));
-                            setparams.Add(new i<byte, int, int>(33, 1, 0));
+                            setparams.Add(new { paramNumber = (byte)30, size = 1, value = 0 });
+                            setparams.Add(new { paramNumber = (byte)32, size = 1, value = 1 });
+                            setparams.Add(new { paramNumber = (byte)33, size = 1, value = 0 });
                             foreach (var setparam in setparams)
                             {
                                 this.setConfigurationValue(node.nodeId, setparam.paramNumber, setparam.size, setparam.value);
@@ -809,9 +805,9 @@ namespace InControlZWaveController
                     // The controller command's done status is reported to the inclusion callback
                     // as STARTED, with the source node id. Other statuses are ignored.
                     case NodeStatuses.NODE_INCLUDE_STATIC_UPDATE_CONTROLLER_DONE:
-                        if (ap != null)
+                        if (onDeviceIncludeStatusChange != null)
                         {
-                            ap.Invoke(args.SourceNodeId, InclusionStatus.STARTED);
+                            onDeviceIncludeStatusChange.Invoke(args.SourceNodeId, InclusionStatus.STARTED);
                         }
 
                         break;
@@ -823,18 +819,18 @@ namespace InControlZWaveController
         #region Handler for 0x02->0xEF->FIRMWARE_META_DATA_RD_END_NOTIFY (Condition 4)
         private void ControllerHAL_FirmwareMetaDataUpdateCompleted(object sender, FirmwareMDUpdateCompletedEventArgs e)
         {
-            if (ao != null)
+            if (onFirmwareStatusChange != null)
             {
                 // A status of 1 is treated as an error and reported at 0 %. Any other status is
                 // reported as complete at 100 %.
                 if (e.Status == 1)
                 {
                     Logger.writeLog("Error updating firmware: " + e.Message);
-                    ao.Invoke(firmwareUpdatingNodeId, FirmwareStatus.ERROR, 0.0, e.Message);
+                    onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.ERROR, 0.0, e.Message);
                 }
                 else
                 {
-                    ao.Invoke(firmwareUpdatingNodeId, FirmwareStatus.COMPLETE, 100.0, e.Message);
+                    onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.COMPLETE, 100.0, e.Message);
                 }
             }
 
@@ -847,11 +843,11 @@ namespace InControlZWaveController
         #region Handler for 0x02->0xEF->FIRMWARE_META_DATA_RD_DATA (Condition 3)
         private void ControllerHAL_FirmwareMetaDataUpdateProgressChanged(object sender, FirmwareMDUpdateProgressChangedEventArgs e)
         {
-            if (ao != null)
+            if (onFirmwareStatusChange != null)
             {
                 // Progress is given as a percentage, so Current 50 of Maximum 200 gives 25.0. A
                 // Maximum of 0 yields NaN or infinity rather than an exception.
-                ao.Invoke(firmwareUpdatingNodeId, FirmwareStatus.IN_PROGRESS, (((double)e.Current / (double)e.Maximum) * (double)100), "");
+                onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.IN_PROGRESS, (((double)e.Current / (double)e.Maximum) * (double)100), "");
             }
         }
         #endregion
@@ -859,9 +855,9 @@ namespace InControlZWaveController
         #region Handler for 0x02->0xEF->FIRMWARE_META_DATA_RD_RPRT (Condition 2)
         private void ControllerHAL_FirmwareMetaDataErrorReceived(object sender, FirmwareMetaDataErrorReceivedEventArgs e)
         {
-            if (ao != null)
+            if (onFirmwareStatusChange != null)
             {
-                ao.Invoke(firmwareUpdatingNodeId, FirmwareStatus.ERROR, 0.0, e.Message);
+                onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.ERROR, 0.0, e.Message);
             }
         }
         #endregion
@@ -872,28 +868,11 @@ namespace InControlZWaveController
         /// </summary>
         private void CommandClassHAL_onCommandAborted(byte nodeId)
         {
-            if (al != null)
+            if (onDeviceError != null)
             {
                 ZNode node = getNode(nodeId);
-                al.Invoke(node, "Command was aborted");
+                onDeviceError.Invoke(node, "Command was aborted");
             }
-        }
-
-        /// <summary>
-        /// A configuration write for autoConfigureDevice: parameter number, size in bytes, value.
-        /// </summary>
-        private class i<T1, T2, T3>
-        {
-            public i(T1 paramNumber, T2 size, T3 value)
-            {
-                this.paramNumber = paramNumber;
-                this.size = size;
-                this.value = value;
-            }
-
-            public T1 paramNumber { get; }
-            public T2 size { get; }
-            public T3 value { get; }
         }
     }
 }

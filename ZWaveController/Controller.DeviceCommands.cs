@@ -415,9 +415,9 @@ namespace InControlZWaveController
                         Logger.writeLog(string.Format("Node {0} appears to be offline. Setting level to 0", nodeId));
                         node.level = 0;
 
-                        if (ai != null)
+                        if (onDeviceLevelChanged != null)
                         {
-                            ai(node);
+                            onDeviceLevelChanged(node);
                         }
                     }
                 }
@@ -456,9 +456,9 @@ namespace InControlZWaveController
                         node.level = 0;
                         Logger.writeLog(string.Format("Node {0} appears to be offline. Setting level to 0", nodeId));
 
-                        if (ai != null)
+                        if (onDeviceLevelChanged != null)
                         {
-                            ai(node);
+                            onDeviceLevelChanged(node);
                         }
                     }
                 }

@@ -232,9 +232,9 @@ namespace InControlZWaveController
                 }
 
                 // The callback is raised only on this path, after the report holds the new value.
-                if (ai != null)
+                if (onDeviceLevelChanged != null)
                 {
-                    ai(snode);
+                    onDeviceLevelChanged(snode);
                 }
             }
 

@@ -693,13 +693,13 @@ namespace InControlZWaveController
             DateTime endTime = DateTime.Now;
             TimeSpan commandTime = endTime - startTime;
 
-            // Sends taking over 10 seconds are reported through ae with the time in milliseconds,
+            // Sends taking over 10 seconds are reported through onNodeDelayed with the time in milliseconds,
             // for example 12.5 s gives 12500.
             if (commandTime.TotalSeconds > 10)
             {
-                if (ae != null)
+                if (onNodeDelayed != null)
                 {
-                    ae(device.Id, commandTime.TotalMilliseconds, getCmdName(commandData));
+                    onNodeDelayed(device.Id, commandTime.TotalMilliseconds, getCmdName(commandData));
                 }
             }
 
@@ -1132,7 +1132,7 @@ namespace InControlZWaveController
                 ZNode node = getNode(nodeId);
                 node.consequtiveErrorCount++;
                 // After 10 consecutive failures the node may be marked offline with level 0, and
-                // the counter is reset. Every failure still goes to af.
+                // the counter is reset. Every failure still goes to nodeCommunicationFailed.
                 if (node.consequtiveErrorCount >= 10) // lets try at least 10.
                 {
                     if (shouldMarkNodeAsOfflineForFailedPolls(nodeId))
@@ -1142,9 +1142,9 @@ namespace InControlZWaveController
                         Logger.writeLog(string.Format("Too many failed polls, settings node {0} offline with level 0.", nodeId));
                         node.level = 0;
 
-                        if (ai != null)
+                        if (onDeviceLevelChanged != null)
                         {
-                            ai(node);
+                            onDeviceLevelChanged(node);
                         }
                     }
                 }
@@ -1152,9 +1152,9 @@ namespace InControlZWaveController
             catch
             {
             }
-            if (af != null)
+            if (nodeCommunicationFailed != null)
             {
-                af(nodeId, commandName);
+                nodeCommunicationFailed(nodeId, commandName);
             }
 
         }

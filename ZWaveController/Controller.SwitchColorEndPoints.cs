@@ -368,14 +368,14 @@ namespace InControlZWaveController
             node.addCCReport(report, keyName);
             // The report is stored on the node before listeners are told, so a handler reading the
             // node sees the new report.
-            if (an != null)             // If anyone is listening
-                an(node, report, keyName);  // raise event      
+            if (onDeviceCCReportChanged != null)             // If anyone is listening
+                onDeviceCCReportChanged(node, report, keyName);  // raise event      
         }
 
         private void raiseEvent(byte nodeId, DeviceEventTypes eventType, object eventValue)
         {
             // With no subscriber the event args are never built.
-            if (ah != null)             // If anyone is listening
+            if (onDeviceEvent != null)             // If anyone is listening
             {
                 DeviceEventArgs args = new DeviceEventArgs
                 {
@@ -383,7 +383,7 @@ namespace InControlZWaveController
                     eventType = eventType,
                     eventValue = eventValue
                 };
-                ah(args);  // raise event
+                onDeviceEvent(args);  // raise event
             }
         }
 

@@ -25,14 +25,12 @@ namespace InControlZWaveController
         /// <param name="nodeId">The ID of the node that delayed</param>        
         /// <param name="delayMs">The duration that the Node delayed in milliseconds</param>
         /// </delegate>
-        public event NodeDelayedEventHandler onNodeDelayed { add { ae += value; } remove { ae -= value; } }
-        private NodeDelayedEventHandler ae;
+        public event NodeDelayedEventHandler onNodeDelayed;
 
         /// <delegate name="NodeCommsFailed"> 
         /// The Node's communication with the network has failed.
         /// </delegate> 
-        public event NodeCommsFailed nodeCommunicationFailed { add { af += value; } remove { af -= value; } }
-        private NodeCommsFailed af;
+        public event NodeCommsFailed nodeCommunicationFailed;
 
         /// <delegate name="ControllerErrorEventHandler"> 
         /// The controller has reported an Error.
@@ -44,8 +42,7 @@ namespace InControlZWaveController
         /// The Controller Device has changed something that will need to be exchanged with the Master   
         /// </delegate> 
         /// 
-        public event DeviceEventHandler onDeviceEvent { add { ah += value; } remove { ah -= value; } }
-        private DeviceEventHandler ah;
+        public event DeviceEventHandler onDeviceEvent;
 
         public string controllerUri { get; set; }
         private string originalComPortDeviceName { get; set; }
@@ -99,30 +96,25 @@ namespace InControlZWaveController
                 return _devices;
             }
         }
-        private DeviceLevelChangedEventHandler MarkedDeviceChanged { get { return ai; } }
-        public event DeviceLevelChangedEventHandler onDeviceLevelChanged { add { ai += value; } remove { ai -= value; } }
-        private DeviceLevelChangedEventHandler ai;
+        private DeviceLevelChangedEventHandler MarkedDeviceChanged { get { return onDeviceLevelChanged; } }
+        public event DeviceLevelChangedEventHandler onDeviceLevelChanged;
 
         public event SceneActivatedEventHandler onSceneActivated { add { handleSceneActivation += value; } remove { handleSceneActivation -= value; } }
         private SceneActivatedEventHandler handleSceneActivation;
 
         public event DeviceLogEventHandler onDeviceLog;
 
-        public event DeviceErrorEventHandler onDeviceError { add { al += value; } remove { al -= value; } }
-        private DeviceErrorEventHandler al;
+        public event DeviceErrorEventHandler onDeviceError;
 
         //This occurs when a device goes from a Timeout status to being functional
         public event DeviceOkEventHandler onDeviceRecovered { add { MarkDevicePollingGood += value; } remove { MarkDevicePollingGood -= value; } }
         private DeviceOkEventHandler MarkDevicePollingGood;
 
-        public event NodeCCReportChangedEventHandler onDeviceCCReportChanged { add { an += value; } remove { an -= value; } }
-        private NodeCCReportChangedEventHandler an;
+        public event NodeCCReportChangedEventHandler onDeviceCCReportChanged;
 
-        public event FirmwareStatusChange onFirmwareStatusChange { add { ao += value; } remove { ao -= value; } }
-        private FirmwareStatusChange ao;
+        public event FirmwareStatusChange onFirmwareStatusChange;
 
-        public event DeviceInclusionStatusChange onDeviceIncludeStatusChange { add { ap += value; } remove { ap -= value; } }
-        private DeviceInclusionStatusChange ap;
+        public event DeviceInclusionStatusChange onDeviceIncludeStatusChange;
 
         private XmlDataManager xmlDataManager { get { return ControllerManager.Instance.XmlDataManager; } }
 
