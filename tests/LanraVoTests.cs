@@ -12,7 +12,7 @@ using Xunit;
 
 public class LanraVoTests
 {
-    // L1: the add-ons of a folder are found by contract name (case ignored) and created.
+    // The add-ons of a folder are found by contract name (case ignored) and created.
     [Fact]
     public void PluginManagerFindsAndCreatesAddOns()
     {
@@ -34,7 +34,7 @@ public class LanraVoTests
         finally { Directory.Delete(folder, true); }
     }
 
-    // L2: each send is one sendir line to the gateway, the id rising from 0; an unreachable gateway gives its error.
+    // Each send is one sendir line to the gateway, the id rising from 0; an unreachable gateway gives its error.
     [Fact]
     public void GC100SendsSendirLines()
     {
@@ -75,7 +75,7 @@ public class LanraVoTests
         Assert.NotEqual("", unreachable.SendCommand(38000, 1, 1, "1,2"));
     }
 
-    // L3: a GC-IRL capture read from the port COM<n> (a file in the working folder) gives its frequency
+    // A GC-IRL capture read from the port COM<n> (a file in the working folder) gives its frequency
     // and the pulse pairs with the letter references expanded.
     [Fact]
     public void GCIRLLearnsCaptureFromPort()
@@ -115,7 +115,7 @@ public class LanraVoTests
         }
     }
 
-    // L3 on a serial line (a pty) left at 4800 baud: the GC-IRL's 9600 baud is set before the capture is read.
+    // On a serial line (a pty) left at 4800 baud: the GC-IRL's 9600 baud is set before the capture is read.
     [Fact]
     public void GCIRLSetsThePortTo9600Baud()
     {
@@ -145,7 +145,7 @@ public class LanraVoTests
         }
     }
 
-    // L4: the lighting add-on through its contract.
+    // The lighting add-on through its contract.
     [Fact]
     public void ControlThinkThroughLighting()
     {

@@ -12,7 +12,7 @@ namespace Tests
 {
     /// <summary>
     /// Network management on the stand-in stick: inclusion, exclusion, node information, auto-configuration,
-    /// heal, reset and the primary role (jobs Z2, Z3, Z18, Z21).
+    /// heal, reset and the primary role.
     /// </summary>
     public class ZWaveNetworkTests : ZWaveTestBase
     {

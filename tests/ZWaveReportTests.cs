@@ -12,8 +12,8 @@ using ZWaveStick;
 namespace Tests
 {
     /// <summary>
-    /// Z23 incoming reports to node state and events, Z19 manufacturer and firmware details, Z20 firmware
-    /// update, Z22 polling and the command queue: frames that nodes send through the stand-in stick.
+    /// Incoming reports to node state and events, manufacturer and firmware details, firmware update,
+    /// polling and the command queue: frames that nodes send through the stand-in stick.
     /// </summary>
     public class ZWaveReportTests : ZWaveTestBase
     {
