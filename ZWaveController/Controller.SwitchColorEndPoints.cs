@@ -304,49 +304,45 @@ namespace InControlZWaveController
                     switch (param.Name.ToLower())
                     {
                         case "destination_end_point":
-                            byte val0 = epNumber;
                             // An empty value list is filled by adding rather than by indexing,
                             // since writing index 0 of an empty list would throw.
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val0);
+                                valueToSet.ByteValueList.Add(epNumber);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val0;
+                                valueToSet.ByteValueList[0] = epNumber;
                             }
                             break;
                         case "command_class":
-                            byte val1 = commandClassId;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val1);
+                                valueToSet.ByteValueList.Add(commandClassId);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val1;
+                                valueToSet.ByteValueList[0] = commandClassId;
                             }
                             break;
                         case "command":
-                            byte val2 = commandId;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val2);
+                                valueToSet.ByteValueList.Add(commandId);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val2;
+                                valueToSet.ByteValueList[0] = commandId;
                             }
                             break;
                         case "parameter":
-                            byte val3 = commandParameter;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val3);
+                                valueToSet.ByteValueList.Add(commandParameter);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val3;
+                                valueToSet.ByteValueList[0] = commandParameter;
                             }
                             break;
                         default:
