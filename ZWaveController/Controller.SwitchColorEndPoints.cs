@@ -271,7 +271,7 @@ namespace InControlZWaveController
             if (useBinarySet)
             {
                 sendMcEndPointCommand(nodeId, epNumber, priority,
-                     0x25,
+                     Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID,
                      0x01,
                      powered ? (byte)0xff : (byte)0x00);
             }
