@@ -168,12 +168,8 @@ namespace InControlZWaveController
             }
 
             IDeviceInfo znode = getNativeDevice(nodeId);
-            string commandClassName = "COMMAND_CLASS_SWITCH_COLOR";
-            // The second assignment always wins, so the command class and command sent are
-            // COLOR_CONTROL and STATE_SET; the first values are never used.
-            commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
-            string commandName = "SWITCH_COLOR_GET";
-            commandName = "STATE_SET";
+            string commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
+            string commandName = "STATE_SET";
             if (nodeId == 121 || nodeId == 97)
                 Logger.writeLog($"LIGHTDEBUG: Node {nodeId} STATE_SET to {brightness} priority {priority}");
             ZNode node = getNode(nodeId);
@@ -221,12 +217,8 @@ namespace InControlZWaveController
         private void sendColorColorSwitchGet(byte nodeId, byte componentId, QueuePriority priority)
         {
             IDeviceInfo znode = getNativeDevice(nodeId);
-            string commandClassName = "COMMAND_CLASS_SWITCH_COLOR";
-            // As in the set path, the later assignments decide what is sent: COLOR_CONTROL and
-            // STATE_GET with the single component id as payload.
-            commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
-            string commandName = "SWITCH_COLOR_GET";
-            commandName = "STATE_GET";
+            string commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
+            string commandName = "STATE_GET";
 
             byte[] cmdRaw = xmlDataManager.FillCommand(commandClassName, commandName, new byte[] { componentId });
 
