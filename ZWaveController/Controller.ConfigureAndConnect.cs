@@ -716,7 +716,7 @@ namespace InControlZWaveController
                 }
 
                 string errorMessage = "";
-                ControllerManager.DoAction(new EventHandler((object param0, EventArgs param1) =>
+                ControllerManager.DoAction(new EventHandler((object sender, EventArgs args) =>
                 {
                     try
                     {
