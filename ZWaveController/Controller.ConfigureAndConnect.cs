@@ -588,9 +588,6 @@ namespace InControlZWaveController
         {
             if (ControllerManager.DocumentModel.Controller != null)
             {
-                ControllerConnectionStatus connStatus = ControllerManager.DocumentModel.Controller.ConnectionStatus;
-
-
                 //Re-read topology info
                 //Update the topology map item collection
                 ControllerManager.DocumentModel.TopologyMapItemCollection.BeginUpdate();
