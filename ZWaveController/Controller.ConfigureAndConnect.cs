@@ -833,7 +833,7 @@ namespace InControlZWaveController
 
             // The updating node id is reset to 0 whether or not a callback is registered, which
             // ends the current update.
-            firmwareUpdatingNodeId = (byte)0;
+            firmwareUpdatingNodeId = 0;
         }
         #endregion
 
@@ -844,7 +844,7 @@ namespace InControlZWaveController
             {
                 // Progress is given as a percentage, so Current 50 of Maximum 200 gives 25.0. A
                 // Maximum of 0 yields NaN or infinity rather than an exception.
-                onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.IN_PROGRESS, (((double)e.Current / (double)e.Maximum) * (double)100), "");
+                onFirmwareStatusChange.Invoke(firmwareUpdatingNodeId, FirmwareStatus.IN_PROGRESS, (((double)e.Current / e.Maximum) * 100), "");
             }
         }
         #endregion
