@@ -196,7 +196,7 @@ namespace InControlZWaveController
 
             short pinit = 0x1D0F;
 
-            short polynom = 0x1021;
+            short polynom = POLY;
 
             short crc = pinit; //Initial value
 
