@@ -168,12 +168,8 @@ namespace InControlZWaveController
             }
 
             IDeviceInfo znode = getNativeDevice(nodeId);
-            string commandClassName = "COMMAND_CLASS_SWITCH_COLOR";
-            // The second assignment always wins, so the command class and command sent are
-            // COLOR_CONTROL and STATE_SET; the first values are never used.
-            commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
-            string commandName = "SWITCH_COLOR_GET";
-            commandName = "STATE_SET";
+            string commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
+            string commandName = "STATE_SET";
             if (nodeId == 121 || nodeId == 97)
                 Logger.writeLog($"LIGHTDEBUG: Node {nodeId} STATE_SET to {brightness} priority {priority}");
             ZNode node = getNode(nodeId);
@@ -221,12 +217,8 @@ namespace InControlZWaveController
         private void sendColorColorSwitchGet(byte nodeId, byte componentId, QueuePriority priority)
         {
             IDeviceInfo znode = getNativeDevice(nodeId);
-            string commandClassName = "COMMAND_CLASS_SWITCH_COLOR";
-            // As in the set path, the later assignments decide what is sent: COLOR_CONTROL and
-            // STATE_GET with the single component id as payload.
-            commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
-            string commandName = "SWITCH_COLOR_GET";
-            commandName = "STATE_GET";
+            string commandClassName = "COMMAND_CLASS_COLOR_CONTROL";
+            string commandName = "STATE_GET";
 
             byte[] cmdRaw = xmlDataManager.FillCommand(commandClassName, commandName, new byte[] { componentId });
 
@@ -271,7 +263,7 @@ namespace InControlZWaveController
             if (useBinarySet)
             {
                 sendMcEndPointCommand(nodeId, epNumber, priority,
-                     0x25,
+                     Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID,
                      0x01,
                      powered ? (byte)0xff : (byte)0x00);
             }
@@ -304,49 +296,45 @@ namespace InControlZWaveController
                     switch (param.Name.ToLower())
                     {
                         case "destination_end_point":
-                            byte val0 = epNumber;
                             // An empty value list is filled by adding rather than by indexing,
                             // since writing index 0 of an empty list would throw.
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val0);
+                                valueToSet.ByteValueList.Add(epNumber);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val0;
+                                valueToSet.ByteValueList[0] = epNumber;
                             }
                             break;
                         case "command_class":
-                            byte val1 = commandClassId;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val1);
+                                valueToSet.ByteValueList.Add(commandClassId);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val1;
+                                valueToSet.ByteValueList[0] = commandClassId;
                             }
                             break;
                         case "command":
-                            byte val2 = commandId;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val2);
+                                valueToSet.ByteValueList.Add(commandId);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val2;
+                                valueToSet.ByteValueList[0] = commandId;
                             }
                             break;
                         case "parameter":
-                            byte val3 = commandParameter;
                             if (valueToSet.ByteValueList.Count == 0)
                             {
-                                valueToSet.ByteValueList.Add(val3);
+                                valueToSet.ByteValueList.Add(commandParameter);
                             }
                             else
                             {
-                                valueToSet.ByteValueList[0] = val3;
+                                valueToSet.ByteValueList[0] = commandParameter;
                             }
                             break;
                         default:
