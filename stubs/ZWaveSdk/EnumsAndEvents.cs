@@ -14,13 +14,6 @@ namespace Zensys.ZWave.Enums
 
     public enum ConnectionStatuses { Disconnected, Connected }
 
-    /// <summary>What the controller's ConnectionStatus is also read as.</summary>
-    public struct ControllerConnectionStatus
-    {
-        public ConnectionStatuses Status;
-        public static implicit operator ControllerConnectionStatus(ConnectionStatuses status) { return new ControllerConnectionStatus { Status = status }; }
-    }
-
     public enum Libraries { Static_Controller_Library, Portable_Controller_Library }
 
     public enum Mode { AddNodeAny }
