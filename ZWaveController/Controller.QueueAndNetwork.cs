@@ -173,14 +173,13 @@ namespace InControlZWaveController
                     switch (param.Name.ToLower())
                     {
                         case "zwave_alarm_type":
-                            byte sensorType = alarmType;
                             if (paramValue.ByteValueList.Count == 0)
                             {
-                                paramValue.ByteValueList.Add(sensorType);
+                                paramValue.ByteValueList.Add(alarmType);
                             }
                             else
                             {
-                                paramValue.ByteValueList[0] = sensorType;
+                                paramValue.ByteValueList[0] = alarmType;
                             }
                             break;
                         case "zwave_alarm_status":
@@ -736,10 +735,10 @@ namespace InControlZWaveController
                 {
                     // it has been 1 minute since our last request, request it again.
                     string shouldQueueTillWake = dataAccessor.getData(nodeId, DeviceMetaDataKeys.HoldCommandsUntilWake.ToString());
-                    bool x;
-                    bool.TryParse(shouldQueueTillWake, out x);
+                    bool queueTillWake;
+                    bool.TryParse(shouldQueueTillWake, out queueTillWake);
                     node.lastQueueCommandUntilWakeCheck = DateTime.Now;
-                    node.queueCommandUntilWake = x;
+                    node.queueCommandUntilWake = queueTillWake;
                 }
                 return node.queueCommandUntilWake;
             }
