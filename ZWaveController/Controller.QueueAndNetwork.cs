@@ -684,7 +684,6 @@ namespace InControlZWaveController
             }
 
             DateTime startTime = DateTime.Now;
-            startTime = DateTime.Now;
             object result = this.ControllerManager.DoAction(new FunctionCaller<bool, IController, IDeviceInfo, byte[], SubstituteModes>
                 (CommandClassHAL.SendDataWrapper), new object[] { this.ControllerManager.DocumentModel.Controller, device, commandData, mode }, "Sending command", true,
                 (byte)SerialApi.Function.SEND_DATA);
@@ -784,7 +783,7 @@ namespace InControlZWaveController
         {
             QueueAction node_info = new QueueAction
                 (new FunctionCaller<IDeviceInfo, IController, byte, IDeviceInfo>(NodesHAL.NodeInfoAction), new object[]
-                    { this.ControllerManager.DocumentModel.Controller, (byte)device.Id, device }, "Requesting node information", true,
+                    { this.ControllerManager.DocumentModel.Controller, device.Id, device }, "Requesting node information", true,
                         (byte)SerialApi.Function.REQUEST_NODE_INFO, "Request Node Information", (byte)0);
 
             var result = this.ControllerManager.DoAction(node_info);
@@ -836,7 +835,7 @@ namespace InControlZWaveController
                 }
 
                 ControllerManager.ProgressActionCanceled = false;
-                currentZWaveCommand = (byte)74;
+                currentZWaveCommand = (byte)SerialApi.Function.ADD_NODE_TO_NETWORK;
                 DateTime startTime = DateTime.Now;
 
                 int retryCount = 0;
@@ -1027,9 +1026,9 @@ namespace InControlZWaveController
         {
             try
             {
-                // 74 is the code that addNodeNetworkWide sets as currentZWaveCommand, and 75 is
+                // This is the code that addNodeNetworkWide sets as currentZWaveCommand, and 75 is
                 // the one removeNode sets.
-                controller.StopRequest(74);
+                controller.StopRequest((byte)SerialApi.Function.ADD_NODE_TO_NETWORK);
                 return true;
             }
             catch (Exception)
