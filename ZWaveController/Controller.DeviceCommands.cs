@@ -244,8 +244,8 @@ namespace InControlZWaveController
                         break;
                     case "Size":
                         // Two hex characters per value byte, so Size works out to 1 or 2.
-                        string size = Zensys.Framework.Tools.ToHexString(valueBytes);
-                        int inSize = size.Length / 2;
+                        string valueHex = Zensys.Framework.Tools.ToHexString(valueBytes);
+                        int inSize = valueHex.Length / 2;
                         if (pv.ByteValueList.Count == 0)
                         {
                             pv.ByteValueList.Add((byte)inSize);
@@ -628,9 +628,8 @@ namespace InControlZWaveController
                         // The loop below keeps the last three of them. For 3600 seconds
                         // (0x00000E10) the field is 00 0E 10. Values above 0xFFFFFF lose their top
                         // byte.
-                        string hex2 = Zensys.Framework.Tools.ToHexString((UInt32)seconds);
-                        byte[] array2 = Zensys.Framework.Tools.FromHexString(hex2);
-                        byte[] valuesBytes = array2;
+                        string hex = Zensys.Framework.Tools.ToHexString((UInt32)seconds);
+                        byte[] valuesBytes = Zensys.Framework.Tools.FromHexString(hex);
 
                         byte[] tmp = new byte[3];
                         for (int i = 1; i < 4; i++)
@@ -763,8 +762,7 @@ namespace InControlZWaveController
                             else if (size == 4)
                                 hex = Zensys.Framework.Tools.ToHexString((UInt32)parameterValue);
 
-                            byte[] array = Zensys.Framework.Tools.FromHexString(hex);
-                            byte[] valuesBytes = array;
+                            byte[] valuesBytes = Zensys.Framework.Tools.FromHexString(hex);
                             int index = 0;
                             foreach (byte b in valuesBytes)
                             {
@@ -780,9 +778,8 @@ namespace InControlZWaveController
                         {
                             // Zero and negative values are written as `size` bytes, high byte
                             // first, e.g. -2 with size 2 gives FF FE and 0 with size 1 gives 00.
-                            byte[] valuesBytes = value;
                             int index = 0;
-                            foreach (byte b in valuesBytes)
+                            foreach (byte b in value)
                             {
                                 if (pv.ByteValueList.Count <= index)
                                     pv.ByteValueList.Add(b);
