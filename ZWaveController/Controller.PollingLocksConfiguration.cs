@@ -120,12 +120,12 @@ namespace InControlZWaveController
                                     string[] splitSetpoints = setpointsSaved.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
                                     foreach (string ss in splitSetpoints)
                                     {
-                                        ThermostatZNodeSetPointTypes result2;
+                                        ThermostatZNodeSetPointTypes parsedType;
 
-                                        if (Enum.TryParse(ss, out result2))
+                                        if (Enum.TryParse(ss, out parsedType))
                                         {
                                             ThermostatZNodeSetPoint tNodeSp = new ThermostatZNodeSetPoint();
-                                            tNodeSp.setpointType = result2;
+                                            tNodeSp.setpointType = parsedType;
                                             tz.addSetpoint(tNodeSp);                                            
                                         }
                                     }
@@ -202,12 +202,12 @@ namespace InControlZWaveController
                 // scaled, and as unsigned and scaled. Only realSingedValue is stored in the report
                 // below.
                 UInt16 valD = BitConverter.ToUInt16(dsFpSetting.paramValue, 0);
-                float valC = ((Int16)BitConverter.ToInt16(dsFpSetting.paramValue, 0)) / 256.0f;
-                float valF = ((UInt32)BitConverter.ToUInt16(dsFpSetting.paramValue, 0)) / 256.0f;
+                float valC = BitConverter.ToInt16(dsFpSetting.paramValue, 0) / 256.0f;
+                float valF = BitConverter.ToUInt16(dsFpSetting.paramValue, 0) / 256.0f;
 
                 // The first byte is taken as a signed whole part and the second as a fraction in
                 // 256ths. For example, bytes 0xFE, 0x80 give -2 + 128/256 = -1.5.
-                float realSingedValue = (float)(sbyte)dsFpSetting.paramValue[0] + (dsFpSetting.paramValue[1] / 256.0f);
+                float realSingedValue = (sbyte)dsFpSetting.paramValue[0] + (dsFpSetting.paramValue[1] / 256.0f);
 
                 string configTempCCName = "config_temp";
                                 
