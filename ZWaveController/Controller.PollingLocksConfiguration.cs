@@ -557,10 +557,9 @@ namespace InControlZWaveController
             string commandToSend = Tools.ToHexString(data);
 
             Console.WriteLine("Association Command data: " + commandToSend);
-            byte[] data2 = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
+            byte[] commandHexData = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
 
-            bool zsr = sendCommand(nativeDevice, data2);
-            return zsr;
+            return sendCommand(nativeDevice, commandHexData);
         }
 
         public bool setSceneControllerConfSet(byte nodeId, byte groupId, byte sceneId)
@@ -594,10 +593,9 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);             
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
 
-            bool zsr = sendCommand(nativeDevice, data2);
-            return zsr;
+            return sendCommand(nativeDevice, commandHexData);
         }
 
         public bool requestBarrierState(byte nodeId, CommandQueueItem commandQueueItem, QueuePriority queuePriority)
@@ -811,8 +809,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, data2, commandQueueItem);
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, commandHexData, commandQueueItem);
         }
 
         public void sendTime(byte nodeId, DateTime time, QueuePriority priority)
@@ -865,8 +863,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, data2, commandQueueItem);
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, commandHexData, commandQueueItem);
         }
     }
 }
