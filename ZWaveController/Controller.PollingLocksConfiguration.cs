@@ -11,6 +11,7 @@ using Zensys.Framework;
 using Zensys.ZWave;
 using Zensys.ZWave.Application;
 using Zensys.ZWave.Devices;
+using Zensys.ZWave.ZWaveXml.Generated;
 using System.Threading.Tasks;
 using System.Text;
 
@@ -254,11 +255,11 @@ namespace InControlZWaveController
                 {
                     switch (cc)
                     {
-                        case 0x25:
+                        case COMMAND_CLASS_SWITCH_BINARY.ID:
                             requestLevelUpdateBinarySwitch(nodeId, null, queuePriority);
                             break;
 
-                        case 0x32:
+                        case COMMAND_CLASS_METER.ID:
                             requestMeterGet(nodeId, null, queuePriority);
                             break;
 
@@ -283,11 +284,11 @@ namespace InControlZWaveController
                                         // 0x00 payload.
                                         if (dev.supportsBinarySwitchCC())
                                         {
-                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, 0x25, 0x02, 0x00);
+                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, COMMAND_CLASS_SWITCH_BINARY.ID, COMMAND_CLASS_SWITCH_BINARY.SWITCH_BINARY_GET.ID, 0x00);
                                         }
                                         else
                                         {
-                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, 0x20, 0x02, 0x00);
+                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, COMMAND_CLASS_BASIC.ID, COMMAND_CLASS_BASIC.BASIC_GET.ID, 0x00);
                                         }
                                     }
                                 }
