@@ -11,6 +11,7 @@ using Zensys.Framework;
 using Zensys.ZWave;
 using Zensys.ZWave.Application;
 using Zensys.ZWave.Devices;
+using Zensys.ZWave.ZWaveXml.Generated;
 using System.Threading.Tasks;
 using System.Text;
 
@@ -120,12 +121,12 @@ namespace InControlZWaveController
                                     string[] splitSetpoints = setpointsSaved.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
                                     foreach (string ss in splitSetpoints)
                                     {
-                                        ThermostatZNodeSetPointTypes result2;
+                                        ThermostatZNodeSetPointTypes parsedType;
 
-                                        if (Enum.TryParse(ss, out result2))
+                                        if (Enum.TryParse(ss, out parsedType))
                                         {
                                             ThermostatZNodeSetPoint tNodeSp = new ThermostatZNodeSetPoint();
-                                            tNodeSp.setpointType = result2;
+                                            tNodeSp.setpointType = parsedType;
                                             tz.addSetpoint(tNodeSp);                                            
                                         }
                                     }
@@ -202,12 +203,12 @@ namespace InControlZWaveController
                 // scaled, and as unsigned and scaled. Only realSingedValue is stored in the report
                 // below.
                 UInt16 valD = BitConverter.ToUInt16(dsFpSetting.paramValue, 0);
-                float valC = ((Int16)BitConverter.ToInt16(dsFpSetting.paramValue, 0)) / 256.0f;
-                float valF = ((UInt32)BitConverter.ToUInt16(dsFpSetting.paramValue, 0)) / 256.0f;
+                float valC = BitConverter.ToInt16(dsFpSetting.paramValue, 0) / 256.0f;
+                float valF = BitConverter.ToUInt16(dsFpSetting.paramValue, 0) / 256.0f;
 
                 // The first byte is taken as a signed whole part and the second as a fraction in
                 // 256ths. For example, bytes 0xFE, 0x80 give -2 + 128/256 = -1.5.
-                float realSingedValue = (float)(sbyte)dsFpSetting.paramValue[0] + (dsFpSetting.paramValue[1] / 256.0f);
+                float realSingedValue = (sbyte)dsFpSetting.paramValue[0] + (dsFpSetting.paramValue[1] / 256.0f);
 
                 string configTempCCName = "config_temp";
                                 
@@ -254,11 +255,11 @@ namespace InControlZWaveController
                 {
                     switch (cc)
                     {
-                        case 0x25:
+                        case COMMAND_CLASS_SWITCH_BINARY.ID:
                             requestLevelUpdateBinarySwitch(nodeId, null, queuePriority);
                             break;
 
-                        case 0x32:
+                        case COMMAND_CLASS_METER.ID:
                             requestMeterGet(nodeId, null, queuePriority);
                             break;
 
@@ -283,11 +284,11 @@ namespace InControlZWaveController
                                         // 0x00 payload.
                                         if (dev.supportsBinarySwitchCC())
                                         {
-                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, 0x25, 0x02, 0x00);
+                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, COMMAND_CLASS_SWITCH_BINARY.ID, COMMAND_CLASS_SWITCH_BINARY.SWITCH_BINARY_GET.ID, 0x00);
                                         }
                                         else
                                         {
-                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, 0x20, 0x02, 0x00);
+                                            sendMcEndPointCommand(nodeId, (byte)mcEp.epNum, queuePriority, COMMAND_CLASS_BASIC.ID, COMMAND_CLASS_BASIC.BASIC_GET.ID, 0x00);
                                         }
                                     }
                                 }
@@ -557,10 +558,9 @@ namespace InControlZWaveController
             string commandToSend = Tools.ToHexString(data);
 
             Console.WriteLine("Association Command data: " + commandToSend);
-            byte[] data2 = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
+            byte[] commandHexData = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
 
-            bool zsr = sendCommand(nativeDevice, data2);
-            return zsr;
+            return sendCommand(nativeDevice, commandHexData);
         }
 
         public bool setSceneControllerConfSet(byte nodeId, byte groupId, byte sceneId)
@@ -594,10 +594,9 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);             
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
 
-            bool zsr = sendCommand(nativeDevice, data2);
-            return zsr;
+            return sendCommand(nativeDevice, commandHexData);
         }
 
         public bool requestBarrierState(byte nodeId, CommandQueueItem commandQueueItem, QueuePriority queuePriority)
@@ -811,8 +810,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, data2, commandQueueItem);
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, commandHexData, commandQueueItem);
         }
 
         public void sendTime(byte nodeId, DateTime time, QueuePriority priority)
@@ -865,8 +864,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] data2 = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, data2, commandQueueItem);
+            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, commandHexData, commandQueueItem);
         }
     }
 }
