@@ -558,9 +558,9 @@ namespace InControlZWaveController
             string commandToSend = Tools.ToHexString(data);
 
             Console.WriteLine("Association Command data: " + commandToSend);
-            byte[] commandHexData = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
+            byte[] cmdRaw = xmlDataManager.FillCommand("COMMAND_CLASS_ASSOCIATION_COMMAND_CONFIGURATION", "COMMAND_CONFIGURATION_SET", data.ToArray());
 
-            return sendCommand(nativeDevice, commandHexData);
+            return sendCommand(nativeDevice, cmdRaw);
         }
 
         public bool setSceneControllerConfSet(byte nodeId, byte groupId, byte sceneId)
@@ -594,9 +594,9 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);             
-            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            byte[] cmdRaw = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
 
-            return sendCommand(nativeDevice, commandHexData);
+            return sendCommand(nativeDevice, cmdRaw);
         }
 
         public bool requestBarrierState(byte nodeId, CommandQueueItem commandQueueItem, QueuePriority queuePriority)
@@ -810,8 +810,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, commandHexData, commandQueueItem);
+            byte[] cmdRaw = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, cmdRaw, commandQueueItem);
         }
 
         public void sendTime(byte nodeId, DateTime time, QueuePriority priority)
@@ -864,8 +864,8 @@ namespace InControlZWaveController
             }
 
             byte[] data = xmlDataManager.FillParameters(parameterValues);
-            byte[] commandHexData = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
-            sendCommand(nD, commandHexData, commandQueueItem);
+            byte[] cmdRaw = xmlDataManager.FillCommand(CLASS, COMMAND_TYPE, data.ToArray());
+            sendCommand(nD, cmdRaw, commandQueueItem);
         }
     }
 }
