@@ -31,7 +31,6 @@ namespace InControlZWaveController
             foreach (Zensys.ZWave.Application.CommandClassValue entry in values)
             {
                 ZNode znode = getNode(sourceNodeId);
-                znode = getNode(sourceNodeId);
                 if (znode.hasPollError)
                 {
                     znode.hasPollError = false;
