@@ -248,18 +248,18 @@ namespace InControlZWaveController
 								case "bit_address":
 									break;
 								case "command_class":
-									command_class = (byte)item.ByteValueList[0];
+									command_class = item.ByteValueList[0];
 									break;
 								case "command":
-									commandId = (byte)item.ByteValueList[0];
+									commandId = item.ByteValueList[0];
 									break;
 								case "parameter":
-									parameter = (byte)item.ByteValueList[0];
+									parameter = item.ByteValueList[0];
 									values2 = item.ByteValueList;
 									break;
 								// source part
 								case "source_end_point":
-									source_end_point = (byte)item.ByteValueList[0];
+									source_end_point = item.ByteValueList[0];
 									break;
 							}
 						}
@@ -364,13 +364,13 @@ namespace InControlZWaveController
                                 {
                                     // nothing to do, parser code has taken care of this
                                     case "command_class_identifier":
-                                        byte ccId = (byte)item.ByteValueList[0];
+                                        byte ccId = item.ByteValueList[0];
                                         break;
                                     case "command_identifier":
-                                        byte comId = (byte)item.ByteValueList[0];
+                                        byte comId = item.ByteValueList[0];
                                         break;
                                     case "command_byte":
-                                        byte command2 = (byte)item.ByteValueList[0];
+                                        byte command2 = item.ByteValueList[0];
                                         break;
                                     case "second_frame":
                                         break;
@@ -381,16 +381,16 @@ namespace InControlZWaveController
                                     case "initialization_vector_byte":
                                         break;
                                     case "number_of_commands":
-                                        int noOfCmd = (byte)item.ByteValueList[0];
+                                        int noOfCmd = item.ByteValueList[0];
                                         break;
                                     case "command_length":
-                                        int len = (byte)item.ByteValueList[0];
+                                        int len = item.ByteValueList[0];
                                         break;
                                     case "command_class":
-                                        byte cmdClass = (byte)item.ByteValueList[0];
+                                        byte cmdClass = item.ByteValueList[0];
                                         break;
                                     case "command":
-                                        byte cmd = (byte)item.ByteValueList[0];
+                                        byte cmd = item.ByteValueList[0];
                                         break;
                                     case "":
                                         break;
@@ -420,7 +420,7 @@ namespace InControlZWaveController
                         //Just do only the very first one as we are parsing only that one for this command...
                         for (int bitFlagByte = 0; bitFlagByte < entry.CommandValue.ParamValues[0].ByteValueList.Count; bitFlagByte++)
                         {
-                            Byte varData00 = (Byte)entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
+                            Byte varData00 = entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
 
                             for (int bit = 0; bit < 8; bit++)
                             {
@@ -510,13 +510,13 @@ namespace InControlZWaveController
                             switch (item.ParamDefinition.Name.ToLower())
                             {
                                 case "size":
-                                    Byte setpointSize = (Byte)item.ByteValueList[0];
+                                    Byte setpointSize = item.ByteValueList[0];
                                     break;
                                 case "precision":
-                                    precisionval = (Byte)item.ByteValueList[0];
+                                    precisionval = item.ByteValueList[0];
                                     break;
                                 case "scale":
-                                    scaleval = (Byte)item.ByteValueList[0];
+                                    scaleval = item.ByteValueList[0];
                                     break;
                                 case "setpoint_type":
                                     setpointtype = item.ByteValueList[0];
@@ -727,16 +727,16 @@ namespace InControlZWaveController
 									case "":
 										break;
 									case "number_of_commands":
-										int noOfCmd = (byte)item.ByteValueList[0];
+										int noOfCmd = item.ByteValueList[0];
 										break;
 									case "command_length":
-										int commandLength = (byte)item.ByteValueList[0];
+										int commandLength = item.ByteValueList[0];
 										break;
 									case "command_class":
-										byte commandClass = (byte)item.ByteValueList[0];
+										byte commandClass = item.ByteValueList[0];
 										break;
 									case "command":
-										byte command = (byte)item.ByteValueList[0];
+										byte command = item.ByteValueList[0];
 										break;
 								}
 							}
@@ -1581,16 +1581,16 @@ namespace InControlZWaveController
                                     switch (item.ParamDefinition.Name.ToLower())
                                     {
                                         case "alarm_type":
-                                            alarmSensorState = (Byte)item.ByteValueList[0];
+                                            alarmSensorState = item.ByteValueList[0];
                                             break;
                                         case "alarm_level":
-                                            alarmLevel = (Byte)item.ByteValueList[0];
+                                            alarmLevel = item.ByteValueList[0];
                                             break;
                                         case "zwave_alarm_type":
                                             if (item.ByteValueList.Count > 0)
                                             {
                                                 Logger.writeLog(String.Format("parameter {0}, value={1} from node {2} alarm_report", item.ParamDefinition.Name, item.ByteValueList[0], sourceNodeId));
-                                                alarmSensorType = (Byte)item.ByteValueList[0];
+                                                alarmSensorType = item.ByteValueList[0];
                                                 Logger.writeLog(String.Format("zwave_alarm_type set with value of {0} from value {1}", alarmSensorType, item.ByteValueList[0]));
                                             }
                                             sensorTypeText = item.TextValue;
