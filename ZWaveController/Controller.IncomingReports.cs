@@ -279,7 +279,7 @@ namespace InControlZWaveController
 							break;
 						}
 
-						if (command_class == 37 && commandId == 3)
+						if (command_class == Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID && commandId == 3)
 						{
 							ZNode device = this.getNode(sourceNodeId);
                             MultiChannelEndpointReport ccr = device.getCCReport(MultiChannelEndpointReport.getKey(source_end_point)) as MultiChannelEndpointReport;
