@@ -1727,8 +1727,7 @@ namespace InControlZWaveController
                         int.TryParse(entry.CommandValue.ParamValues[0].TextValue.ToString(), System.Globalization.NumberStyles.HexNumber, null, out param);
                         int size = 0;
                         int.TryParse(entry.CommandValue.ParamValues[1].TextValue.ToString(), System.Globalization.NumberStyles.HexNumber, null, out size);
-                        int sValue = 0;
-                        sValue = BitHelper.getSignedValue(entry.CommandValue.ParamValues[3].ByteValueList);
+                        int sValue = BitHelper.getSignedValue(entry.CommandValue.ParamValues[3].ByteValueList);
                         bool lockTaken = false;
                         try
                         {
