@@ -706,8 +706,7 @@ namespace InControlZWaveController
 
                                 //take the last command which is the command added by the parser
                                 Zensys.ZWave.Application.CommandClassValue lastCommand = result2[result2.Length - 1];
-                                CommandClassValue[] arg = new CommandClassValue[] { lastCommand };
-                                processApplicationCommand(sourceNodeId, arg, null);
+                                processApplicationCommand(sourceNodeId, new CommandClassValue[] { lastCommand }, null);
 
                             }
 
