@@ -232,7 +232,7 @@ namespace InControlZWaveController
 						byte command_class = 0;
 						byte commandId = 0;
 						byte parameter = 0;
-						List<byte> values2 = null;
+						List<byte> mcParameterBytes = null;
 						byte source_end_point = 0;
 						foreach (ParamValue item in entry.CommandValue.ParamValues)
 						{
@@ -255,7 +255,7 @@ namespace InControlZWaveController
 									break;
 								case "parameter":
 									parameter = item.ByteValueList[0];
-									values2 = item.ByteValueList;
+									mcParameterBytes = item.ByteValueList;
 									break;
 								// source part
 								case "source_end_point":
@@ -297,23 +297,23 @@ namespace InControlZWaveController
 						List<byte> mcCommandBytes = new List<byte>();
 						mcCommandBytes.Add(command_class);
 						mcCommandBytes.Add(commandId);
-						if (values2 != null)
+						if (mcParameterBytes != null)
 						{
-							mcCommandBytes.AddRange(values2);
+							mcCommandBytes.AddRange(mcParameterBytes);
 						}
 
 
-						Zensys.ZWave.Application.CommandClassValue[] result3 = null;
-						xmlDataManager.ParseApplicationObject(mcCommandBytes.ToArray(), out result3);
-						if (result3 == null || result3.Length == 0)
+						Zensys.ZWave.Application.CommandClassValue[] mcParsedCommands = null;
+						xmlDataManager.ParseApplicationObject(mcCommandBytes.ToArray(), out mcParsedCommands);
+						if (mcParsedCommands == null || mcParsedCommands.Length == 0)
 						{
 							Logger.writeLog(string.Format("MC: Unprocessed command: {0}, {1}, {2}", command_class, commandId, parameter));
 							break;
 						}
 
 						// take the last command which is the command added by the parser
-						Zensys.ZWave.Application.CommandClassValue mcLastCommand = result3[result3.Length - 1];
-						foreach (Zensys.ZWave.Application.CommandClassValue item in result3)
+						Zensys.ZWave.Application.CommandClassValue mcLastCommand = mcParsedCommands[mcParsedCommands.Length - 1];
+						foreach (Zensys.ZWave.Application.CommandClassValue item in mcParsedCommands)
 						{
 							this.processApplicationCommand(sourceNodeId, source_end_point, new Zensys.ZWave.Application.CommandClassValue[] { item }, null);
 						}
