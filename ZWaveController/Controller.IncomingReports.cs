@@ -697,15 +697,15 @@ namespace InControlZWaveController
                                 commandBytes.AddRange(content);
 
 
-                                Zensys.ZWave.Application.CommandClassValue[] result2 = null;
-                                xmlDataManager.ParseApplicationObject(commandBytes.ToArray(), out result2);
-                                if (result2 == null || result2.Length == 0)
+                                Zensys.ZWave.Application.CommandClassValue[] parsedCommands = null;
+                                xmlDataManager.ParseApplicationObject(commandBytes.ToArray(), out parsedCommands);
+                                if (parsedCommands == null || parsedCommands.Length == 0)
                                 {
                                     continue;
                                 }
 
                                 //take the last command which is the command added by the parser
-                                Zensys.ZWave.Application.CommandClassValue lastCommand = result2[result2.Length - 1];
+                                Zensys.ZWave.Application.CommandClassValue lastCommand = parsedCommands[parsedCommands.Length - 1];
                                 processApplicationCommand(sourceNodeId, new CommandClassValue[] { lastCommand }, null);
 
                             }
