@@ -420,11 +420,11 @@ namespace InControlZWaveController
                         //Just do only the very first one as we are parsing only that one for this command...
                         for (int bitFlagByte = 0; bitFlagByte < entry.CommandValue.ParamValues[0].ByteValueList.Count; bitFlagByte++)
                         {
-                            Byte varData00 = entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
+                            Byte setpointTypeBits = entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
 
                             for (int bit = 0; bit < 8; bit++)
                             {
-                                if (0 != (varData00 & (1 << bit)))
+                                if (0 != (setpointTypeBits & (1 << bit)))
                                 {
                                     //this 0 based bit is set, meaning the device supports this setpoint type so add it to the discovered list...
                                     int bitDesignator = (8 * bitFlagByte) + bit;
