@@ -1171,8 +1171,8 @@ namespace InControlZWaveController
                     case "HAIL":
                         System.Console.WriteLine("HAIL received from node {0}", sourceNodeId);
 
-                        Zensys.ZWave.Devices.IDeviceInfo hz = getNativeDevice(sourceNodeId);
-                        if (hz == null)
+                        Zensys.ZWave.Devices.IDeviceInfo nativeDevice = getNativeDevice(sourceNodeId);
+                        if (nativeDevice == null)
                         {
                             break;
                         }
