@@ -31,7 +31,6 @@ namespace InControlZWaveController
             foreach (Zensys.ZWave.Application.CommandClassValue entry in values)
             {
                 ZNode znode = getNode(sourceNodeId);
-                znode = getNode(sourceNodeId);
                 if (znode.hasPollError)
                 {
                     znode.hasPollError = false;
@@ -233,7 +232,7 @@ namespace InControlZWaveController
 						byte command_class = 0;
 						byte commandId = 0;
 						byte parameter = 0;
-						List<byte> values2 = null;
+						List<byte> mcParameterBytes = null;
 						byte source_end_point = 0;
 						foreach (ParamValue item in entry.CommandValue.ParamValues)
 						{
@@ -249,18 +248,18 @@ namespace InControlZWaveController
 								case "bit_address":
 									break;
 								case "command_class":
-									command_class = (byte)item.ByteValueList[0];
+									command_class = item.ByteValueList[0];
 									break;
 								case "command":
-									commandId = (byte)item.ByteValueList[0];
+									commandId = item.ByteValueList[0];
 									break;
 								case "parameter":
-									parameter = (byte)item.ByteValueList[0];
-									values2 = item.ByteValueList;
+									parameter = item.ByteValueList[0];
+									mcParameterBytes = item.ByteValueList;
 									break;
 								// source part
 								case "source_end_point":
-									source_end_point = (byte)item.ByteValueList[0];
+									source_end_point = item.ByteValueList[0];
 									break;
 							}
 						}
@@ -280,7 +279,7 @@ namespace InControlZWaveController
 							break;
 						}
 
-						if (command_class == 37 && commandId == 3)
+						if (command_class == Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID && commandId == 3)
 						{
 							ZNode device = this.getNode(sourceNodeId);
                             MultiChannelEndpointReport ccr = device.getCCReport(MultiChannelEndpointReport.getKey(source_end_point)) as MultiChannelEndpointReport;
@@ -298,23 +297,23 @@ namespace InControlZWaveController
 						List<byte> mcCommandBytes = new List<byte>();
 						mcCommandBytes.Add(command_class);
 						mcCommandBytes.Add(commandId);
-						if (values2 != null)
+						if (mcParameterBytes != null)
 						{
-							mcCommandBytes.AddRange(values2);
+							mcCommandBytes.AddRange(mcParameterBytes);
 						}
 
 
-						Zensys.ZWave.Application.CommandClassValue[] result3 = null;
-						xmlDataManager.ParseApplicationObject(mcCommandBytes.ToArray(), out result3);
-						if (result3 == null || result3.Length == 0)
+						Zensys.ZWave.Application.CommandClassValue[] mcParsedCommands = null;
+						xmlDataManager.ParseApplicationObject(mcCommandBytes.ToArray(), out mcParsedCommands);
+						if (mcParsedCommands == null || mcParsedCommands.Length == 0)
 						{
 							Logger.writeLog(string.Format("MC: Unprocessed command: {0}, {1}, {2}", command_class, commandId, parameter));
 							break;
 						}
 
 						// take the last command which is the command added by the parser
-						Zensys.ZWave.Application.CommandClassValue mcLastCommand = result3[result3.Length - 1];
-						foreach (Zensys.ZWave.Application.CommandClassValue item in result3)
+						Zensys.ZWave.Application.CommandClassValue mcLastCommand = mcParsedCommands[mcParsedCommands.Length - 1];
+						foreach (Zensys.ZWave.Application.CommandClassValue item in mcParsedCommands)
 						{
 							this.processApplicationCommand(sourceNodeId, source_end_point, new Zensys.ZWave.Application.CommandClassValue[] { item }, null);
 						}
@@ -365,13 +364,13 @@ namespace InControlZWaveController
                                 {
                                     // nothing to do, parser code has taken care of this
                                     case "command_class_identifier":
-                                        byte ccId = (byte)item.ByteValueList[0];
+                                        byte ccId = item.ByteValueList[0];
                                         break;
                                     case "command_identifier":
-                                        byte comId = (byte)item.ByteValueList[0];
+                                        byte comId = item.ByteValueList[0];
                                         break;
                                     case "command_byte":
-                                        byte command2 = (byte)item.ByteValueList[0];
+                                        byte command2 = item.ByteValueList[0];
                                         break;
                                     case "second_frame":
                                         break;
@@ -382,16 +381,16 @@ namespace InControlZWaveController
                                     case "initialization_vector_byte":
                                         break;
                                     case "number_of_commands":
-                                        int noOfCmd = (byte)item.ByteValueList[0];
+                                        int noOfCmd = item.ByteValueList[0];
                                         break;
                                     case "command_length":
-                                        int len = (byte)item.ByteValueList[0];
+                                        int len = item.ByteValueList[0];
                                         break;
                                     case "command_class":
-                                        byte cmdClass = (byte)item.ByteValueList[0];
+                                        byte cmdClass = item.ByteValueList[0];
                                         break;
                                     case "command":
-                                        byte cmd = (byte)item.ByteValueList[0];
+                                        byte cmd = item.ByteValueList[0];
                                         break;
                                     case "":
                                         break;
@@ -421,11 +420,11 @@ namespace InControlZWaveController
                         //Just do only the very first one as we are parsing only that one for this command...
                         for (int bitFlagByte = 0; bitFlagByte < entry.CommandValue.ParamValues[0].ByteValueList.Count; bitFlagByte++)
                         {
-                            Byte varData00 = (Byte)entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
+                            Byte setpointTypeBits = entry.CommandValue.ParamValues[0].ByteValueList[bitFlagByte];
 
                             for (int bit = 0; bit < 8; bit++)
                             {
-                                if (0 != (varData00 & (1 << bit)))
+                                if (0 != (setpointTypeBits & (1 << bit)))
                                 {
                                     //this 0 based bit is set, meaning the device supports this setpoint type so add it to the discovered list...
                                     int bitDesignator = (8 * bitFlagByte) + bit;
@@ -511,13 +510,13 @@ namespace InControlZWaveController
                             switch (item.ParamDefinition.Name.ToLower())
                             {
                                 case "size":
-                                    Byte setpointSize = (Byte)item.ByteValueList[0];
+                                    Byte setpointSize = item.ByteValueList[0];
                                     break;
                                 case "precision":
-                                    precisionval = (Byte)item.ByteValueList[0];
+                                    precisionval = item.ByteValueList[0];
                                     break;
                                 case "scale":
-                                    scaleval = (Byte)item.ByteValueList[0];
+                                    scaleval = item.ByteValueList[0];
                                     break;
                                 case "setpoint_type":
                                     setpointtype = item.ByteValueList[0];
@@ -698,17 +697,16 @@ namespace InControlZWaveController
                                 commandBytes.AddRange(content);
 
 
-                                Zensys.ZWave.Application.CommandClassValue[] result2 = null;
-                                xmlDataManager.ParseApplicationObject(commandBytes.ToArray(), out result2);
-                                if (result2 == null || result2.Length == 0)
+                                Zensys.ZWave.Application.CommandClassValue[] parsedCommands = null;
+                                xmlDataManager.ParseApplicationObject(commandBytes.ToArray(), out parsedCommands);
+                                if (parsedCommands == null || parsedCommands.Length == 0)
                                 {
                                     continue;
                                 }
 
                                 //take the last command which is the command added by the parser
-                                Zensys.ZWave.Application.CommandClassValue lastCommand = result2[result2.Length - 1];
-                                CommandClassValue[] arg = new CommandClassValue[] { lastCommand };
-                                processApplicationCommand(sourceNodeId, arg, null);
+                                Zensys.ZWave.Application.CommandClassValue lastCommand = parsedCommands[parsedCommands.Length - 1];
+                                processApplicationCommand(sourceNodeId, new CommandClassValue[] { lastCommand }, null);
 
                             }
 
@@ -728,16 +726,16 @@ namespace InControlZWaveController
 									case "":
 										break;
 									case "number_of_commands":
-										int noOfCmd = (byte)item.ByteValueList[0];
+										int noOfCmd = item.ByteValueList[0];
 										break;
 									case "command_length":
-										int commandLength = (byte)item.ByteValueList[0];
+										int commandLength = item.ByteValueList[0];
 										break;
 									case "command_class":
-										byte commandClass = (byte)item.ByteValueList[0];
+										byte commandClass = item.ByteValueList[0];
 										break;
 									case "command":
-										byte command = (byte)item.ByteValueList[0];
+										byte command = item.ByteValueList[0];
 										break;
 								}
 							}
@@ -1173,8 +1171,8 @@ namespace InControlZWaveController
                     case "HAIL":
                         System.Console.WriteLine("HAIL received from node {0}", sourceNodeId);
 
-                        Zensys.ZWave.Devices.IDeviceInfo hz = getNativeDevice(sourceNodeId);
-                        if (hz == null)
+                        Zensys.ZWave.Devices.IDeviceInfo nativeDevice = getNativeDevice(sourceNodeId);
+                        if (nativeDevice == null)
                         {
                             break;
                         }
@@ -1582,16 +1580,16 @@ namespace InControlZWaveController
                                     switch (item.ParamDefinition.Name.ToLower())
                                     {
                                         case "alarm_type":
-                                            alarmSensorState = (Byte)item.ByteValueList[0];
+                                            alarmSensorState = item.ByteValueList[0];
                                             break;
                                         case "alarm_level":
-                                            alarmLevel = (Byte)item.ByteValueList[0];
+                                            alarmLevel = item.ByteValueList[0];
                                             break;
                                         case "zwave_alarm_type":
                                             if (item.ByteValueList.Count > 0)
                                             {
                                                 Logger.writeLog(String.Format("parameter {0}, value={1} from node {2} alarm_report", item.ParamDefinition.Name, item.ByteValueList[0], sourceNodeId));
-                                                alarmSensorType = (Byte)item.ByteValueList[0];
+                                                alarmSensorType = item.ByteValueList[0];
                                                 Logger.writeLog(String.Format("zwave_alarm_type set with value of {0} from value {1}", alarmSensorType, item.ByteValueList[0]));
                                             }
                                             sensorTypeText = item.TextValue;
@@ -1728,8 +1726,7 @@ namespace InControlZWaveController
                         int.TryParse(entry.CommandValue.ParamValues[0].TextValue.ToString(), System.Globalization.NumberStyles.HexNumber, null, out param);
                         int size = 0;
                         int.TryParse(entry.CommandValue.ParamValues[1].TextValue.ToString(), System.Globalization.NumberStyles.HexNumber, null, out size);
-                        int sValue = 0;
-                        sValue = BitHelper.getSignedValue(entry.CommandValue.ParamValues[3].ByteValueList);
+                        int sValue = BitHelper.getSignedValue(entry.CommandValue.ParamValues[3].ByteValueList);
                         bool lockTaken = false;
                         try
                         {
