@@ -56,7 +56,7 @@ namespace InControlZWaveController
                         // On a little-endian host, element [0] of GetBytes is the low byte, which
                         // holds the whole value for month, day, hour, minute and second because
                         // each is under 256.
-                        byte m_month = BitConverter.GetBytes((int)time.Month)[0];
+                        byte m_month = BitConverter.GetBytes(time.Month)[0];
                         if (paramValue.ByteValueList.Count == 0)
                         {
                             paramValue.ByteValueList.Add(m_month);
@@ -67,7 +67,7 @@ namespace InControlZWaveController
                         }
                         break;
                     case "day":
-                        byte m_day = BitConverter.GetBytes((int)time.Day)[0];
+                        byte m_day = BitConverter.GetBytes(time.Day)[0];
                         if (paramValue.ByteValueList.Count == 0)
                         {
                             paramValue.ByteValueList.Add(m_day);
@@ -78,7 +78,7 @@ namespace InControlZWaveController
                         }
                         break;
                     case "hour_utc":
-                        byte m_hour = BitConverter.GetBytes((int)time.Hour)[0];
+                        byte m_hour = BitConverter.GetBytes(time.Hour)[0];
                         if (paramValue.ByteValueList.Count == 0)
                         {
                             paramValue.ByteValueList.Add(m_hour);
@@ -89,7 +89,7 @@ namespace InControlZWaveController
                         }
                         break;
                     case "minute_utc":
-                        byte m_minute = BitConverter.GetBytes((int)time.Minute)[0];
+                        byte m_minute = BitConverter.GetBytes(time.Minute)[0];
                         if (paramValue.ByteValueList.Count == 0)
                         {
                             paramValue.ByteValueList.Add(m_minute);
@@ -100,7 +100,7 @@ namespace InControlZWaveController
                         }
                         break;
                     case "second_utc":
-                        byte m_seconds = BitConverter.GetBytes((int)time.Second)[0];
+                        byte m_seconds = BitConverter.GetBytes(time.Second)[0];
                         if (paramValue.ByteValueList.Count == 0)
                         {
                             paramValue.ByteValueList.Add(m_seconds);

@@ -37,11 +37,11 @@ namespace InControlZWaveController
                 // Precision 0 or below returns val unchanged.
                 if (precision > 0)
                 {
-                    return ((double)val) / Math.Pow(10, precision);
+                    return val / Math.Pow(10, precision);
                 }
                 else
                 {
-                    return ((double) val);
+                    return val;
                 }
                 
             }
