@@ -246,7 +246,7 @@ namespace InControlZWaveController
             {
                 // Adding is only safe because the bit was checked as absent first, so the sum acts
                 // like a bitwise OR.
-                this.errorFlags = this.errorFlags += (int)error;
+                this.errorFlags += (int)error;
             }
 
 
@@ -258,7 +258,7 @@ namespace InControlZWaveController
             {
                 // Subtracting is safe only because the bit was checked as present, so it acts like
                 // clearing the bit.
-                this.errorFlags = this.errorFlags -= (int)error;
+                this.errorFlags -= (int)error;
             }
         }
 
