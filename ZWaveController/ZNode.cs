@@ -367,7 +367,7 @@ namespace InControlZWaveController
                 {
                     switch (cc)
                     {
-                        case 0x25: //COMMAND_CLASS_SWITCH_BINARY
+                        case Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID:
                             return true;
                     }
                 }
