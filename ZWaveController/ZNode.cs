@@ -342,7 +342,7 @@ namespace InControlZWaveController
 
         public Dictionary<byte, string> entryCodes { get; set; }
 
-        public EntryControlZNode(Zensys.ZWave.Devices.IDeviceInfo deviceInfO) : base(deviceInfO)
+        public EntryControlZNode(Zensys.ZWave.Devices.IDeviceInfo deviceInfo) : base(deviceInfo)
         {
             this.entryCodes = new Dictionary<byte, string>();
         }
