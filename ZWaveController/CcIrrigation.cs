@@ -57,11 +57,11 @@ namespace InControlZWaveController
                             // The (short) cast keeps only the low 16 bits of durationSeconds. The
                             // high byte goes first and the low byte second: 300 s = 0x012C is sent
                             // as 0x01, 0x2C.
-                            var arry = BitConverter.GetBytes((short)durationSeconds);
+                            var durationBytes = BitConverter.GetBytes((short)durationSeconds);
                             // This assumes the duration value list already holds one byte; an
                             // empty list throws here.
-                            paramValue.ByteValueList[0] = arry[1];
-                            paramValue.ByteValueList.Add(arry[0]);
+                            paramValue.ByteValueList[0] = durationBytes[1];
+                            paramValue.ByteValueList.Add(durationBytes[0]);
                             break;
                         }
                 }

@@ -36,8 +36,8 @@ namespace InControlZWaveController
                     case "year_1":
                         // The year is written high byte first: 2024 = 0x07E8 is sent as 0x07 in year_1 and
                         // 0xE8 in year_2. This expects year_1's value list to already hold one byte.
-                        var arry = BitConverter.GetBytes((short)time.Year);
-                        paramValue.ByteValueList[0] = arry[1];
+                        var yearBytes = BitConverter.GetBytes((short)time.Year);
+                        paramValue.ByteValueList[0] = yearBytes[1];
                         break;
                     case "year_2":
                         byte m_year2 = BitConverter.GetBytes((short)time.Year)[0];
