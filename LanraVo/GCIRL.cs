@@ -20,7 +20,7 @@ namespace LanraVo
         private const int INVALID_HANDLE_VALUE = -1;
 
         //File pointer to the port
-        private int hComm = -1;
+        private int hComm = INVALID_HANDLE_VALUE;
         // Holds bytes as sent by the GC-IRL
         private byte[] bytesReceived = new byte[512];
         // the port number
