@@ -246,7 +246,7 @@ namespace InControlZWaveController
             {
                 // Adding is only safe because the bit was checked as absent first, so the sum acts
                 // like a bitwise OR.
-                this.errorFlags = this.errorFlags += (int)error;
+                this.errorFlags += (int)error;
             }
 
 
@@ -258,7 +258,7 @@ namespace InControlZWaveController
             {
                 // Subtracting is safe only because the bit was checked as present, so it acts like
                 // clearing the bit.
-                this.errorFlags = this.errorFlags -= (int)error;
+                this.errorFlags -= (int)error;
             }
         }
 
@@ -342,7 +342,7 @@ namespace InControlZWaveController
 
         public Dictionary<byte, string> entryCodes { get; set; }
 
-        public EntryControlZNode(Zensys.ZWave.Devices.IDeviceInfo deviceInfO) : base(deviceInfO)
+        public EntryControlZNode(Zensys.ZWave.Devices.IDeviceInfo deviceInfo) : base(deviceInfo)
         {
             this.entryCodes = new Dictionary<byte, string>();
         }
@@ -367,7 +367,7 @@ namespace InControlZWaveController
                 {
                     switch (cc)
                     {
-                        case 0x25: //COMMAND_CLASS_SWITCH_BINARY
+                        case Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID:
                             return true;
                     }
                 }
