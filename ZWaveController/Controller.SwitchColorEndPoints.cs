@@ -252,7 +252,7 @@ namespace InControlZWaveController
                 {
                     switch (commandClass)
                     {
-                        case 0x25: // COMMAND_CLASS_SWITCH_BINARY
+                        case Zensys.ZWave.ZWaveXml.Generated.COMMAND_CLASS_SWITCH_BINARY.ID:
                             useBinarySet = true;
                             break;
                     }
