@@ -34,9 +34,9 @@ namespace InControlZWaveController
                 if (znode.hasPollError)
                 {
                     znode.hasPollError = false;
-                    if (this.MarkDevicePollingGood != null)
+                    if (this.onDeviceRecovered != null)
                     {
-                        this.MarkDevicePollingGood(znode);
+                        this.onDeviceRecovered(znode);
                     }
                 }
 
@@ -153,10 +153,10 @@ namespace InControlZWaveController
                             }
                         }
                         //Raise event for the device
-                        if (handleSceneActivation != null)
+                        if (onSceneActivated != null)
                         {
                             ZNode dimmer = getNode(sourceNodeId);
-                            handleSceneActivation(dimmer, (byte)sceneNum);
+                            onSceneActivated(dimmer, (byte)sceneNum);
                         }
                         raiseEvent(sourceNodeId, DeviceEventTypes.SceneActivated, sceneNum);
                         break;
@@ -1111,9 +1111,9 @@ namespace InControlZWaveController
                         if (bz.hasPollError)
                         {
                             bz.hasPollError = false;
-                            if (this.MarkDevicePollingGood != null)
+                            if (this.onDeviceRecovered != null)
                             {
-                                this.MarkDevicePollingGood(bz);
+                                this.onDeviceRecovered(bz);
                             }
                         }
                         if (entry.Data.Length >= 3) //we have some NR's coming in that don't have basic parameters - count the bytes instead of the params
@@ -1845,9 +1845,9 @@ namespace InControlZWaveController
                                     break;
                             }
                         }
-                        if (handleSceneActivation != null)
+                        if (onSceneActivated != null)
                         {
-                            handleSceneActivation(szNode, sceneId);
+                            onSceneActivated(szNode, sceneId);
                         }
                         break;
                     case "SWITCH_COLOR_REPORT":

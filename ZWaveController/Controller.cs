@@ -99,16 +99,14 @@ namespace InControlZWaveController
         private DeviceLevelChangedEventHandler MarkedDeviceChanged { get { return onDeviceLevelChanged; } }
         public event DeviceLevelChangedEventHandler onDeviceLevelChanged;
 
-        public event SceneActivatedEventHandler onSceneActivated { add { handleSceneActivation += value; } remove { handleSceneActivation -= value; } }
-        private SceneActivatedEventHandler handleSceneActivation;
+        public event SceneActivatedEventHandler onSceneActivated;
 
         public event DeviceLogEventHandler onDeviceLog;
 
         public event DeviceErrorEventHandler onDeviceError;
 
         //This occurs when a device goes from a Timeout status to being functional
-        public event DeviceOkEventHandler onDeviceRecovered { add { MarkDevicePollingGood += value; } remove { MarkDevicePollingGood -= value; } }
-        private DeviceOkEventHandler MarkDevicePollingGood;
+        public event DeviceOkEventHandler onDeviceRecovered;
 
         public event NodeCCReportChangedEventHandler onDeviceCCReportChanged;
 
